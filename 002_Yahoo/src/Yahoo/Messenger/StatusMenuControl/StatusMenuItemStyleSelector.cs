@@ -1,0 +1,26 @@
+using System.Windows;
+using System.Windows.Controls;
+
+using Yahoo.Messenger.SelreVio;
+
+namespace Yahoo.Messenger.StatusMenuControl
+{
+    public class StatusMenuItemStyleSelector : StyleSelector
+    {
+        public static StatusMenuItemStyleSelector Instance = new StatusMenuItemStyleSelector();
+
+        public override Style SelectStyle(object item, DependencyObject container)
+        {
+            ListBox sender = ItemsControl.ItemsControlFromItemContainer(container) as ListBox;
+
+            if (sender != null)
+            {
+                object resource = sender.TryFindResource(item is SpecialStatusMessage ?
+                    "SpecialStatusMessageItemStyle" : "GenericStatusMessageItemStyle");
+                return resource as Style;
+            }
+
+            return null;
+        }
+    }
+}

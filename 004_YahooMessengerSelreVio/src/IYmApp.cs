@@ -1,0 +1,10 @@
+using System;
+using System.Windows;
+
+namespace Yahoo.Messenger.SelreVio
+{
+    public interface IYmApp
+    {
+        Window FindWindow(String name);
+    }
+}

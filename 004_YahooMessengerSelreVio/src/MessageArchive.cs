@@ -1,0 +1,62 @@
+using System.Collections.Generic;
+
+namespace Yahoo.Messenger.SelreVio
+{
+    public class MessageArchive : Dictionary<string, List<Message>> // OtherPartyId -> Archived Messages
+    {
+
+        private void _Archive(Conversation convo, bool bOnlyHistoricalMessages)
+        {
+            if (null != convo && null != convo.OtherParty && convo.Messages.Count > 0)
+            {
+                List<Message> localArchive = null;
+                if (ContainsKey(convo.OtherParty.UniqueUserId)) localArchive = this[convo.OtherParty.UniqueUserId];
+                else
+                {
+                    localArchive = new List<Message>();
+                    this[convo.OtherParty.UniqueUserId] = localArchive;
+                }
+                for (int i = convo.Messages.Count - 1; i >= 0; --i)
+                {
+                    var msg = convo.Messages[i];
+                    if (msg is TextMessage)
+                    {
+                        if (!bOnlyHistoricalMessages || msg.IsHistorical)
+                        {
+                            msg.IsHistorical = true;
+                            localArchive.Add(msg);
+                            if (bOnlyHistoricalMessages) convo.Messages.Remove(msg);
+                        }
+                    }
+                }
+                if (!bOnlyHistoricalMessages)
+                {
+                    convo.Messages.Clear();
+                }
+            }
+        }
+        public void Archive(Conversation convo)
+        {
+            _Archive(convo, false);
+        }
+        public void ArchiveHistoricals(Conversation convo)
+        {
+            _Archive(convo, true);
+        }
+
+        public void Retrieve(Conversation convo)
+        {
+            if (null != convo && null != convo.OtherParty && ContainsKey(convo.OtherParty.UniqueUserId))
+            {
+                List<Message> localArchive = this[convo.OtherParty.UniqueUserId];
+                foreach (Message m in localArchive)
+                {
+                    convo.Messages.Add(m);
+                }
+                localArchive.Clear();
+                this[convo.OtherParty.UniqueUserId] = null;
+                Remove(convo.OtherParty.UniqueUserId);
+            }
+        }
+    }
+}
