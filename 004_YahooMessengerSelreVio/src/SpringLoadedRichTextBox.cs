@@ -7,7 +7,6 @@ using System.Windows.Media;
 using System.ComponentModel;
 using System.Windows.Input;
 using Yahoo.SharedWPF;
-using Yahoo.SharedWPF.Controls;
 
 namespace Yahoo.Messenger.SelreVio
 {

@@ -2,7 +2,6 @@ using System;
 using System.Configuration;
 using System.Diagnostics;
 using System.IO;
-using Yahoo.Shared.OSUtils;
 
 namespace Yahoo.Messenger.SelreVio.Preferences
 {

@@ -1,5 +1,4 @@
 using Yahoo.Shared;
-using Yahoo.Shared.OSUtils;
 using System.Windows;
 using System.Xml.Serialization;
 

@@ -1,0 +1,115 @@
+// Stand-in for Yahoo.Shared.Pinger of the outside library Yahoo.Shared: pings the configured server with ICMP
+// every Rate seconds and reports success or failure on the thread that called Start (its SynchronizationContext).
+using System;
+using System.Net.NetworkInformation;
+using System.Threading;
+
+namespace Yahoo.Shared
+{
+    public class PingFailedEventArgs : EventArgs
+    {
+        public PingFailedEventArgs(string reason) { Reason = reason; }
+        public string Reason { get; private set; }
+    }
+
+    public delegate void PingFailedEventHandler(object sender, PingFailedEventArgs e);
+
+    public class Pinger
+    {
+        /// <summary>Consecutive failures tolerated when FailImmediately is false.</summary>
+        const int Tolerance = 3;
+
+        public int Rate { get; set; } = 10;           // seconds between pings
+        public int TTL { get; set; } = 2;             // seconds to wait for a reply
+        public bool FailImmediately { get; set; } = true;
+        public string Server { get; set; }
+
+        public event EventHandler PingSucceeded;
+        /// <summary>Raised once the server is considered unreachable; the pinger has then stopped.</summary>
+        public event PingFailedEventHandler PingFailed;
+
+        readonly object _lock = new object();
+        Timer _timer;
+        SynchronizationContext _context;
+        int _run, _failures;
+
+        public void Start()
+        {
+            Stop();
+            lock (_lock)
+            {
+                int run = _run;
+                _context = SynchronizationContext.Current;
+                _failures = 0;
+                _timer = new Timer(delegate { Tick(run); }, null, 0, Timeout.Infinite);
+            }
+        }
+
+        public void Stop()
+        {
+            lock (_lock)
+            {
+                _run++;
+                if (_timer != null)
+                    _timer.Dispose();
+                _timer = null;
+            }
+        }
+
+        void Tick(int run)
+        {
+            string reason = null;
+            try
+            {
+                using (Ping ping = new Ping())
+                {
+                    PingReply reply = ping.Send(Server, Math.Max(1, TTL) * 1000);
+                    if (reply.Status != IPStatus.Success)
+                        reason = reply.Status.ToString();
+                }
+            }
+            catch (Exception e)
+            {
+                reason = e.GetBaseException().Message;
+            }
+
+            bool ok = reason == null, failed;
+            lock (_lock)
+            {
+                if (run != _run || _timer == null)
+                    return;
+                _failures = ok ? 0 : _failures + 1;
+                failed = !ok && (FailImmediately || _failures >= Tolerance);
+                if (failed)
+                {
+                    _timer.Dispose();
+                    _timer = null;
+                }
+                else
+                    _timer.Change(Math.Max(1, Rate) * 1000, Timeout.Infinite);
+            }
+            if (!ok && !failed)
+                return;
+
+            SendOrPostCallback raise = delegate
+            {
+                if (run != _run)
+                    return; // stopped meanwhile
+                if (ok)
+                {
+                    EventHandler h = PingSucceeded;
+                    if (h != null) h(this, EventArgs.Empty);
+                }
+                else
+                {
+                    PingFailedEventHandler h = PingFailed;
+                    if (h != null) h(this, new PingFailedEventArgs(reason));
+                }
+            };
+            if (_context != null)
+                _context.Post(raise, null);
+            else
+                raise(null);
+        }
+    }
+}
