@@ -13,7 +13,7 @@ namespace Yahoo.Messenger.YmAppServices
     public partial class YmAppService : IYmAppService
     {
         static List<IYmAppServiceCallback> m_Callbacks;
-        BuddyCollection _buddiesWeCareAbout;
+        static BuddyCollection _buddiesWeCareAbout;
 
         static YmAppService()
         {
@@ -119,7 +119,7 @@ namespace Yahoo.Messenger.YmAppServices
             if (CommandTarget == null)
                 return;
 
-            if (_ymAppCommandsType == null)
+            if (_ymAppServiceCommandsType == null)
             {
                 _ymAppServiceCommandsType = typeof(YmAppServiceCommands);
             }

@@ -3,5 +3,5 @@ using System.Windows.Media.Effects;
 
 namespace Yahoo.Messenger.SelreVio
 {
-    public enum BuddyNetworkID { yahoo, msn }
+    public enum BuddyNetworkID { yahoo, msn, Invalid }
 }

@@ -497,8 +497,7 @@ namespace Yahoo.Messenger.SelreVio
 		{
 			get { return _mediaSession; }
 			// Replacing a session cancels the previous one on its own channel; the error result is
-			// not inspected. The change is announced as "MediaSession", so bindings must use that
-			// name.
+			// not inspected.
 			set
 			{
 				if (!CompareUsingEquals(_mediaSession, value))
@@ -514,7 +513,7 @@ namespace Yahoo.Messenger.SelreVio
 					{
 						_mediaSession.PropertyChanged += CurrentMediaSession_PropertyChanged;
 					}
-					RaisePropertyChanged("MediaSession");
+					RaisePropertyChanged("CurrentMediaSession");
 				}
 			}
 		}
@@ -1168,8 +1167,8 @@ namespace Yahoo.Messenger.SelreVio
 					{
 						yahooIM.TimeStamp = System.DateTime.Now;
 					}
-					ReceiveMessage(yahooIM);
 					yahooIM.OriginalYMAOMessage = msg;
+					ReceiveMessage(yahooIM);
 				}
 
 				IsTyping = false;

@@ -52,9 +52,10 @@ namespace Yahoo.Messenger.SelreVio
             user.IsOnline = IsOnline;
             user.AvatarHash = AvatarHash;
             user.CustomDisplayImageFile = CustomDisplayImageFile;
-            // Maps the enum by member name, so Enum.Parse throws ArgumentException if the transfer
-            // enum has no member with the same name as the current DisplayType.
-            user.DisplayType = (YMData.XferDisplayType)Enum.Parse(typeof(YMData.XferDisplayType), DisplayType.ToString());
+            // Maps the enum member by member: avatar, image, invalid (error), anything else none.
+            user.DisplayType = DisplayType == DisplayType.DISPLAY_AVATAR ? YMData.XferDisplayType.ShowAvatar
+                : DisplayType == DisplayType.DISPLAY_IMAGE ? YMData.XferDisplayType.ShowImage
+                : DisplayType == DisplayType.DISP_INVALID ? YMData.XferDisplayType.ImageError : YMData.XferDisplayType.NoImage;
             user.IsBusy = IsBusy;
             return user;
         }
@@ -175,9 +176,9 @@ namespace Yahoo.Messenger.SelreVio
             if (_baseUser != null)
             {
                 RaisePropertyChanged("IsOnline");
-                RaisePropertyChanged("IsPending");
+                RaisePropertyChanged("IsMobile");
                 RaisePropertyChanged("IsBuddy");
-                RaisePropertyChanged("IsPending");
+                RaisePropertyChanged("MaxMessageLength");
             }
         }
 

@@ -267,7 +267,7 @@ namespace Yahoo.Messenger.SelreVio
                 if (_displayAs != value)
                 {
                     _displayAs = value;
-                    RaisePropertyChanged ( "DisplayAs" );
+                    RaisePropertyChanged ( "DisplayNameAs" );
                     RaisePropertyChanged ( "DisplayText" );
                 }
             }

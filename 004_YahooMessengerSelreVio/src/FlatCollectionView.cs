@@ -407,6 +407,11 @@ namespace Yahoo.Messenger.SelreVio
             return this.IndexOfItem(item) >= 0;
         }
 
+        protected int IndexOfItem(T item)
+        {
+            return this.CurrentList.IndexOf(this.FindItemInCurrentList(item));
+        }
+
         public IList<T> SourceData
         {
             get { return _sourceData; }

@@ -229,6 +229,16 @@ namespace Yahoo.Messenger.SelreVio
 
             MouseLeave += new MouseEventHandler(OnMouseLeave);
             MouseEnter += new MouseEventHandler(OnMouseEnter);
+
+            _owner = Window.GetWindow(this);
+            if (_owner != null)
+                _owner.Deactivated += new EventHandler(Owner_Deactivated);
+        }
+
+        private void Owner_Deactivated(object sender, EventArgs e)
+        {
+            if (AutoClose == AutoCloseMode.OnDeactivation)
+                IsOpen = false;
         }
 
         protected override void OnMouseDown(MouseButtonEventArgs e)
@@ -328,6 +338,8 @@ namespace Yahoo.Messenger.SelreVio
         }
         protected override void OnClosed(EventArgs e)
         {
+            if (_owner != null)
+                _owner.Deactivated -= new EventHandler(Owner_Deactivated);
 
             _specialIsOpenState = SpecialIsOpenState.None;
             base.OnClosed(e);
@@ -615,7 +627,9 @@ namespace Yahoo.Messenger.SelreVio
                 PropertyChanged(this, new PropertyChangedEventArgs(propName));
         }
 
-        public enum AutoCloseMode { None, FocusLost, MouseOut, Dialog, }
+        // The skin's click modes close on a click outside the popup, like FocusLost (StaysOpen false).
+        public enum AutoCloseMode { None, FocusLost, MouseOut, Dialog, OnDeactivation,
+            Default = FocusLost, OnLeftMouseButtonDown = FocusLost, OnMouseLeftButtonUp = FocusLost, OnMouseLeftButtonUpAndLoseFocus = FocusLost, }
 
         private static MethodInfo _updatePositionMethodInfo;
         private bool _useIsOpenAux;
@@ -629,5 +643,6 @@ namespace Yahoo.Messenger.SelreVio
         private enum SpecialIsOpenState { None, Closing, DoneClosing }
         SpecialIsOpenState _specialIsOpenState = SpecialIsOpenState.None;
         private AutoCloseMode _autoClose;
+        private Window _owner;
     }
 }

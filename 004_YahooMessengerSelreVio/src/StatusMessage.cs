@@ -30,7 +30,8 @@ namespace Yahoo.Messenger.SelreVio
             Busy,
             Invisible,
             None,
-            Close
+            Close,
+            SignOut
         }
 
         #endregion

@@ -16,13 +16,6 @@ namespace Yahoo.Messenger.SelreVio
         RegAsm
     }
 
-    public enum RegistryOperationErrorCode
-    {
-        Success,
-        Failed,
-        NoAccess
-    }
-
     public enum RegistryDataType
     {
         [XmlEnum("REG_BINARY")]

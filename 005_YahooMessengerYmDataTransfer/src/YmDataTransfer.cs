@@ -169,12 +169,14 @@ namespace Yahoo.Messenger.YmDataTransfer
 
         #region Public Properties
 
+        [DataMember]
         public string CommandName
         {
             get { return _commandName; }
             set { _commandName = value; }
         }
 
+        [DataMember]
         public object CommandParameter
         {
             get { return _commandParameter; }
@@ -382,6 +384,7 @@ namespace Yahoo.Messenger.YmDataTransfer
             }
             get { return _displayType; }
         }
+        [DataMember]
         public bool UseLargeAvatar
         {
             get

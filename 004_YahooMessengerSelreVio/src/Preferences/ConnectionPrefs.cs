@@ -13,6 +13,7 @@ namespace Yahoo.Messenger.SelreVio.Preferences
     [System.Configuration.SettingsGroupName("ymao")]
     public class ConnectionPrefs : PreferenceGroupBase
     {
+        public const string OMIT_STRING = "<omit>";
         public static ConnectionPrefs Instance = new ConnectionPrefs();
 
         protected ConnectionPrefs()
