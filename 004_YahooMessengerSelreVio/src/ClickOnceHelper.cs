@@ -1,6 +1,5 @@
 using System.Windows;
 
-using Yahoo.Messenger.Services;
 
 using Microsoft.Win32;
 

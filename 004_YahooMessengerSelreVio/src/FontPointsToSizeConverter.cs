@@ -3,7 +3,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Data;
 using System.Globalization;
-using Yahoo.Messenger.Client.Services;
 
 namespace Yahoo.Messenger.SelreVio
 {

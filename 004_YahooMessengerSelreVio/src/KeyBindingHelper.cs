@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
-using Yahoo.Messenger.Resource;
 
 using Yahoo.SharedWPF;
 using Yahoo.Shared;

@@ -5,7 +5,6 @@ using System.Windows.Data;
 using System.Windows.Media.Imaging;
 using System.IO;
 using System.Globalization;
-using Yahoo.Messenger.Client.Services;
 
 namespace Yahoo.Messenger.SelreVio
 {

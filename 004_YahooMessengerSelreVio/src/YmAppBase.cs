@@ -12,16 +12,11 @@ using System.ComponentModel;
 
 using Yahoo.Shared;
 using YMAOManaged;
-using SharedPrefs = Yahoo.Messenger.YmSharedPrefs;
 
-using Yahoo.Messenger.Services;
 
 using Yahoo.Messenger.SelreVio;
-using Yahoo.Messenger.SelreVio.Util;
-using Yahoo.Messenger.SelreVio.Debug;
 using Yahoo.Messenger.SelreVio.Preferences;
 
-using Yahoo.Messenger.Services.YAOM;
 
 namespace Yahoo.Messenger.SelreVio
 {

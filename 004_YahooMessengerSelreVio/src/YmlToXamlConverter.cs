@@ -9,7 +9,6 @@ using System.Windows.Markup;
 using System.Windows.Media;
 using System.Text.RegularExpressions;
 using System.Text;
-using Yahoo.Util;
 using Yahoo.SharedWPF;
 using System.Windows.Controls.Primitives;
 
