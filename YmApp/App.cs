@@ -9,6 +9,7 @@ using System.Configuration;
 using System.IO;
 using Yahoo.Messenger.SelreVio;
 using Yahoo.Messenger.YmAppServices;
+using Yahoo.SearchAPI;
 
 namespace Yahoo.Messenger.YmApp
 {
@@ -30,7 +31,11 @@ namespace Yahoo.Messenger.YmApp
             base.InitializeUI(bVisible);
 
             SearchManager searchManager = new SearchManager();
-            searchManager.Services.Add(new Yahoo.SearchAPI.AddressBookSearchService());
+            searchManager.Services.Add(new AddressBookSearchService());
+            searchManager.Services.Add(new DesktopSearchService());
+            searchManager.Services.Add(new WebImageSearchService());
+            searchManager.Services.Add(new FlickrPhotoSearchService());
+            searchManager.Services.Add(new FlickrPhotosetSearchService());
             Properties[typeof(SearchManager).Name] = searchManager;
 
             foreach (string id in new string[] { "login", "logout", "contact_online", "contact_offline" })
