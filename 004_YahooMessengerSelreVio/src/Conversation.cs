@@ -16,7 +16,7 @@ using System.Linq;
 using System.Text;
 using System.Windows.Threading;
 using Yahoo.SharedWPF;
-using YMAOManaged = Yahoo.Messenger.Communication.YMAO.Managed;
+using YMAOManaged;
 using System.Runtime.CompilerServices;
 using System.Windows;
 
@@ -462,7 +462,7 @@ namespace Yahoo.Messenger.SelreVio
 			if (mediaMsg != null)
 			{
 				CurrentMediaSession = mediaMsg.session as YMAOManaged.YahooMediaSession;
-				if (mediaMsg.inviteMessageType == Yahoo.Messenger.Communication.YMAO.Managed.InviteMessageType.Invite)
+				if (mediaMsg.inviteMessageType == YMAOManaged.InviteMessageType.Invite)
 				{
 					var vmsByMe = new MediaInviteMessage();
 					vmsByMe.TimeStamp = mediaMsg.timestamp;
@@ -505,7 +505,7 @@ namespace Yahoo.Messenger.SelreVio
 				{
 					if (_mediaSession != null)
 					{
-						YMAOManaged.YCPError error = new Yahoo.Messenger.Communication.YMAO.Managed.YCPError();
+						YMAOManaged.YCPError error = new YMAOManaged.YCPError();
 						_mediaSession.channel.cancelSession(_mediaSession, ref error);
 						_mediaSession.PropertyChanged -= CurrentMediaSession_PropertyChanged;
 					}
@@ -539,7 +539,7 @@ namespace Yahoo.Messenger.SelreVio
 				else if (e.PropertyName == "inviteSessionState")
 				{
 					CurrentMediaSessionState = CurrentMediaSession.inviteSessionState;
-					if (CurrentMediaSession.inviteSessionState == Yahoo.Messenger.Communication.YMAO.Managed.InviteSessionState.Aborted)
+					if (CurrentMediaSession.inviteSessionState == YMAOManaged.InviteSessionState.Aborted)
 					{
 						CurrentMediaSession = null;
 					}
@@ -1210,7 +1210,7 @@ namespace Yahoo.Messenger.SelreVio
 			else if (msg is YMAOManaged.IMediaMessage)
 			{
 				YMAOManaged.IMediaMessage invMsg = msg as YMAOManaged.IMediaMessage;
-				if (invMsg != null && invMsg.inviteMessageType == Yahoo.Messenger.Communication.YMAO.Managed.InviteMessageType.Invite)
+				if (invMsg != null && invMsg.inviteMessageType == YMAOManaged.InviteMessageType.Invite)
 				{
 					var vmsMsg = new MediaInviteMessage();
 					vmsMsg.TimeStamp = System.DateTime.Now;
@@ -1350,7 +1350,7 @@ namespace Yahoo.Messenger.SelreVio
 			if (_isTypingTimer.IsEnabled == false)
 			{
 				YMAOManaged.YCPError cpError = new YMAOManaged.YCPError();
-				if (IMChannel != null && OtherParty.BaseUser is Yahoo.Messenger.Communication.YMAO.Managed.YahooUser)
+				if (IMChannel != null && OtherParty.BaseUser is YMAOManaged.YahooUser)
 				{
 					IMChannel.sendTypingNotification(true, ref cpError);
 				}

@@ -111,7 +111,7 @@ namespace Yahoo.Messenger.SelreVio.Preferences
             string xmlPath = GenerateConfigXml();
 
             YahooConfig.readXML(xmlPath);
-            YMAOManaged.SessionManager.Current.setConfiguration(YahooConfig);
+            SessionManager.Current.setConfiguration(YahooConfig);
         }
 
 

@@ -39,7 +39,7 @@ namespace Yahoo.Messenger.SelreVio.Preferences
         {
             get
             {
-                return YMAOManaged.SessionManager.Current.getIgnoreList();
+                return SessionManager.Current.getIgnoreList();
             }
         }
         #endregion
