@@ -1,59 +1,36 @@
 // Stands in for the network library YMAOManaged: the event-argument classes its networks, channels and feeds raise.
 using System;
 
-namespace YMAOManaged
+namespace YMAOManaged;
+
+public class LoggedInArgs : EventArgs { }
+public class LoggedOffArgs : EventArgs { }
+public class LoginFailedArgs(string reason) : EventArgs { public string reason { get; } = reason; }
+public class LogoffFailedArgs(string reason) : EventArgs { public string reason { get; } = reason; }
+public class BuddyAddedArgs(IUser user) : EventArgs { public IUser user { get; } = user; }
+public class BuddyAddAcceptedArgs(YahooUser user) : EventArgs { public YahooUser user { get; } = user; }
+public class BuddyAddDeniedArgs(YahooUser user) : EventArgs { public YahooUser user { get; } = user; }
+public class BuddyAddRequestedArgs(YahooUser user, string message) : EventArgs { public YahooUser user { get; } = user; public string message { get; } = message; }
+public class BuddyRemovedArgs(IUser user) : EventArgs { public IUser user { get; } = user; }
+public class BuddyMovedArgs(YahooUser user, IBuddyGroup group) : EventArgs { public YahooUser user { get; } = user; public IBuddyGroup group { get; } = group; }
+public class AddedToIgnoreListArgs(IUser user) : EventArgs { public IUser user { get; } = user; }
+public class UserPropertyChangedArgs(IUser user, string propName) : EventArgs { public IUser user { get; } = user; public string propName { get; } = propName; }
+public class AddressBookChangedArgs(YahooUser user, string data) : EventArgs { public YahooUser user { get; } = user; public string data { get; } = data; }
+public class BuddyAddErrorArgs(IUser user, IBuddyGroup group, YCPErrorCode errorCode) : EventArgs
 {
-    public class LoggedInArgs : EventArgs { }
-    public class LoggedOffArgs : EventArgs { }
-    public class LoginFailedArgs : EventArgs { public LoginFailedArgs(string reason) { this.reason = reason; } public string reason { get; } }
-    public class LogoffFailedArgs : EventArgs { public LogoffFailedArgs(string reason) { this.reason = reason; } public string reason { get; } }
-    public class BuddyAddedArgs : EventArgs { public BuddyAddedArgs(IUser user) { this.user = user; } public IUser user { get; } }
-    public class BuddyAddAcceptedArgs : EventArgs { public BuddyAddAcceptedArgs(YahooUser user) { this.user = user; } public YahooUser user { get; } }
-    public class BuddyAddDeniedArgs : EventArgs { public BuddyAddDeniedArgs(YahooUser user) { this.user = user; } public YahooUser user { get; } }
-    public class BuddyAddRequestedArgs : EventArgs { public BuddyAddRequestedArgs(YahooUser user, string message) { this.user = user; this.message = message; } public YahooUser user { get; } public string message { get; } }
-    public class BuddyRemovedArgs : EventArgs { public BuddyRemovedArgs(IUser user) { this.user = user; } public IUser user { get; } }
-    public class BuddyMovedArgs : EventArgs { public BuddyMovedArgs(YahooUser user, IBuddyGroup group) { this.user = user; this.group = group; } public YahooUser user { get; } public IBuddyGroup group { get; } }
-    public class AddedToIgnoreListArgs : EventArgs { public AddedToIgnoreListArgs(IUser user) { this.user = user; } public IUser user { get; } }
-    public class UserPropertyChangedArgs : EventArgs
-    {
-        public UserPropertyChangedArgs(IUser user, string propName) { this.user = user; this.propName = propName; }
-        public IUser user { get; }
-        public string propName { get; }
-    }
-    public class AddressBookChangedArgs : EventArgs
-    {
-        public AddressBookChangedArgs(YahooUser user, string data) { this.user = user; this.data = data; }
-        public YahooUser user { get; }
-        public string data { get; }
-    }
-    public class BuddyAddErrorArgs : EventArgs
-    {
-        public BuddyAddErrorArgs(IUser user, IBuddyGroup group, YCPErrorCode errorCode) { this.user = user; this.group = group; this.errorCode = errorCode; }
-        public IUser user { get; }
-        public IBuddyGroup group { get; }
-        public YCPErrorCode errorCode { get; }
-    }
-    public class BuddyRemoveErrorArgs : EventArgs
-    {
-        public BuddyRemoveErrorArgs(IUser user, IBuddyGroup group, YCPErrorCode errorCode) { this.user = user; this.group = group; this.errorCode = errorCode; }
-        public IUser user { get; }
-        public IBuddyGroup group { get; }
-        public YCPErrorCode errorCode { get; }
-    }
-    public class NewChannelArgs : EventArgs
-    {
-        public NewChannelArgs(IChannel channel, bool isIncoming) { this.channel = channel; this.isIncoming = isIncoming; }
-        public IChannel channel { get; }
-        public bool isIncoming { get; }
-    }
-    public class NewChannelErrorArgs : EventArgs { public NewChannelErrorArgs(YCPErrorCode errorCode) { this.errorCode = errorCode; } public YCPErrorCode errorCode { get; } }
-    /// <summary>Carries a message on a channel; used for both MessageReceived and MessageSent.</summary>
-    public class MessageReceivedArgs : EventArgs
-    {
-        public MessageReceivedArgs(IChannel channel, IMessage message) { this.channel = channel; this.message = message; }
-        public IChannel channel { get; }
-        public IMessage message { get; }
-    }
-    public class GotContentEventArgs : EventArgs { public GotContentEventArgs(string data) { this.data = data; } public string data { get; } }
-    public class ErrorEventArgs : EventArgs { }
+	public IUser user { get; } = user;
+	public IBuddyGroup group { get; } = group;
+	public YCPErrorCode errorCode { get; } = errorCode;
 }
+public class BuddyRemoveErrorArgs(IUser user, IBuddyGroup group, YCPErrorCode errorCode) : EventArgs
+{
+	public IUser user { get; } = user;
+	public IBuddyGroup group { get; } = group;
+	public YCPErrorCode errorCode { get; } = errorCode;
+}
+public class NewChannelArgs(IChannel channel, bool isIncoming) : EventArgs { public IChannel channel { get; } = channel; public bool isIncoming { get; } = isIncoming; }
+public class NewChannelErrorArgs(YCPErrorCode errorCode) : EventArgs { public YCPErrorCode errorCode { get; } = errorCode; }
+// Carries a message on a channel; used for both MessageReceived and MessageSent.
+public class MessageReceivedArgs(IChannel channel, IMessage message) : EventArgs { public IChannel channel { get; } = channel; public IMessage message { get; } = message; }
+public class GotContentEventArgs(string data) : EventArgs { public string data { get; } = data; }
+public class ErrorEventArgs : EventArgs { }
