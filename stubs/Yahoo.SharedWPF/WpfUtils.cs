@@ -21,7 +21,7 @@ namespace Yahoo.SharedWPF
         }
 
         /// <summary>The element itself or its nearest ancestor (visual, else logical) of the given type.</summary>
-        public static DependencyObject GetVisualParentOfType(DependencyObject obj, Type type)
+        public static DependencyObject GetVisualParentOfType(this DependencyObject obj, Type type)
         {
             while (obj != null && !type.IsInstanceOfType(obj))
             {
