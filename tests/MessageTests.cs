@@ -46,6 +46,12 @@ namespace Yahoo.Messenger.Tests
             var first = new MessageCollection();
             first.InsertAfterHistoricals(new NotABuddyMessage());
             Assert.Single(first);
+
+            // With only history, the notice goes after all of it.
+            var historyOnly = new MessageCollection { At(1, true), At(2, true) };
+            var last = new NotABuddyMessage();
+            historyOnly.InsertAfterHistoricals(last);
+            Assert.Same(last, historyOnly.LastItem);
         }
 
         [Fact]

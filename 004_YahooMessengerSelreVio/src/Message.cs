@@ -111,7 +111,7 @@ namespace Yahoo.Messenger.SelreVio
         public void InsertAfterHistoricals(Message item)
         {
             int count = Count - 1;
-            int index = count;
+            int index = Count;
             if (index < 0) index = 0;
             var iter = GetEnumerator();
             iter.Reset();
