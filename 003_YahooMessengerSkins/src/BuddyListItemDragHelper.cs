@@ -3,7 +3,8 @@
  * IsDraggableBuddyListItem flag on an element inside a list item's template hooks that item's
  * DragOver, Drop and Unloaded events. On DragOver, the dragged buddy's GroupName becomes the group
  * of the buddy under the pointer. Its first group is kept in PrevGroupName, and the hovered
- * entry's parent is flagged AddChildPending. Drop clears PrevGroupName and keeps the new group,
+ * entry's parent is flagged AddChildPending. Drop moves the buddy on the server, clears
+ * PrevGroupName and keeps the new group,
  * while the global drag-location handler restores PrevGroupName once the pointer leaves the
  * window. All drag state lives in static fields shared by every list item.
  */
@@ -124,6 +125,7 @@ namespace Yahoo.Messenger.Skins
 
                     System.Console.WriteLine("DragDropManager_GlobalDragLocationChanged left main window");
                     BuddyListItemDragHelper.CurrentDraggedBuddy = null;
+                    ClearGroupTarget();
                     var user = dragSource.Buddy;
                     // An empty PrevGroupName means no move is pending, either because none
                     // happened or because Drop already confirmed it, so GroupName is left
@@ -338,6 +340,7 @@ namespace Yahoo.Messenger.Skins
                             var cvg = item.Parent;
                             System.Console.WriteLine("Move {0} from group {1} to group {2}", buddy.DisplayText, buddy.GroupName, x.GroupName);
                             ((FlatCollectionViewItem)cvg).AddChildPending = true;
+                            BuddyListItemDragHelper._currentGroupTarget = cvg;
                             // The first group is saved only while PrevGroupName is empty, so hops
                             // across several groups still remember where the drag began.
                             if (buddy.PrevGroupName == String.Empty)
@@ -371,15 +374,34 @@ namespace Yahoo.Messenger.Skins
                 var buddy = SessionManager.Current.CurrentUser.Buddies.FindByUUID(obj.UniqueUserId);
                 if (buddy != null)
                 {
+                    // The move shown while dragging is made on the server; GroupName goes back
+                    // first and AttemptBuddyMove sets the new one only if the server moved it.
+                    if (buddy.PrevGroupName != String.Empty && buddy.PrevGroupName != buddy.GroupName)
+                    {
+                        string newGroup = buddy.GroupName;
+                        buddy.GroupName = buddy.PrevGroupName;
+                        SessionManager.Current.AttemptBuddyMove(buddy, SessionManager.Current.getBuddyGroupObject(buddy.GroupName), SessionManager.Current.getBuddyGroupObject(newGroup));
+                    }
                     buddy.IsGroupPending = false;
                     buddy.PrevGroupName = String.Empty;
                     BuddyListItemDragHelper.CurrentDraggedBuddy = null;
+                    ClearGroupTarget();
                     System.Console.WriteLine("ListBoxItem_Drop dropped {0}", buddy.DisplayText);
                 }
             }
         }
 
         #endregion
+
+        /// <summary>
+        /// Takes the pending mark off the group flagged by the last DragOver.
+        /// </summary>
+        static void ClearGroupTarget()
+        {
+            if (_currentGroupTarget != null)
+                _currentGroupTarget.AddChildPending = false;
+            _currentGroupTarget = null;
+        }
 
         /// <summary>
         /// Buddy currently being dragged; it is set on each DragOver that finds the buddy and set

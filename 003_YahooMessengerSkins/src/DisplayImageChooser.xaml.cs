@@ -24,8 +24,8 @@ namespace Yahoo.Messenger.Skins
         /// Working values, updated as the user picks; the two original fields below keep the values
         /// read when the popup opened.
         /// </summary>
-        DisplayType _displayType = DisplayType.DisplayType_NONE;
-        DisplayType _originalDisplayType = DisplayType.DisplayType_NONE;
+        DisplayType _displayType = DisplayType.DISPLAY_NONE;
+        DisplayType _originalDisplayType = DisplayType.DISPLAY_NONE;
         string _customDisplayImageFile = string.Empty;
         string _originalCustomDisplayImageFile = string.Empty;
 
@@ -54,20 +54,20 @@ namespace Yahoo.Messenger.Skins
             _originalDisplayType = _displayType = SessionManager.Current.CurrentUser.DisplayType;
             _originalCustomDisplayImageFile = _customDisplayImageFile = DisplayImage.UriString = SessionManager.Current.CurrentUser.CustomDisplayImageFile;
 
-            // Starts at radio_NoImage, so any DisplayType other than CUSTOM or AVATAR shows "Show
+            // Starts at radio_NoImage, so any DisplayType other than IMAGE or AVATAR shows "Show
             // no picture".
             RadioButton radio = radio_NoImage;
             switch (SessionManager.Current.CurrentUser.DisplayType)
             {
-                case DisplayType.DisplayType_CUSTOM:
+                case DisplayType.DISPLAY_IMAGE:
                     radio = radio_ShowImage;
                     break;
-                case DisplayType.DisplayType_AVATAR:
+                case DisplayType.DISPLAY_AVATAR:
                     radio = radio_ShowAvatar;
                     break;                
             }
             // Checking raises RadioButton_Checked through the style's EventSetter, which parses
-            // the Tag and sets PreviewDisplayType again; for CUSTOM, AVATAR or NONE that yields
+            // the Tag and sets PreviewDisplayType again; for IMAGE, AVATAR or NONE that yields
             // the value just read.
             radio.IsChecked = true;
             radio.Focus();
@@ -76,20 +76,20 @@ namespace Yahoo.Messenger.Skins
         protected override void OnClosed(EventArgs e)
         {
             // A new file or a new type counts as a change; e.g. opening on AVATAR and checking
-            // "Show my picture" makes _displayType CUSTOM, which differs from AVATAR.
+            // "Show my picture" makes _displayType IMAGE, which differs from AVATAR.
             if (_customDisplayImageFile != _originalCustomDisplayImageFile || _displayType != _originalDisplayType)
             {
                 if (SessionManager.Current.CurrentUser != null)
                 {
-                    // For CUSTOM only DisplayImageFile is written; for the other types only
-                    // DisplayType is written.
-                    if(_displayType == DisplayType.DisplayType_CUSTOM)
+                    // A new file for IMAGE is written as DisplayImageFile (which shows it); any
+                    // other change is written as DisplayType.
+                    if(_displayType == DisplayType.DISPLAY_IMAGE && _customDisplayImageFile != _originalCustomDisplayImageFile)
                         SessionManager.Current.CurrentUser.DisplayImageFile = _customDisplayImageFile;
                     else
                         SessionManager.Current.CurrentUser.DisplayType = _displayType;
                 }
             }
-            else
+            else if (SessionManager.Current.CurrentUser != null)
             {
                 SessionManager.Current.CurrentUser.PreviewDisplayType = null;
                 SessionManager.Current.CurrentUser.PreviewDisplayImageFile = null;

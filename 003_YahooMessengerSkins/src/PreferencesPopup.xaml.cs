@@ -104,8 +104,8 @@ namespace Yahoo.Messenger.Skins
                 bFirstConnPrefPropChange = false;
 
                 // The bubble is placed against the sender when it is a ContentControl; otherwise
-                // PlacementTarget is null.
-                ContentControl parent = sender as ContentControl;
+                // against the panel area.
+                ContentControl parent = sender as ContentControl ?? scrollViewer1;
 
                 bubbleWarn = new ToolTip();
                 bubbleWarn.Content = SkinManager.loadStringFromSkinResourceDictionary("ReSignInWarning", "");

@@ -69,6 +69,8 @@ namespace Yahoo.Messenger.Skins
                 new CommandBinding(
                     YmDefaultBaseWindowCommands.ResetPreferences,
                     new ExecutedRoutedEventHandler(ResetPreferences_Execute)));
+
+            MainWindow.RegisterCommands();
         }
 
         #endregion

@@ -333,6 +333,16 @@ public class YahooBuddyNetwork
 		return YCPError.Ok;
 	}
 
+	public YCPError removeFromIgnoreList(YahooUser user)
+	{
+		if (!SignedIn) return YCPError.NotIn;
+		if (user == null) return YCPError.Fail(YCPErrorCode.YCPERROR_USER_IS_NULL, "YMAO.NoSuchUser");
+		Acc.Ignore.Remove(user.Key);
+		Acc.Save();
+		Raise(() => user.Changed("isIgnored"));
+		return YCPError.Ok;
+	}
+
 	// When set, messages and invites from accounts that are not buddies are dropped.
 	public void setBlockNonFriends(bool block) { Acc.Block = block; Acc.Save(); }
 
