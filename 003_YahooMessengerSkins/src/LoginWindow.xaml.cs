@@ -91,6 +91,7 @@ namespace Yahoo.Messenger.Skins
             SessionManager.Current.PreviewLoggedOn -= new EventHandler<LoginEventArgs>(OnUserLoggedOn);
             SessionManager.Current.PreviewLoggedOut -= new EventHandler<LoginEventArgs>(OnUserLoggedOut);
             SessionManager.Current.ForcefullyLoggedOut -= new EventHandler<LoginEventArgs>(OnUserForcefullyLoggedOut);
+            ((YahooBuddyNetwork)SessionManager.Current).LoginFailed -= new EventHandler<LoginFailedArgs>(Current_LoginFailed);
         }
 
         #region UI-bound properties

@@ -124,6 +124,7 @@ namespace Yahoo.Messenger.Skins
 
         protected override void OnInitialized(EventArgs e)
         {
+            base.OnInitialized(e);
         }
 
         #region Context Menu Bindings
@@ -180,7 +181,8 @@ namespace Yahoo.Messenger.Skins
                 if (mi.Command != null)
                 {
                     mi.CommandTarget = PlacementTarget;
-                    mi.IsEnabled = mi.Command.CanExecute(mi.CommandParameter);
+                    RoutedCommand rc = mi.Command as RoutedCommand;
+                    mi.IsEnabled = rc != null ? rc.CanExecute(mi.CommandParameter, mi.CommandTarget) : mi.Command.CanExecute(mi.CommandParameter);
                 }
             }
             for (int i = 0; i < VisualTreeHelper.GetChildrenCount(checkObject); ++i)

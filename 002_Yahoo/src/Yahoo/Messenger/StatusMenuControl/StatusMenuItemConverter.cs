@@ -13,7 +13,7 @@ namespace Yahoo.Messenger.StatusMenuControl
     {
         #region Data Properties
 
-        public DependencyProperty TheDataProperty =
+        public static readonly DependencyProperty TheDataProperty =
             DependencyProperty.Register("TheData", typeof(StatusMessages), typeof(StatusMenuItemConverter),
                 new UIPropertyMetadata(null));
 
@@ -23,7 +23,7 @@ namespace Yahoo.Messenger.StatusMenuControl
             set { SetValue(TheDataProperty, value); }
         }
 
-        public DependencyProperty TheStatusMenuProperty =
+        public static readonly DependencyProperty TheStatusMenuProperty =
             DependencyProperty.Register("TheStatusMenu", typeof(StatusMenu), typeof(StatusMenuItemConverter),
                 new UIPropertyMetadata(null));
 

@@ -15,8 +15,8 @@ namespace Yahoo.Messenger.StatusMenuControl
 
             if (sender != null)
             {
-                object resource = sender.TryFindResource(item is SpecialStatusMessage ?
-                    "SpecialStatusMessageItemStyle" : "GenericStatusMessageItemStyle");
+                object resource = sender.TryFindResource(item is CustomStatusMessage ?
+                    "CustomStatusMessageItemStyle" : "StatusMessageItemStyle");
                 return resource as Style;
             }
 
