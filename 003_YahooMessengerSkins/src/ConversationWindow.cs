@@ -175,11 +175,11 @@ namespace Yahoo.Messenger.Skins
             // Commands bound on ConversationWindow get the window itself as the sender.
             CommandManager.RegisterClassCommandBinding(typeof(ConversationWindow), new CommandBinding(ConversationWindowCommands.ToggleMessageHistory, ToggleMessageHistory_Execute));
 			CommandManager.RegisterClassCommandBinding(typeof(ConversationWindow), new CommandBinding(ConversationWindowCommands.ToggleTimeStamps, ToggleTimeStamps_Execute));
-			CommandManager.RegisterClassCommandBinding(typeof(ConversationWindow), new CommandBinding(ConversationWindowCommands.CloseConversation, CloseConversation_Execute));
+			CommandManager.RegisterClassCommandBinding(typeof(ConversationWindow), new CommandBinding(ConversationWindowCommands.CloseConversation, CloseConversation_Execute, CloseConversation_CanExecute));
             CommandManager.RegisterClassCommandBinding(typeof(ConversationAreaControl), new CommandBinding(ConversationWindowCommands.SendMessage, SendMessage_Execute));
-            CommandManager.RegisterClassCommandBinding(typeof(ConversationAreaControl), new CommandBinding(ConversationWindowCommands.ToggleFullScreen, ToggleFullScreen_Execute));
-            CommandManager.RegisterClassCommandBinding(typeof(ConversationAreaControl), new CommandBinding(ConversationWindowCommands.EnterFullScreen, EnterFullScreen_Execute));
-            CommandManager.RegisterClassCommandBinding(typeof(ConversationAreaControl), new CommandBinding(ConversationWindowCommands.ExitFullScreen, ExitFullScreen_Execute));
+            CommandManager.RegisterClassCommandBinding(typeof(ConversationAreaControl), new CommandBinding(ConversationWindowCommands.ToggleFullScreen, ToggleFullScreen_Execute, FullScreenCommand_CanExecute));
+            CommandManager.RegisterClassCommandBinding(typeof(ConversationAreaControl), new CommandBinding(ConversationWindowCommands.EnterFullScreen, EnterFullScreen_Execute, FullScreenCommand_CanExecute));
+            CommandManager.RegisterClassCommandBinding(typeof(ConversationAreaControl), new CommandBinding(ConversationWindowCommands.ExitFullScreen, ExitFullScreen_Execute, FullScreenCommand_CanExecute));
 			CommandManager.RegisterClassCommandBinding(typeof(ConversationAreaControl), new CommandBinding(ConversationWindowCommands.IgnoreContact, IgnoreContact_Execute));
 			// Bound on the base window type, so merging and splitting can be started from any
 			// window derived from YmDefaultBaseWindow, not only from a chat window.
@@ -510,6 +510,7 @@ namespace Yahoo.Messenger.Skins
 			// Assigning Source makes the CollectionViewSource produce a View;
 			// ConversationInfoCvs_ViewChanged then hooks that view and selects the current tab.
 			ConversationInfoCvs.Source = AllConversationInfo;
+			RaisePropertyChanged("ConversationInfoCvs");
 		}
 
 		/// <summary>
@@ -553,7 +554,7 @@ namespace Yahoo.Messenger.Skins
 			BindingExpressionBase overlappedControlBindingExpressionBase = BindingOperations.SetBinding(owController, DataContextProperty, bindDataContext);
 
 			overlappedControlBindingExpressionBase.UpdateSource();
-			Console.WriteLine("ow datacontext is {0} owner is {1}", overlappedControlBindingExpressionBase.Status.ToString(), owController.Owner.Title);
+			Console.WriteLine("ow datacontext is {0} owner is {1}", overlappedControlBindingExpressionBase.Status.ToString(), Title);
 
 			Console.WriteLine("currconvo is {0}", CurrentConversationInfo.SourceConversation.OtherParty.DisplayText);
 		}
@@ -1406,7 +1407,8 @@ namespace Yahoo.Messenger.Skins
 					{
 						cw.AddOrMoveConversation(info.SourceConversation);
 					}
-					cw.CurrentConversationInfo = this.CurrentConversationInfo;
+					if (this.CurrentConversationInfo != null)
+						cw.SetCurrentConversationInfo(cw.AllConversationInfo.FindOrCreateConversationInfo(this.CurrentConversationInfo.SourceConversation));
                     LastInteractiveWindow = cw;
                     this.CurrentConversationInfo = null;
 					this.AllConversationInfo.Clear();
@@ -1441,7 +1443,7 @@ namespace Yahoo.Messenger.Skins
 				{
 					if (bMakeActive)
 					{
-						cw.SetCurrentConversationInfo(AllConversationInfo.FindOrCreateConversationInfo(c));
+						cw.SetCurrentConversationInfo(cw.AllConversationInfo.FindOrCreateConversationInfo(c));
 					}
 					cw.Visibility = Visibility.Visible;
 					cw.Focus();
@@ -1567,29 +1569,38 @@ namespace Yahoo.Messenger.Skins
 		#endregion window stuff
 
 		#region photo sharing
+		// The photo-sharing buttons sit in the current tab's messages, so they act on its conversation.
 		private void OnViewPhotos(object sender, RoutedEventArgs e)
 		{
-			Console.WriteLine("TODO:  OnViewPhotos");
+			if (CurrentConversationInfo != null)
+				CurrentConversationInfo.IsShareMode = true;
 		}
 
 		private void OnEndPhotoSharing(object sender, RoutedEventArgs e)
 		{
-			Console.WriteLine("TODO:  OnEndPhotoSharing");
+			if (CurrentConversationInfo == null || CurrentConversationInfo.SourceConversation == null) return;
+			CurrentConversationInfo.SourceConversation.EndPhotoSharing();
+			CurrentConversationInfo.IsShareMode = false;
 		}
 
 		private void OnAcceptPhotoSharing(object sender, RoutedEventArgs e)
 		{
-			Console.WriteLine("TODO:  OnAcceptPhotoSharing");
+			if (CurrentConversationInfo == null || CurrentConversationInfo.SourceConversation == null) return;
+			CurrentConversationInfo.SourceConversation.AcceptPhotoSharing();
+			CurrentConversationInfo.IsShareMode = true;
 		}
 
 		private void OnDeclinePhotoSharing(object sender, RoutedEventArgs e)
 		{
-			Console.WriteLine("TODO:  OnDeclinePhotoSharing");
+			if (CurrentConversationInfo != null && CurrentConversationInfo.SourceConversation != null)
+				CurrentConversationInfo.SourceConversation.DeclinePhotoSharing();
 		}
 
 		private void OnCancelPhotoSharing(object sender, RoutedEventArgs e)
 		{
-			Console.WriteLine("TODO:  OnCancelPhotoSharing");
+			if (CurrentConversationInfo == null || CurrentConversationInfo.SourceConversation == null) return;
+			CurrentConversationInfo.SourceConversation.CancelPhotoSharing();
+			CurrentConversationInfo.IsShareMode = false;
 		}
 
 		#endregion photo sharing
@@ -1849,7 +1860,7 @@ namespace Yahoo.Messenger.Skins
 		{
 			// always disabled in full screen mode
 			e.CanExecute = false;
-			ConversationInfo info = _GetConversationInfo(sender);
+			ConversationInfo info = sender is ConversationWindow ? (sender as ConversationWindow).CurrentConversationInfo : _GetConversationInfo(sender);
 			if (info != null)
 			{
 				e.CanExecute = !info.IsShareMode;
@@ -1903,6 +1914,10 @@ namespace Yahoo.Messenger.Skins
 							if (retVal == -2)
 							{
 								cac.ShowInputBoxTooltip(SkinManager.loadStringFromSkinResourceDictionary("MaximumMessageLengthHit", "This message is too long to send.  Please shorten your message."));
+							}
+							else // -1: no open channel, -3: the send failed
+							{
+								cac.ShowInputBoxTooltip(SkinManager.loadStringFromSkinResourceDictionary("MessageNotSent", "This message could not be sent."));
 							}
 						}
 					}
@@ -2420,6 +2435,7 @@ namespace Yahoo.Messenger.Skins
 				DiabloUser dbUser = ci.SourceConversation.OtherParty;
 				if (dbUser != null)
 				{
+					user = dbUser.BaseUser;
 					YMAOManaged.YCPError error = new YMAOManaged.YCPError();
 					ci.SourceConversation.CurrentMediaSession = ci.SourceConversation.MediaChannel.beginVoiceSession(user, ref error) as YMAOManaged.YahooMediaSession;
 				}

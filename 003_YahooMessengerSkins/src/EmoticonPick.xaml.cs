@@ -1,5 +1,5 @@
 /*
- * Shows the Smileys collection as a wrap panel of buttons through the "cvs" CollectionViewSource,
+ * Shows the loaded smileys (SmileyManager.Current) as a wrap panel of buttons through the "cvs" CollectionViewSource,
  * leaving out any smiley whose IsHidden is set. OnInitialized hooks the Unloaded event, a single
  * Click handler for every button, and the filter. Unloaded removes all three. Any button click
  * closes the popup, or only its aux open state when UseIsOpenAux is set.
@@ -17,7 +17,7 @@ namespace Yahoo.Messenger.Skins
     /// </summary>
     public partial class EmoticonPick : Yahoo.Messenger.SelreVio.PopupControl
     {
-        SmileyCollection _smileys = new SmileyCollection();
+        SmileyCollection _smileys = SmileyManager.Current != null ? SmileyManager.Current.Smileys : new SmileyCollection();
         CollectionViewSource _cvs;
         
         public EmoticonPick()

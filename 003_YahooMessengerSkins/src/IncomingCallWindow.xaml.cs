@@ -65,6 +65,7 @@ namespace Yahoo.Messenger.Skins
             conversation.MediaChannel.acceptSession(inviteMessage.session, ref err);
 
             Close();
+            window.SetCurrentConversationInfo(window.AllConversationInfo.FindOrCreateConversationInfo(conversation));
             window.Show(ConversationWindowModes.Voice);
         }
 
