@@ -13,7 +13,7 @@ namespace Yahoo.Messenger.Skins
         public AboutDialogControl()
         {
             InitializeComponent();
-            Title = SkinManager.loadStringFromSkinResourceDictionary("YahooMessengerForVista", "Yahoo! Messenger for Vista");
+            Title = SkinManager.loadStringFromSkinResourceDictionary("YahooMessengerForVista", "Messenger");
             Assembly a = Assembly.GetEntryAssembly() ?? Assembly.GetExecutingAssembly();
             versionText.Text = "Version " + a.GetName().Version;
         }
