@@ -44,8 +44,8 @@ namespace Yahoo.Messenger.YmApp
             // Voice is off unless the appSettings value "VoiceEnabled" says true.
             bool.TryParse(ConfigurationManager.AppSettings["VoiceEnabled"], out SessionManager.VoiceEnabled);
 
-            // The skin comes before anything that reads StatusMessage or SessionManager: their static
-            // constructors read the skin's resources.
+            // The skin comes before anything that reads StatusMessage: its static constructor reads the
+            // skin's resources.
             SkinManager.Current.Add(new SkinDefinition("YmDefault", "Yahoo.Messenger.Skins.YmDefault", "Yahoo.Messenger.Skins.YmDefaultSkin"));
             SkinManager.Current.CurrentSkin = SkinManager.Current[0];
             SmileyManager.Load("Smileys/Smileys.xaml");

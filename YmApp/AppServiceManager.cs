@@ -17,7 +17,16 @@ namespace Yahoo.Messenger.YmApp
             string address = ConfigurationManager.AppSettings["YmAppServiceAddress"] ?? "net.pipe://localhost/YmAppService";
             Host = new ServiceHost(typeof(YmAppService));
             Host.AddServiceEndpoint(typeof(IYmAppService), new NetNamedPipeBinding(), address);
-            Host.Open();
+            try
+            {
+                Host.Open();
+            }
+            catch (AddressAlreadyInUseException)
+            {
+                // Another copy of the program already serves this address; this one goes on without.
+                Host.Abort();
+                return false;
+            }
             return true;
         }
     }

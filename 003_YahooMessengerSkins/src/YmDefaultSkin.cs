@@ -45,7 +45,8 @@ namespace Yahoo.Messenger.Skins
         {
             // Built here, not in XAML: StatusMessage has no public parameterless constructor, and its
             // static constructor reads this skin's strings, so it may only run once the skin exists.
-            // Both must be in place before SessionManager.Current is created (it reads DefaultStatusItems once).
+            // SessionManager.Current already exists by now (the connection preferences create it at start) and
+            // read no list then, so it is handed the list here.
             StatusMessages items = new StatusMessages();
             foreach (UserAwayStatus away in new UserAwayStatus[] { UserAwayStatus.AVAILABLE, UserAwayStatus.BRB,
                 UserAwayStatus.BUSY, UserAwayStatus.NOTATHOME, UserAwayStatus.NOTATDESK, UserAwayStatus.NOTINOFFICE,
@@ -55,6 +56,7 @@ namespace Yahoo.Messenger.Skins
                 items.Add(new StatusMessage(away));
             }
             _resources["DefaultStatusItems"] = items;
+            SessionManager.Current.DefaultStatusItems = items;
             _resources["OfflineStatusData"] = new StatusMessage(UserAwayStatus.OFFLINE);
 
             _window = new ApplicationWindow();

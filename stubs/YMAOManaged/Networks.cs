@@ -39,6 +39,8 @@ public class YahooBuddyNetwork
 	{
 		_im = new YahooIMChannelProvider(this);
 		_ft = new YahooFileTransferChannelProvider(this);
+		// A real server notices the dropped connection: a process that ends signed in leaves the account offline.
+		AppDomain.CurrentDomain.ProcessExit += delegate { lock (Gate) if (SignedIn) { Acc.Online = false; Acc.Save(); } };
 	}
 
 	public event EventHandler<LoggedInArgs> LoggedIn;
@@ -146,6 +148,7 @@ public class YahooBuddyNetwork
 				else if (_logoff) FinishLogoff(null);
 				else if (SignedIn)
 				{
+					if (!Directory.Exists(Server.Root)) { FinishLogoff("YMSG.NetworkFailure"); return; }
 					Account mine = Account.Load(MyKey);
 					if (mine != null && mine.Session != null && mine.Session != Acc.Session) { FinishLogoff("YMSG.ServerClosedConnection"); return; }
 					Deliver(Server.Receive(MyKey, m => true), false);
@@ -189,7 +192,8 @@ public class YahooBuddyNetwork
 		OnLoggedIn(new LoggedInArgs());
 	}
 
-	// Ends the session: sign-out (reason null) or dropped because the account signed in elsewhere.
+	// Ends the session: sign-out (reason null), or dropped because the account signed in elsewhere or the server
+	// folder can't be reached.
 	void FinishLogoff(string reason)
 	{
 		_logoff = false;
@@ -429,7 +433,8 @@ public class YahooConfig
 {
 	XDocument _doc;
 	public YahooConfig() { }
-	public void readXML(string path) => _doc = XDocument.Load(path);
+	// The caller hands over the configuration as XML text.
+	public void readXML(string xml) => _doc = XDocument.Parse(xml);
 
 	// The cache-directory setting, else _cache in the server folder.
 	public string getCacheDirectory()

@@ -1,7 +1,9 @@
-// Stand-in for Yahoo.Shared.Pinger of the outside library Yahoo.Shared: pings the configured server with ICMP
-// every Rate seconds and reports success or failure on the thread that called Start (its SynchronizationContext).
+// Stand-in for Yahoo.Shared.Pinger of the outside library Yahoo.Shared. The server here is the YMAOManaged
+// stand-in's folder (YM_SERVER_FOLDER, else LocalApplicationData/YmServer), so a ping succeeds while that folder
+// can be reached; Server only names the host in traces. It pings every Rate seconds and reports success or failure
+// on the thread that called Start (its SynchronizationContext).
 using System;
-using System.Net.NetworkInformation;
+using System.IO;
 using System.Threading;
 
 namespace Yahoo.Shared
@@ -20,7 +22,7 @@ namespace Yahoo.Shared
         const int Tolerance = 3;
 
         public int Rate { get; set; } = 10;           // seconds between pings
-        public int TTL { get; set; } = 2;             // seconds to wait for a reply
+        public int TTL { get; set; } = 2;             // seconds to wait for a reply (unused: a folder answers at once)
         public bool FailImmediately { get; set; } = true;
         public string Server { get; set; }
 
@@ -58,20 +60,10 @@ namespace Yahoo.Shared
 
         void Tick(int run)
         {
-            string reason = null;
-            try
-            {
-                using (Ping ping = new Ping())
-                {
-                    PingReply reply = ping.Send(Server, Math.Max(1, TTL) * 1000);
-                    if (reply.Status != IPStatus.Success)
-                        reason = reply.Status.ToString();
-                }
-            }
-            catch (Exception e)
-            {
-                reason = e.GetBaseException().Message;
-            }
+            string folder = Environment.GetEnvironmentVariable("YM_SERVER_FOLDER");
+            if (string.IsNullOrEmpty(folder))
+                folder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "YmServer");
+            string reason = Directory.Exists(folder) ? null : "The server folder " + folder + " can't be reached";
 
             bool ok = reason == null, failed;
             lock (_lock)
