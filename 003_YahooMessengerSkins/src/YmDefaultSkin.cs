@@ -115,7 +115,8 @@ namespace Yahoo.Messenger.Skins
         }
 
         /// <summary>
-        /// Sign Out signs out; any other choice becomes the signed-in user's status.
+        /// Sign Out signs out; any other choice becomes the signed-in user's status, rebuilt from
+        /// its text and indicator: a preset's text gives its code, any other text a custom status.
         /// </summary>
         static void StatusMenu_StatusChanged(object sender, StatusChangedEventArgs e)
         {
@@ -125,7 +126,7 @@ namespace Yahoo.Messenger.Skins
             }
             else if (SessionManager.Current.CurrentUser != null)
             {
-                SessionManager.Current.CurrentUser.Status = e.MessageData;
+                SessionManager.Current.CurrentUser.Status = new StatusMessage(e.MessageData.StatusText, e.MessageData.StatusIndicator);
             }
         }
 

@@ -71,8 +71,8 @@ namespace Yahoo.Messenger.StatusMenuControl
 
 
         /// <summary>
-        /// Set by Escape so that closeMenu skips applying the typed text; closeMenu always resets
-        /// it.
+        /// Set by Escape, and by a row click that already applied its row, so that closeMenu skips
+        /// applying the typed text; closeMenu always resets it.
         /// </summary>
         private bool _cancel;
         /// <summary>
@@ -425,8 +425,8 @@ namespace Yahoo.Messenger.StatusMenuControl
         }
 
         /// <summary>
-        /// Runs on the popup's Closed event, however the popup was closed. Unless Escape set
-        /// _cancel, non-empty typed text becomes CurrentValue's text and is recorded as a custom
+        /// Runs on the popup's Closed event, however the popup was closed. Unless _cancel is set,
+        /// non-empty typed text becomes CurrentValue's text and is recorded as a custom
         /// message when new; then editing state, filters and typed-text rows are reset.
         /// </summary>
         private void closeMenu(object sender, EventArgs e)
@@ -508,6 +508,7 @@ namespace Yahoo.Messenger.StatusMenuControl
                 CurrentValue.StatusText = sm.StatusText;
                 CurrentValue.StatusIndicator = sm.StatusIndicator;
                 CurrentValue.IsSignOut = sm.IsSignOut;
+                _cancel = true;
             }
             AddNewStatusMessage();
             thePopup.IsOpen = false;
