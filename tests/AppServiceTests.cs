@@ -35,6 +35,10 @@ namespace Yahoo.Messenger.Tests
             Assert.Equal("ann", change.UniqueUserId);
             buddy.HandlePropertyChange(change);
             Assert.Equal("Away", buddy.Status);
+            // An enum-valued change travels as the transfer object holds it, a known type of the event args.
+            buddy.HandlePropertyChange((BuddyPropertyChangedDataEventArgs)OverTheWire(
+                new BuddyPropertyChangedDataEventArgs("ann", "DisplayType", XferDisplayType.NoImage), CallbackArg("BuddyPropertyChanged")));
+            Assert.Equal((XferDisplayType.NoImage, ""), (buddy.DisplayType, buddy.DisplayImageFile));
 
             var command = (ExecuteCommandDataEventArgs)OverTheWire(new ExecuteCommandDataEventArgs("OpenConversation", "ann"), typeof(ExecuteCommandDataEventArgs));
             Assert.Equal(("OpenConversation", (object)"ann"), (command.CommandName, command.CommandParameter));

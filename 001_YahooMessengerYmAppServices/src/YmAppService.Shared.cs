@@ -179,7 +179,7 @@ namespace Yahoo.Messenger.YmAppServices
     {
         protected static void SetCurrentUser(BuddyDataObject data)
         {
-            m_Callbacks.ForEach(callback =>
+            new List<IYmAppServiceCallback>(m_Callbacks).ForEach(callback =>
             {
                 try
                 {
@@ -197,6 +197,10 @@ namespace Yahoo.Messenger.YmAppServices
                 {
                     CleanUp(callback);
                 }
+                catch (ObjectDisposedException)
+                {
+                    CleanUp(callback);
+                }
             });
         }
 
@@ -205,14 +209,14 @@ namespace Yahoo.Messenger.YmAppServices
             if (user == null || string.IsNullOrEmpty(propName))
                 return;
 
-            System.Reflection.PropertyInfo propInfo = user.GetType().GetProperty(propName);
+            var data = user.GetDataObjectForTransfer();
+            System.Reflection.PropertyInfo propInfo = data.GetType().GetProperty(propName);
             if (propInfo == null)
                 return;
 
-            var propValue = propInfo.GetValue(user, null);
-            var dataEventArgs = new BuddyPropertyChangedDataEventArgs(user.UniqueUserId, propName, propValue is ISupportYmDataTransfer ? (propValue as ISupportYmDataTransfer).GetDataObjectForTransfer() : propValue);
+            var dataEventArgs = new BuddyPropertyChangedDataEventArgs(user.UniqueUserId, propName, propInfo.GetValue(data, null));
 
-            m_Callbacks.ForEach(callback =>
+            new List<IYmAppServiceCallback>(m_Callbacks).ForEach(callback =>
             {
                 try
                 {

@@ -74,6 +74,7 @@ namespace Yahoo.Messenger.YmDataTransfer
 
     [Serializable]
     [DataContract]
+    [KnownType(typeof(XferDisplayType))]
     public class PropertyChangedDataEventArgs : DataEventArgs
     {
         #region Fields
