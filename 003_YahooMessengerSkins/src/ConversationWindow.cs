@@ -796,6 +796,15 @@ namespace Yahoo.Messenger.Skins
 			}
 		}
 
+		/// <summary>
+		/// The selected tab leaves a press on its header unhandled, so it would reach the window's
+		/// DragMove and move the window; handled here, the press starts the tab's own drag instead.
+		/// </summary>
+		private void TabItem_MouseLeftButtonDown(object sender, MouseButtonEventArgs e)
+		{
+			e.Handled = true;
+		}
+
         /// <summary>
         /// Queued at Background priority so it runs after the pending layout and binding work. If
         /// another window has become LastInteractiveWindow in the meantime, the callback does
@@ -1041,7 +1050,8 @@ namespace Yahoo.Messenger.Skins
 		/// The setter does nothing when the value is unchanged. Otherwise it unhooks the old tab
 		/// and its conversation, hooks the new ones, clears the pending flash, refreshes the title
 		/// and makes sure the conversation's status messages exist and are current. It then raises
-		/// PropertyChanged and CurrentConversationInfoChanged.
+		/// PropertyChanged, redraws the messages with the tab's own settings and raises
+		/// CurrentConversationInfoChanged.
 		/// </summary>
 		public ConversationInfo CurrentConversationInfo
 		{
@@ -1152,6 +1162,8 @@ namespace Yahoo.Messenger.Skins
 					}
 
 					RaisePropertyChanged("CurrentConversationInfo");
+					// the document now holds this tab's messages; show them with its own history and timestamp settings
+					ResetFlowDocument(this);
 					if (CurrentConversationInfoChanged != null)
 						CurrentConversationInfoChanged(this, new Shared.PropertyChangedEventArgsEx<ConversationInfo>("CurrentConversationInfo", copy, value));
 				}
@@ -2564,6 +2576,7 @@ namespace Yahoo.Messenger.Skins
 		public void OnConversationAreaControlLoaded(object sender, RoutedEventArgs e)
 		{
             _cac = sender as ConversationAreaControl;
+            ResetFlowDocument(this); // a tab brought from another window keeps its settings
         }
 
         public ConversationAreaControl ContainedConversationAreaControl

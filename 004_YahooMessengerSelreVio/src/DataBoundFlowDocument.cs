@@ -63,6 +63,10 @@ namespace Yahoo.Messenger.SelreVio
                 else if (Blocks.FirstBlock is Paragraph)
                 {
                     RemoveAllSmileysSoThatTheyDontGetSerialized(((Paragraph)Blocks.FirstBlock).Inlines);
+                    // the emptied smileys are in the message's cached inline: drop it so the next conversion builds it anew
+                    TextMessage text = GetCorrespondingDataItem(Blocks.FirstBlock) as TextMessage;
+                    if (text != null)
+                        text.XamlMessage = null;
                 }
 
                 Blocks.Remove(Blocks.FirstBlock);

@@ -16,6 +16,8 @@ namespace Yahoo.Messenger.SelreVio
                     localArchive = new List<Message>();
                     this[convo.OtherParty.UniqueUserId] = localArchive;
                 }
+                // kept oldest first: the loop runs backwards, so each goes in ahead of the later ones
+                int first = localArchive.Count;
                 for (int i = convo.Messages.Count - 1; i >= 0; --i)
                 {
                     var msg = convo.Messages[i];
@@ -24,7 +26,7 @@ namespace Yahoo.Messenger.SelreVio
                         if (!bOnlyHistoricalMessages || msg.IsHistorical)
                         {
                             msg.IsHistorical = true;
-                            localArchive.Add(msg);
+                            localArchive.Insert(first, msg);
                             if (bOnlyHistoricalMessages) convo.Messages.Remove(msg);
                         }
                     }
@@ -49,9 +51,10 @@ namespace Yahoo.Messenger.SelreVio
             if (null != convo && null != convo.OtherParty && ContainsKey(convo.OtherParty.UniqueUserId))
             {
                 List<Message> localArchive = this[convo.OtherParty.UniqueUserId];
+                int index = 0;
                 foreach (Message m in localArchive)
                 {
-                    convo.Messages.Add(m);
+                    convo.Messages.Insert(index++, m); // oldest first, above the live messages
                 }
                 localArchive.Clear();
                 this[convo.OtherParty.UniqueUserId] = null;
