@@ -45,7 +45,8 @@ namespace Yahoo.Messenger.Tests
             File.WriteAllText(Path.Combine(home, "docs", "trip-plan.txt"), "");
             File.WriteAllText(Path.Combine(home, "notes.txt"), "");
             File.WriteAllText(Path.Combine(server, "ann", "addressbook.xml"),
-                "<ab><YahooAddressBookResult><YahooId>bob</YahooId><FullName>Bob Smith</FullName></YahooAddressBookResult></ab>");
+                "<ab><YahooAddressBookResult><YahooId>bob</YahooId><FullName>Bob Plant</FullName></YahooAddressBookResult>" +
+                "<YahooAddressBookResult><YahooId>carol</YahooId><FullName>Carol King</FullName></YahooAddressBookResult></ab>");
             string oldHome = Environment.GetEnvironmentVariable("HOME"), oldServer = Environment.GetEnvironmentVariable("YM_SERVER_FOLDER");
             Environment.SetEnvironmentVariable("HOME", home);
             Environment.SetEnvironmentVariable("YM_SERVER_FOLDER", server);
@@ -62,7 +63,7 @@ namespace Yahoo.Messenger.Tests
                 OnUi(ui, manager.DoSearch, 3);
                 Assert.True(manager.HasResults);
                 Assert.Equal("trip-plan.txt", ((DesktopSearchResult)manager.Results[0]).Row["System.FileName"]);
-                Assert.Equal("Bob Smith", ((AddressBookSearchResult)manager.Results[1]).FullName);
+                Assert.Equal("Bob Plant", ((AddressBookSearchResult)manager.Results[1]).FullName);
                 Assert.Equal(2, manager.Results.Count);
 
                 // The address book's next search fails (signed out): only its results go.

@@ -220,7 +220,9 @@ namespace Yahoo.Messenger.Skins
             {
                 _buddies = CurrentUser.Buddies;
                 _buddyListCvs = new FlatCollectionView<DiabloUser>(_buddies);
-                _buddyListCvs.SortDescriptions.Add(new SortDescription("DisplayText", ListSortDirection.Ascending));
+                if (CurrentUser.StatusSortingAndGrouping == null)
+                    CurrentUser.StatusSortingAndGrouping = SessionManager.Current.StatusSortGroupItems[0];
+                ApplySort(CurrentUser.StatusSortingAndGrouping);
                 _buddyListCvs.GroupDescriptions.Add(String.IsNullOrEmpty(FilterString) ? ByGroup : AllInOne);
                 _buddyListCvs.Filter = PassesFilter;
                 RaisePropertyChanged("BuddyListCvs");
@@ -283,6 +285,21 @@ namespace Yahoo.Messenger.Skins
                 _buddyListCvs.GroupDescriptions[0] = gd;
             else
                 _buddyListCvs.Refresh();
+        }
+
+        /// <summary>The list takes the sort choice's SortDescriptions (CurrentUser.StatusSortingAndGrouping, the sort box).</summary>
+        void ApplySort(StatusSortGroup sort)
+        {
+            if (_buddyListCvs == null || sort == null || _buddyListCvs.SortDescriptions.SequenceEqual(sort.SortDescriptions))
+                return;
+            _buddyListCvs.SortDescriptions.Clear();
+            foreach (SortDescription sd in sort.SortDescriptions)
+                _buddyListCvs.SortDescriptions.Add(sd);
+        }
+
+        void SortChoice_SelectionChanged(object sender, SelectionChangedEventArgs e)
+        {
+            ApplySort(((ComboBox)sender).SelectedItem as StatusSortGroup);
         }
 
         bool PassesFilter(object o)

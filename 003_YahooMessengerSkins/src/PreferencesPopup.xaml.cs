@@ -80,6 +80,15 @@ namespace Yahoo.Messenger.Skins
             KillWarnTimer();
         }
 
+        /// <summary>
+        /// The ignore list's "Stop ignoring": the row's user leaves the ignore list, and
+        /// IgnoreListPrefs.IgnoreList is announced again without it.
+        /// </summary>
+        private void StopIgnoring_Click(object sender, RoutedEventArgs e)
+        {
+            SessionManager.Current.removeFromIgnoreList(((FrameworkElement)sender).DataContext as YMAOManaged.YahooUser);
+        }
+
         public void ShowPanel(object sender, FilterEventArgs e)
         {
             PreferenceGroupBase group = e.Item as PreferenceGroupBase;

@@ -103,7 +103,21 @@ namespace Yahoo.Messenger.SelreVio
 
         public override bool Contains(object item)
         {
-            return item is T && this.ContainsItem((T)item);
+            return this.IndexOf(item) >= 0;
+        }
+
+        /// <summary>
+        /// A row (FlatCollectionViewItem) or the data item of a shown row; the base versions walk
+        /// the rows through Filter, which takes data items only.
+        /// </summary>
+        public override int IndexOf(object item)
+        {
+            return item is FlatCollectionViewItem ? CurrentList.IndexOf(item as FlatCollectionViewItem) : item is T ? this.IndexOfItem((T)item) : -1;
+        }
+
+        public override object GetItemAt(int index)
+        {
+            return CurrentList[index];
         }
 
         public override object CurrentItem
@@ -247,6 +261,15 @@ namespace Yahoo.Messenger.SelreVio
             }
         }
 
+        /// <summary>
+        /// The base's Refresh path (the Filter setter, the end of DeferRefresh) comes here; the
+        /// base version refuses to sort.
+        /// </summary>
+        protected override void RefreshOverride()
+        {
+            DoRefresh();
+        }
+
         public override SortDescriptionCollection SortDescriptions
         {
             get
@@ -283,7 +306,26 @@ namespace Yahoo.Messenger.SelreVio
             }
         }
         #region Multi-property sorting
-        protected delegate int PropertyComparison<T1>(T1 item1, T1 item2, PropertyDescriptor property);
+        protected delegate int PropertyComparison<T1>(T1 item1, T1 item2, PropertyDescriptor[] property);
+
+        /// <summary>
+        /// A sort path's properties, one a step: "DisplayText", or a dotted path such as
+        /// "Status.IsLinkUrl" whose later steps are read on the type the step before returns.
+        /// </summary>
+        private static PropertyDescriptor[] GetPropertyPath(string path)
+        {
+            string[] names = path.Split('.');
+            PropertyDescriptor[] steps = new PropertyDescriptor[names.Length];
+            Type type = typeof(T);
+            for (int i = 0; i < names.Length; i++)
+            {
+                steps[i] = TypeDescriptor.GetProperties(type)[names[i]];
+                if (steps[i] == null)
+                    throw new ArgumentException(string.Format("Property \"{0}\" does not exist in type {1}.", path, typeof(T)), "sortDescriptions");
+                type = steps[i].PropertyType;
+            }
+            return steps;
+        }
 
         /// <summary>
         /// Like GetComparisonFromSortDescription, but handles any number of sort descriptions.
@@ -296,25 +338,18 @@ namespace Yahoo.Messenger.SelreVio
             if (sortDescriptions.Count == 0)
                 return null;
 
-            PropertyDescriptorCollection properties = TypeDescriptor.GetProperties(typeof(T));
-
             int count = sortDescriptions.Count;
 
             PropertyComparison<T>[] propertySorters = new PropertyComparison<T>[count];
-            PropertyDescriptor[] propertyDescriptors = new PropertyDescriptor[count];
+            PropertyDescriptor[][] propertyDescriptors = new PropertyDescriptor[count][];
 
-            PropertyDescriptor prop;
             SortDescription sortDescription;
 
             for (int i = 0; i < count; i++)
             {
                 sortDescription = sortDescriptions[i];
 
-                prop = properties[sortDescription.PropertyName];
-                if (prop == null)
-                    throw new ArgumentException(string.Format("Property \"{0}\" does not exist in type {1}.", sortDescription.PropertyName, typeof(T)), "sortDescriptions");
-
-                propertyDescriptors[i] = prop;
+                propertyDescriptors[i] = GetPropertyPath(sortDescription.PropertyName);
 
                 if (sortDescription.Direction == ListSortDirection.Ascending)
                     propertySorters[i] = SinglePropertyComparer;
@@ -344,15 +379,20 @@ namespace Yahoo.Messenger.SelreVio
             };
         }
 
-        private static int SinglePropertyComparer(T item1, T item2, PropertyDescriptor property)
+        private static int SinglePropertyComparer(T item1, T item2, PropertyDescriptor[] property)
         {
-            object value1 = property.GetValue(item1);
-            object value2 = property.GetValue(item2);
+            object value1 = item1;
+            object value2 = item2;
+            foreach (PropertyDescriptor step in property)
+            {
+                value1 = value1 == null ? null : step.GetValue(value1);
+                value2 = value2 == null ? null : step.GetValue(value2);
+            }
 
             return System.Collections.Comparer.Default.Compare(value1, value2);
         }
 
-        private static int SinglePropertyComparerDescending(T item1, T item2, PropertyDescriptor property)
+        private static int SinglePropertyComparerDescending(T item1, T item2, PropertyDescriptor[] property)
         {
             return -1 * SinglePropertyComparer(item1, item2, property);
         }
@@ -363,11 +403,7 @@ namespace Yahoo.Messenger.SelreVio
         {
             PropertyComparison<T> propertySorter;
 
-            PropertyDescriptorCollection properties = TypeDescriptor.GetProperties(typeof(T));
-
-            PropertyDescriptor property = properties[sortDescription.PropertyName];
-            if (property == null)
-                throw new ArgumentException(string.Format("Property \"{0}\" does not exist in type {1}.", sortDescription.PropertyName, typeof(T)), "sortDescriptions");
+            PropertyDescriptor[] property = GetPropertyPath(sortDescription.PropertyName);
 
             if (sortDescription.Direction == ListSortDirection.Ascending)
                 propertySorter = SinglePropertyComparer;
@@ -553,7 +589,11 @@ namespace Yahoo.Messenger.SelreVio
             FlatCollectionViewItem item = new FlatCollectionViewItem(obj);
 
             if (obj is INotifyPropertyChanged)
+            {
+                // DoRefresh drops only shown rows' handlers; a row under a collapsed group would gain one a refresh
+                (obj as INotifyPropertyChanged).PropertyChanged -= OnListItemDataPropertyChanged;
                 (obj as INotifyPropertyChanged).PropertyChanged += OnListItemDataPropertyChanged;
+            }
 
             if (IsGrouping)
             {
@@ -689,7 +729,7 @@ namespace Yahoo.Messenger.SelreVio
         {
             foreach (SortDescription desc in this.SortDescriptions)
             {
-                if (desc.PropertyName == e.PropertyName)
+                if (desc.PropertyName.Split('.')[0] == e.PropertyName)
                 {
                     this.Refresh();
                     return;
@@ -739,14 +779,19 @@ namespace Yahoo.Messenger.SelreVio
                     break;
 
                 case NotifyCollectionChangedAction.Remove:
-                    var changedItems2 = new List<FlatCollectionViewItem>();
                     foreach (object item in args.OldItems)
                     {
-                        FlatCollectionViewItem removeItem = FindItemInCurrentList(item);
+                        // the row may be under a collapsed group; it leaves its group too
+                        FlatCollectionViewItem removeItem = FindItemInTree(item);
+                        if (removeItem == null)
+                            continue;
+                        if (removeItem.Parent != null)
+                            removeItem.Parent.Children.Remove(removeItem);
+                        else
+                            TopLevelItems.Remove(removeItem);
                         CurrentList.Remove(removeItem);
-                        changedItems2.Add(removeItem);
                     }
-                    this.OnCollectionChanged(new NotifyCollectionChangedEventArgs(NotifyCollectionChangedAction.Remove, changedItems2));
+                    this.OnCollectionChanged(new NotifyCollectionChangedEventArgs(NotifyCollectionChangedAction.Reset));
                     break;
 
                 case NotifyCollectionChangedAction.Reset:
@@ -828,6 +873,17 @@ namespace Yahoo.Messenger.SelreVio
                     return item;
             }
             return null;
+        }
+
+        /// <summary>
+        /// Like FindItemInCurrentList, but also finds rows under collapsed groups.
+        /// </summary>
+        private FlatCollectionViewItem FindItemInTree(object obj)
+        {
+            List<FlatCollectionViewItem> all = new List<FlatCollectionViewItem>();
+            foreach (FlatCollectionViewItem item in TopLevelItems)
+                EnumerateTreeForGroup(item, all, true, true);
+            return all.Find(item => item.Data != null && item.Data.Equals(obj));
         }
 
         /// <summary>

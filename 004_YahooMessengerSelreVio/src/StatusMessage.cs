@@ -509,6 +509,25 @@ namespace Yahoo.Messenger.SelreVio
             }
         }
 
+        /// <summary>
+        /// The key of SessionManager's "Online presence" sort (descending): available, then idle,
+        /// then away or busy, then offline.
+        /// </summary>
+        [XmlIgnore()]
+        public int AwayStatusOrdinal
+        {
+            get
+            {
+                switch (DisplayStatus)
+                {
+                    case UserAwayStatus.AVAILABLE: return 3;
+                    case UserAwayStatus.IDLE: return 2;
+                    case UserAwayStatus.OFFLINE: case UserAwayStatus.UNKNOWN: return 0;
+                    default: return 1;
+                }
+            }
+        }
+
         #endregion
 
         #endregion

@@ -291,6 +291,9 @@ namespace Yahoo.Messenger.SelreVio
 
         protected override void OnExit(ExitEventArgs e)
         {
+            // Preferences changed outside the Preferences window (a contact's colour, offline contacts)
+            PreferencesController.SaveAllPreferences();
+
             // Stop updater thread
             Updater.Stop();
 

@@ -138,7 +138,8 @@ namespace Yahoo.SearchAPI
         public IDictionary<string, object> Row { get; } = new Dictionary<string, object>();
     }
 
-    /// <summary>The signed-in account's whole address book (the search term is not used).</summary>
+    /// <summary>The signed-in account's address book: with a term, the contacts whose id or names contain it;
+    /// with none (SessionManager's fetch at sign-in), all of them.</summary>
     public class AddressBookSearchService : SearchServiceBase
     {
         public override Type ResultType => typeof(AddressBookSearchResult);
@@ -153,7 +154,9 @@ namespace Yahoo.SearchAPI
             string file = Path.Combine(folder, id.ToLowerInvariant(), "addressbook.xml");
             var items = new AddressBookSearchResultCollection();
             if (File.Exists(file))
-                items.AddRange(XDocument.Load(file).Descendants("YahooAddressBookResult").Select(c => new AddressBookSearchResult(c)));
+                items.AddRange(XDocument.Load(file).Descendants("YahooAddressBookResult").Select(c => new AddressBookSearchResult(c))
+                    .Where(r => string.IsNullOrEmpty(term) || new[] { r.YahooId, r.FullName, r.Nickname }
+                        .Any(s => s != null && s.IndexOf(term, StringComparison.OrdinalIgnoreCase) >= 0)));
             return new AddressBookSearchResultSet(items);
         }
     }

@@ -35,13 +35,27 @@ namespace Yahoo.Messenger.SelreVio.Preferences
             }
         }
 
+        /// <summary>
+        /// Read when the Preferences window shows it; from then on it is announced again each time
+        /// someone is ignored or stops being ignored.
+        /// </summary>
         public YMAOManaged.UserCollection IgnoreList
         {
             get
             {
+                if (!_watchingIgnoreList)
+                {
+                    _watchingIgnoreList = true;
+                    SessionManager.Current.UserPropertyChanged += (s, e) =>
+                    {
+                        if (e.propName == "isIgnored")
+                            OnPropertyChanged(this, new System.ComponentModel.PropertyChangedEventArgs("IgnoreList"));
+                    };
+                }
                 return SessionManager.Current.getIgnoreList();
             }
         }
+        private bool _watchingIgnoreList = false;
         #endregion
     }
 }
