@@ -86,6 +86,23 @@ namespace Yahoo.Messenger.Tests
         }
 
         [Fact]
+        public void PhotoShareParsesBackFromItsWireForm()
+        {
+            var share = new PhotoSharingMessage { State = PhotoSharingMessageState.Invited };
+            share.Photos.Add(new PhotoSharingMessageData { Caption = "Tom & \"Jo\"", UriString = "file:///C:/p/a.jpg", ThumbnailUriString = "file:///C:/p/t.jpg" });
+
+            var back = PhotoSharingMessage.CreateFromString(share.ToString());
+            Assert.Equal(PhotoSharingMessageState.Invited, back.State);
+            var photo = Assert.Single(back.Photos);
+            Assert.Equal(("Tom & \"Jo\"", "file:///C:/p/a.jpg", "file:///C:/p/t.jpg"), (photo.Caption, photo.UriString, photo.ThumbnailUriString));
+
+            Assert.Equal(PhotoSharingMessageState.Ended, PhotoSharingMessage.CreateFromString(new PhotoSharingMessage { State = PhotoSharingMessageState.Ended }.ToString()).State);
+            // Text that only mentions the tag stays text.
+            Assert.Null(PhotoSharingMessage.CreateFromString("see <photoshare state=\"i\">"));
+            Assert.Null(PhotoSharingMessage.CreateFromString("hello"));
+        }
+
+        [Fact]
         public void LinkThumbnailUrlIsBuiltFromTheHost()
         {
             Assert.Equal("http://thumbnails.example/webthumbs/hackapi/?domain=www.example.org&output=png",

@@ -7,7 +7,8 @@
  * last, and raises AnyMessageReceived or AnyMessageSent depending on the sender. Channel, session
  * and contact setters move event handlers from the old object to the new one, so replacing or
  * clearing them also releases the old one. Two dispatcher timers drive the local and remote typing
- * notices, and a single PhotoShare entry tracks the photo-sharing handshake.
+ * notices, and a single PhotoShare entry tracks the photo-sharing handshake, whose IMs (received
+ * or echoed) ReceiveMessage hands to it.
  */
 using System;
 using System.Collections.Generic;
@@ -394,16 +395,22 @@ namespace Yahoo.Messenger.SelreVio
 		/// <summary>
 		/// Echoes a locally sent IM into the list by running it through ReceiveMessage with the
 		/// current user as sender, so AnyMessageSent fires. The buzz echo has no sender set, which
-		/// also routes it to AnyMessageSent.
+		/// also routes it to AnyMessageSent. A photo-sharing echo goes to the handshake as its source.
 		/// </summary>
 		private void IMChannel_MessageSent(object sender, YMAOManaged.MessageReceivedArgs e)
 		{
 			if (e.message is YMAOManaged.IIMMessage)
 			{
+				PhotoSharingMessage psm = PhotoSharingMessage.CreateFromString((e.message as YMAOManaged.IIMMessage).message);
 				if (BuzzMessage.IsBuzz(e.message))
 				{
 					ReceiveMessage(new BuzzMessage());
 					return;
+				}
+				else if (psm != null)
+				{
+					psm.Sender = SessionManager.Current.CurrentUser;
+					ReceiveMessage(psm);
 				}
 				else
 				{
@@ -1059,7 +1066,8 @@ namespace Yahoo.Messenger.SelreVio
 
 		/// <summary>
 		/// Does nothing until the conversation has a contact. Photo-sharing messages update
-		/// PhotoShare instead of the list, but they still raise the sent or received event below.
+		/// PhotoShare instead of the list (this side is their source unless the contact sent them),
+		/// but they still raise the sent or received event below.
 		/// </summary>
 		public void ReceiveMessage(Message message)
 		{
@@ -1070,7 +1078,7 @@ namespace Yahoo.Messenger.SelreVio
 
 			if (message is PhotoSharingMessage)
 			{
-				HandlePhotoSharingMessage(message as PhotoSharingMessage, false);
+				HandlePhotoSharingMessage(message as PhotoSharingMessage, message.Sender != OtherParty);
 			}
 			else if (message.IsAllowedInMessageList)
 			{
@@ -1128,7 +1136,7 @@ namespace Yahoo.Messenger.SelreVio
 
 		/// <summary>
 		/// A system message returns right after being added, so it leaves the typing state alone. A
-		/// text or buzz message clears the remote typing state and indicator.
+		/// text, buzz or photo-sharing message clears the remote typing state and indicator.
 		/// </summary>
 		public void ReceiveIMessage(YMAOManaged.IMessage msg)
 		{
@@ -1143,6 +1151,7 @@ namespace Yahoo.Messenger.SelreVio
 					ReceiveMessage(sysMsg);
 					return;
 				}
+				PhotoSharingMessage psm = PhotoSharingMessage.CreateFromString((msg as YMAOManaged.IIMMessage).message);
 				if (BuzzMessage.IsBuzz(msg))
 				{
 					var buzzMsg = new BuzzMessage();
@@ -1150,6 +1159,12 @@ namespace Yahoo.Messenger.SelreVio
 					buzzMsg.Sender = OtherParty;
 					buzzMsg.OriginalYMAOMessage = msg;
 					ReceiveMessage(buzzMsg);
+				}
+				else if (psm != null)
+				{
+					psm.Sender = OtherParty;
+					psm.OriginalYMAOMessage = msg;
+					ReceiveMessage(psm);
 				}
 				else
 				{
@@ -1309,8 +1324,8 @@ namespace Yahoo.Messenger.SelreVio
 		}
 
 		/// <summary>
-		/// Only text and buzz messages reach the wire, through their string form and the string
-		/// overload; that overload's result is not passed back.
+		/// Only text, buzz and photo-sharing messages reach the wire, through their string form and
+		/// the string overload; that overload's result is not passed back.
 		/// </summary>
 		public bool SendMessage(
 			Message msg
@@ -1327,7 +1342,7 @@ namespace Yahoo.Messenger.SelreVio
 			// Client side we don't really want to send message
 			// objects over.  We want to only send messages that
 			// will be sent over the wire 
-			if ((msg is TextMessage) || (msg is BuzzMessage))
+			if ((msg is TextMessage) || (msg is BuzzMessage) || (msg is PhotoSharingMessage))
 			{
 				SendMessage(msg.ToString());
 			}

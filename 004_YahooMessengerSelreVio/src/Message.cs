@@ -2,6 +2,7 @@ using System;
 using System.Linq;
 using System.Security;
 using System.Collections.ObjectModel;
+using System.Xml.Serialization;
 using YMAOManaged;
 
 namespace Yahoo.Messenger.SelreVio
@@ -38,6 +39,7 @@ namespace Yahoo.Messenger.SelreVio
             }
             get { return _timeStamp; }
         }
+        [XmlIgnore]
         public DiabloBaseUser Sender 
         { 
             set
@@ -47,6 +49,7 @@ namespace Yahoo.Messenger.SelreVio
             }
             get { return _sender; } 
         }
+        [XmlIgnore]
         public DiabloBaseUser Recipient
         {
             set
@@ -94,6 +97,7 @@ namespace Yahoo.Messenger.SelreVio
             }
         }
 
+        [XmlIgnore]
         public IMessage OriginalYMAOMessage { set { _originalYMAOMessage = value; } get { return _originalYMAOMessage; } }
     }
     public class MessageCollection : System.Collections.ObjectModel.ObservableCollection<Message>

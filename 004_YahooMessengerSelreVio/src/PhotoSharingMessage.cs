@@ -238,9 +238,11 @@ namespace Yahoo.Messenger.SelreVio
 
             if( newPhotos != null )
             {
+                // A photo already listed is matched by its address: the copy parsed from the
+                // sender's own echo is not listed beside the one it committed.
                 foreach( PhotoSharingMessageData photo in newPhotos )
                 {
-                    if( !retval.Contains( photo ) )
+                    if( !retval.Any( p => p.UriString == photo.UriString ) )
                     {
                         retval.Add( photo );
                     }

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Configuration;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Documents;
@@ -12,7 +13,9 @@ namespace Yahoo.Messenger.SelreVio
     {
         #region URI Helper Functions
 
-        const string URI_FORMAT = "http://thumbnails.example/webthumbs/hackapi/?domain={0}&output=png";
+        // The service's address is the appSettings value UrlThumbnailService, else URI_ADDRESS.
+        const string URI_ADDRESS = "http://thumbnails.example/webthumbs/hackapi/";
+        const string URI_FORMAT = "{0}?domain={1}&output=png";
 
         public static string GetThumbnailUrlString(string url)
         {
@@ -39,7 +42,7 @@ namespace Yahoo.Messenger.SelreVio
         {
             if (!string.IsNullOrEmpty(domain))
             {
-                return string.Format(URI_FORMAT, domain);
+                return string.Format(URI_FORMAT, ConfigurationManager.AppSettings["UrlThumbnailService"] ?? URI_ADDRESS, domain);
             }
 
             return null;
