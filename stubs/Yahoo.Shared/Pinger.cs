@@ -43,7 +43,8 @@ namespace Yahoo.Shared
                 int run = _run;
                 _context = SynchronizationContext.Current;
                 _failures = 0;
-                _timer = new Timer(delegate { Tick(run); }, null, 0, Timeout.Infinite);
+                // The first ping waits Rate seconds too, so a caller that restarts after each failure still pings every Rate seconds.
+                _timer = new Timer(delegate { Tick(run); }, null, Math.Max(1, Rate) * 1000, Timeout.Infinite);
             }
         }
 
