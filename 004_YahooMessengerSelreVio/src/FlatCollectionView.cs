@@ -766,7 +766,8 @@ namespace Yahoo.Messenger.SelreVio
                     foreach (object item in args.NewItems)
                     {
                         FlatCollectionViewItem newItem = ApplyGrouping(item, args.NewStartingIndex, true, true);
-                        if (newItem != null)
+                        // a row under a collapsed group is not shown until the group is expanded
+                        if (newItem != null && (newItem.Parent == null || newItem.Parent.IsExpanded))
                         {
 
                             this.InsertItemIntoCurrentList(newItem);
