@@ -360,9 +360,10 @@ namespace Yahoo.Messenger.Skins
         }
 
         /// <summary>
-        /// Confirms the move by keeping the GroupName set during DragOver. Emptying PrevGroupName
-        /// means a later exit from the window has nothing to restore, and clearing IsGroupPending
-        /// ends the pending state.
+        /// Puts back the group the buddy had before DragOver and asks AttemptBuddyMove to make the
+        /// move, which sets the new GroupName only if the server moved the contact. Emptying
+        /// PrevGroupName means a later exit from the window has nothing to restore, and clearing
+        /// IsGroupPending ends the pending state.
         /// </summary>
         static void ListBoxItem_Drop(object sender, DragEventArgs e)
         {
