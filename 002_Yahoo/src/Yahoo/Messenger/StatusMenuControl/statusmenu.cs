@@ -408,6 +408,18 @@ namespace Yahoo.Messenger.StatusMenuControl
         }
 
         /// <summary>
+        /// The release that ends a click on the header lands outside the popup the press opened,
+        /// and the popup, which does not stay open, would close on it; marked handled here, on its
+        /// way down to the popup, it no longer reaches it. A drag held by an element inside the
+        /// popup keeps its release.
+        /// </summary>
+        private void passHeaderRelease(object sender, MouseButtonEventArgs e)
+        {
+            if (!popupContent.IsMouseCaptureWithin && new Rect(theCurrentStatus.RenderSize).Contains(e.GetPosition(theCurrentStatus)))
+                e.Handled = true;
+        }
+
+        /// <summary>
         /// Down or Return on the focused header opens the popup the same way as a click, except
         /// that the views are not refreshed here.
         /// </summary>
