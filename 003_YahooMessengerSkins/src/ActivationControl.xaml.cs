@@ -217,7 +217,8 @@ namespace Yahoo.Messenger.Skins
         /// <summary>
         /// Marks the control running, then either completes immediately when gadget install is off,
         /// or, for a ClickOnce-deployed app, starts an asynchronous download of the "gadget" file
-        /// group whose completion launches the file and finishes activation.
+        /// group whose completion launches the file and finishes activation; an app that is not
+        /// network deployed completes immediately too.
         /// </summary>
         private static void Finished_Execute(object sender, ExecutedRoutedEventArgs e)
         {
@@ -279,6 +280,11 @@ namespace Yahoo.Messenger.Skins
                         ApplicationDeployment.CurrentDeployment.DownloadFileGroupCompleted += dgfgce;
                         ApplicationDeployment.CurrentDeployment.DownloadFileGroupProgressChanged += dpce;
                         ApplicationDeployment.CurrentDeployment.DownloadFileGroupAsync("gadget");                        
+                    }
+                    else
+                    {
+                        // Not network deployed: no gadget group to download
+                        ac.RaiseActivationComplete();
                     }
                 }
                 else

@@ -186,13 +186,15 @@ namespace Yahoo.Messenger.Skins
         /// <summary>
         /// Each call adds another subscription, so hooking the same item twice runs its DragOver
         /// and Drop handlers twice per event. Subscribing Unloaded lets the item unhook itself when
-        /// it leaves the tree.
+        /// it leaves the tree; Unloaded then subscribes Loaded, which hooks the item again when it
+        /// comes back, and hooking takes that Loaded subscription off again.
         /// </summary>
         static void HookListBoxItem(ListBoxItem item)
         {
             if (item != null)
             {
                 _getName(item);
+                item.Loaded -= new RoutedEventHandler(ListBoxItem_Loaded);
                 item.Unloaded += new RoutedEventHandler(ListBoxItem_Unloaded);
                 item.DragOver += new DragEventHandler(ListBoxItem_DragOver);
                 item.Drop += new DragEventHandler(ListBoxItem_Drop);
@@ -216,8 +218,8 @@ namespace Yahoo.Messenger.Skins
                 }
                 else
                 {
-                    var du = (fitem.Data as SelreVio.DiabloUser);
-                    name = String.Format(" user:{0}", du.DisplayText);
+                    var du = (fitem?.Data as SelreVio.DiabloUser);
+                    name = String.Format(" user:{0}", du?.DisplayText);
                 }
                 item.Unloaded -= new RoutedEventHandler(ListBoxItem_Unloaded);
                 item.DragOver -= new DragEventHandler(ListBoxItem_DragOver);
@@ -226,12 +228,14 @@ namespace Yahoo.Messenger.Skins
         }
 
         /// <summary>
-        /// Detaches the drag handlers once the item leaves the visual tree.
+        /// Detaches the drag handlers once the item leaves the visual tree, and lets Loaded attach
+        /// them again if it returns.
         /// </summary>
         static void ListBoxItem_Unloaded(object sender, RoutedEventArgs e)
         {
             var item = sender as ListBoxItem;
             BuddyListItemDragHelper.UnhookListBoxItem(item);
+            item.Loaded += new RoutedEventHandler(ListBoxItem_Loaded);
         }
 
         /// <summary>

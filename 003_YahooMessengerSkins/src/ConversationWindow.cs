@@ -2374,11 +2374,13 @@ namespace Yahoo.Messenger.Skins
 
 
 		/// <summary>
-		/// Starts a one-second timer from the configured countdown, 3 seconds by default. Example:
-		/// 3 s drops to 2, then 1, then 0 on the third tick, when the call is placed.
+		/// Stops a countdown already running, then starts a one-second timer from the configured
+		/// countdown, 3 seconds by default. Example: 3 s drops to 2, then 1, then 0 on the third
+		/// tick, when the call is placed.
 		/// </summary>
 		private void StartCallCountdownTimer(ConversationInfo ci)
 		{
+			StopCallCountdownTimer();
 			CallCountdownTimeRemaining = TimeSpan.FromSeconds(_callCountdownTimeInSeconds);
 			_callCountdownConversationInfo = ci;
 			_callCountdownTimer = new DispatcherTimer(DispatcherPriority.Normal);
