@@ -38,6 +38,8 @@ namespace Yahoo.Messenger.Tests
             Assert.Equal("a.png", buddy.DisplayImageFile);
             buddy.DisplayType = XferDisplayType.ImageError;
             Assert.Equal(string.Empty, buddy.DisplayImageFile);
+            // Leaving image mode empties DisplayImageFile, so bound views are told.
+            Assert.Equal(new[] { "DisplayType", "DisplayImageFile" }, raised.GetRange(raised.Count - 2, 2));
         }
     }
 }

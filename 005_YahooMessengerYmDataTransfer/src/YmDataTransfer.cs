@@ -377,10 +377,9 @@ namespace Yahoo.Messenger.YmDataTransfer
                 {
                     _displayType = value;
                     RaisePropertyChanged("DisplayType");
-                    // Only these two modes give DisplayImageFile a non-empty value; switching to
-                    // NoImage or ImageError raises no DisplayImageFile notification.
-                    if ((_displayType == XferDisplayType.ShowAvatar) || (_displayType == XferDisplayType.ShowImage))
-                        RaisePropertyChanged("DisplayImageFile");
+                    // DisplayImageFile is chosen by the mode, so switching to any mode changes it;
+                    // NoImage and ImageError give it an empty value.
+                    RaisePropertyChanged("DisplayImageFile");
                 }
             }
             get { return _displayType; }

@@ -637,8 +637,8 @@ namespace Yahoo.Messenger.StatusMenuControl
         }
 
         /// <summary>
-        /// Shared by the input box and list items: Return applies the typed text and raises
-        /// StatusChanged directly, and Escape cancels.
+        /// Shared by the input box and list items: Return applies the typed text, and closing the
+        /// popup runs closeMenu, which raises StatusChanged; Escape cancels.
         /// </summary>
         private void onKeyDown(object sender, KeyEventArgs e)
         {
@@ -666,7 +666,6 @@ namespace Yahoo.Messenger.StatusMenuControl
                     }
                     AddNewStatusMessage();
                     e.Handled = true;
-                    RaiseStatusChanged();
                     return;
                 }
             }
