@@ -606,7 +606,7 @@ namespace Yahoo.Messenger.SelreVio
 
                     GroupDescription desc = IsGrouping ? GroupDescriptions[iGroup] : null;
 
-                    string name = desc == null ? UNTITLED_GROUP_NAME : desc.GroupNameFromItem(obj, iGroup, Culture).ToString();
+                    string name = desc == null ? UNTITLED_GROUP_NAME : Convert.ToString(desc.GroupNameFromItem(obj, iGroup, Culture));
 
                     // see if we already have this item
                     foreach (FlatCollectionViewItem child in groupParent)
@@ -624,6 +624,8 @@ namespace Yahoo.Messenger.SelreVio
                         groupParent.Add(group);
                         if (bAddGroupToCurrentList && iGroup == 0)
                             CurrentList.Add(group);
+                        else if (bAddGroupToCurrentList && group.IsVisible)
+                            this.InsertItemIntoCurrentList(group);
                         group.Name = name;
                         group.IsExpanded = !_groupsThatShouldBeCollapsedDuringRefresh.Contains(group.Name);
                         group.PropertyChanged += OnListItemPropertyChanged;
@@ -692,7 +694,8 @@ namespace Yahoo.Messenger.SelreVio
                 {
                     case "IsExpanded":
                         List<FlatCollectionViewItem> list3 = new List<FlatCollectionViewItem>();
-                        EnumerateTreeForGroup(group1, list3, false, true);
+                        // on expanding, the rows of a still collapsed inner group stay out
+                        EnumerateTreeForGroup(group1, list3, false, !group1.IsExpanded);
 
                         if (group1.IsExpanded)
                         {
@@ -767,7 +770,7 @@ namespace Yahoo.Messenger.SelreVio
                     {
                         FlatCollectionViewItem newItem = ApplyGrouping(item, args.NewStartingIndex, true, true);
                         // a row under a collapsed group is not shown until the group is expanded
-                        if (newItem != null && (newItem.Parent == null || newItem.Parent.IsExpanded))
+                        if (newItem != null && newItem.IsVisible)
                         {
 
                             this.InsertItemIntoCurrentList(newItem);
@@ -804,7 +807,16 @@ namespace Yahoo.Messenger.SelreVio
                     {
                         FlatCollectionViewItem movedItem = FindItemInCurrentList(args.OldItems[0]);
                         if (movedItem != null && CurrentList.Contains(movedItem))
-                            CurrentList.Move(args.OldStartingIndex, args.NewStartingIndex);
+                        {
+                            // the source's indices count the items the filter hides too
+                            int newIndex = 0;
+                            for (int j = 0; j < args.NewStartingIndex; j++)
+                                if (FindItemInCurrentList(SourceData[j]) != null)
+                                    newIndex++;
+                            CurrentList.Move(CurrentList.IndexOf(movedItem), newIndex);
+                            TopLevelItems.Remove(movedItem);
+                            TopLevelItems.Insert(newIndex, movedItem);
+                        }
                         this.OnCollectionChanged(new NotifyCollectionChangedEventArgs(NotifyCollectionChangedAction.Reset));
                     }
                     break;
@@ -824,12 +836,13 @@ namespace Yahoo.Messenger.SelreVio
                                     // with grouping on, remove the old item and insert the new one into its group
                                     FlatCollectionViewGroup group = replaceItem.Parent;
                                     int indexInGroup = replaceItem.Parent.Children.IndexOf(replaceItem);
-                                    FlatCollectionViewItem newChild = ApplyGrouping(newItem, true);
+                                    FlatCollectionViewItem newChild = ApplyGrouping(newItem, -1, true, true);
                                     if (newChild != null)
                                     {
                                         group.Children.Remove(replaceItem);
                                         CurrentList.Remove(replaceItem);
-                                        this.InsertItemIntoCurrentList(newChild);
+                                        if (newChild.IsVisible)
+                                            this.InsertItemIntoCurrentList(newChild);
                                     }
                                 }
                                 else

@@ -1,11 +1,12 @@
 /*
  * Models one group header in a flattened, expandable list. The group holds its child items,
  * carries a name plus an editable copy of that name, and decides whether its children are shown.
- * Expanding or collapsing pushes the combined visibility down to each direct child, and a pending
- * add-child flag is copied to each child in the same way. The child collection sets each added
- * item's Parent to this group and clears it when the item is removed, so the link only exists for
- * items added through Children. FindLastVisibleDescendant walks the expanded tree from the end to
- * find the bottom-most row that is shown.
+ * Expanding or collapsing pushes the combined visibility down through all descendants, and a pending
+ * add-child flag is copied to each direct child. The child collection sets each added item's Parent
+ * to this group, and its visibility to the one this group gives its children, and clears the Parent
+ * when the item is removed, so the link only exists for items added through Children.
+ * FindLastVisibleDescendant walks the expanded tree from the end to find the bottom-most row that
+ * is shown.
  */
 using System;
 using System.ComponentModel;
@@ -181,10 +182,14 @@ namespace Yahoo.Messenger.SelreVio
                         delegate(object sender, NotifyCollectionChangedEventArgs e)
                         {
                             // Replace actions fill both lists, so the incoming item gets this
-                            // parent and the outgoing one is detached.
+                            // parent (and is hidden while this group hides its children) and the
+                            // outgoing one is detached.
                             if (e.NewItems != null)
                                 foreach (FlatCollectionViewItem item in e.NewItems)
+                                {
                                     item.Parent = this;
+                                    item.IsVisible = AreChildrenVisible;
+                                }
                             if (e.OldItems != null)
                                 foreach (FlatCollectionViewItem item in e.OldItems)
                                     item.Parent = null;
@@ -207,11 +212,12 @@ namespace Yahoo.Messenger.SelreVio
 
         private void UpdateChildren()
         {
-            // Only direct children are set here; this loop never touches the IsVisible of deeper
-            // descendants.
+            // A nested group passes its own new visibility on to its children in turn.
             foreach (FlatCollectionViewItem item in Children)
             {
                 item.IsVisible = AreChildrenVisible;
+                if (item is FlatCollectionViewGroup)
+                    (item as FlatCollectionViewGroup).UpdateChildren();
             }
 
             RaisePropertyChanged("AreChildrenVisible");
