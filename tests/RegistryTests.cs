@@ -50,6 +50,23 @@ namespace Yahoo.Messenger.Tests
         }
 
         [Fact]
+        public void AReadOnlyOperationsFileIsRun()
+        {
+            string path = Path.GetTempFileName();
+            File.WriteAllText(path, "<settings/>");
+            File.SetAttributes(path, FileAttributes.ReadOnly);
+            try
+            {
+                Assert.Equal(RegistryOperationErrorCode.Success, RegistryOperations.ExecuteFromFile(path));
+            }
+            finally
+            {
+                File.SetAttributes(path, FileAttributes.Normal);
+                File.Delete(path);
+            }
+        }
+
+        [Fact]
         public void StoredTextIsCutTo1024CharactersBeforeExpansion()
         {
             var op = new RegistryOperation(RegistryOperationType.Set, new string('k', 1500), "%APP_DIR%", RegistryDataType.String, new string('v', 1023) + "%APP_PATH%");

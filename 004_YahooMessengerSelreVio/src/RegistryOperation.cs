@@ -240,7 +240,7 @@ namespace Yahoo.Messenger.SelreVio
     {
       try
       {
-        using (System.IO.Stream stm = System.IO.File.Open(path, System.IO.FileMode.Open))
+        using (System.IO.Stream stm = System.IO.File.Open(path, System.IO.FileMode.Open, System.IO.FileAccess.Read))
         {
           RegistryOperations op = Create(stm);
           if (op != null)

@@ -100,7 +100,6 @@ namespace Yahoo.Messenger.SelreVio
                 {
                     XmlSerializer serializer = new XmlSerializer(typeof(T));
                     obj = (T)serializer.Deserialize(stream);
-                    stream.Close();
 
                 }
                 catch (FileNotFoundException) { }
@@ -108,6 +107,11 @@ namespace Yahoo.Messenger.SelreVio
                 catch (IOException) { }
                 catch (UnauthorizedAccessException) { }
                 catch (XmlException) { }
+                catch (InvalidOperationException) { }
+                finally
+                {
+                    stream.Close();
+                }
             }
 
             // If we created the storeage, it may not have 

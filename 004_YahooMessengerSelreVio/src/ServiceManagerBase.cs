@@ -49,7 +49,18 @@ namespace Yahoo.Messenger.SelreVio
             ServiceHost host = ar.AsyncState as ServiceHost;
             if( host != null )
             {
-                host.EndClose( ar );
+                try
+                {
+                    host.EndClose( ar );
+                }
+                catch (CommunicationException)
+                {
+                    host.Abort();
+                }
+                catch (TimeoutException)
+                {
+                    host.Abort();
+                }
             }
         }
         #endregion

@@ -77,7 +77,7 @@ namespace Yahoo.Messenger.SelreVio
                 });
             foreach (Smiley s in smileys)
             {
-                patterns.Add(Regex.Escape(s.RegexPattern));
+                if (!string.IsNullOrEmpty(s.RegexPattern)) patterns.Add(Regex.Escape(s.RegexPattern));
                 if (!string.IsNullOrEmpty(s.AltRegexPattern)) patterns.Add(Regex.Escape(s.AltRegexPattern));
             }
             _pattern = string.Join("|",patterns.ToArray());

@@ -61,7 +61,7 @@ namespace Yahoo.Messenger.SelreVio.Preferences
                     else if (!String.IsNullOrEmpty(ConnectionServer) && ConnectionServer != Preferences.ConnectionPrefs.OMIT_STRING)
                         return ConnectionServer;
                 }
-                else if (ConnectionMode == YMSGConnectionMode.Firewall)
+                else if (IsHttpMode)
                 {
                     if(HttpProxyEnabled)
                         {

@@ -46,6 +46,8 @@ namespace Yahoo.Messenger.SelreVio.Preferences
             {
                 XamlContainer container = new XamlContainer();
                 StringReader sr = new StringReader(value.ToString());
+                if (sr.Peek() < 0)
+                    return container;
                 XmlReader xr = XmlReader.Create(sr);
                 container.Value = System.Windows.Markup.XamlReader.Load(xr);
                 return container;
@@ -89,8 +91,11 @@ namespace Yahoo.Messenger.SelreVio.Preferences
         public void ReadXml(XmlReader reader)
         {
             StringReader sr = new StringReader(reader.ReadString());
-            XmlReader xr = XmlReader.Create(sr);
-            Value = XamlReader.Load(xr);
+            if (sr.Peek() >= 0)
+            {
+                XmlReader xr = XmlReader.Create(sr);
+                Value = XamlReader.Load(xr);
+            }
             reader.ReadEndElement();
         }
 
