@@ -938,11 +938,14 @@ namespace Yahoo.Messenger.SelreVio
 
                 // Some static images have 0 duration, and animation does not progress.
                 // Repeating for 10 seconds with the Grow slip behavior
-                // so that repeated loops are not triggered
-                this.Storyboard.RepeatBehavior = new RepeatBehavior(TimeSpan.FromSeconds(10));
-                // Example: a 2-second storyboard repeats five times within the 10 seconds before
-                // Completed fires, and the Completed handler then stops the smiley.
-                this.Storyboard.SlipBehavior = SlipBehavior.Grow;
+                // so that repeated loops are not triggered. A template without one has nothing to set.
+                if (this.Storyboard != null)
+                {
+                    this.Storyboard.RepeatBehavior = new RepeatBehavior(TimeSpan.FromSeconds(10));
+                    // Example: a 2-second storyboard repeats five times within the 10 seconds before
+                    // Completed fires, and the Completed handler then stops the smiley.
+                    this.Storyboard.SlipBehavior = SlipBehavior.Grow;
+                }
 
                 // A disabled smiley is not begun; only the stopped position is applied.
                 if (IsEnabled)
@@ -1281,13 +1284,20 @@ namespace Yahoo.Messenger.SelreVio
             return base.MeasureOverride(constraint);
         }
 
+        /// <summary>
+        /// The window and ScrollViewer hooked on Loaded, kept so Unloaded can unhook them once the
+        /// element has left the tree.
+        /// </summary>
+        private Window _window;
+        private ScrollViewer _scrollViewer;
+
         void SmileyContentPresenter_Loaded(object sender, RoutedEventArgs e)
         {
             UpdateContentAndTemplate();
 
             // The window and ScrollViewer are looked up here because before Loaded the element has
             // no window or visual parents to search.
-            Window w = Window.GetWindow(this);
+            Window w = _window = Window.GetWindow(this);
             if (w != null)
             {
                 w.Activated += new EventHandler(Window_Activated);
@@ -1296,7 +1306,7 @@ namespace Yahoo.Messenger.SelreVio
 
             this.IsEnabledChanged += new DependencyPropertyChangedEventHandler(SmileyContentPresenter_IsEnabledChanged);
 
-            ScrollViewer sv = WpfUtils.GetVisualParentOfType(this, typeof(ScrollViewer)) as ScrollViewer;
+            ScrollViewer sv = _scrollViewer = WpfUtils.GetVisualParentOfType(this, typeof(ScrollViewer)) as ScrollViewer;
             // Without a ScrollViewer ancestor, IsScrolledIntoView keeps its initial true.
             if (sv != null)
             {
@@ -1310,6 +1320,19 @@ namespace Yahoo.Messenger.SelreVio
             // which reloads the template if the weak reference lost it.
             this.Content = null;
             this.ContentTemplate = null;
+
+            // Loaded hooks these again, so the window keeps no unloaded presenter alive and each
+            // handler is attached once.
+            if (_window != null)
+            {
+                _window.Activated -= new EventHandler(Window_Activated);
+                _window.Deactivated -= new EventHandler(Window_Deactivated);
+            }
+            this.IsEnabledChanged -= new DependencyPropertyChangedEventHandler(SmileyContentPresenter_IsEnabledChanged);
+            if (_scrollViewer != null)
+            {
+                _scrollViewer.ScrollChanged -= new ScrollChangedEventHandler(sv_ScrollChanged);
+            }
         }
 
         void SmileyContentPresenter_IsVisibleChanged(object sender, DependencyPropertyChangedEventArgs e)

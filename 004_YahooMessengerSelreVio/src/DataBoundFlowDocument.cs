@@ -324,6 +324,15 @@ namespace Yahoo.Messenger.SelreVio
         }
         private static void RemoveViewer(Control ctl)
         {
+            // an unloaded viewer keeps its handlers, so it registers again when it is loaded again;
+            // they go only when AutoScroll is turned off
+            if (ctl != null && GetAutoScroll(ctl) == AutoScrollMode.None)
+            {
+                ctl.Loaded -= OnViewerLoaded;
+                ctl.Unloaded -= OnViewerUnloaded;
+                ctl.SizeChanged -= OnViewerSizeChanged;
+            }
+
             if (ctl != null && _viewerMap != null)
             {
                 FlowDocument doc = null;
@@ -343,9 +352,6 @@ namespace Yahoo.Messenger.SelreVio
 
                 if (doc != null && list != null)
                 {
-                    ctl.Loaded -= OnViewerLoaded;
-                    ctl.Unloaded -= OnViewerUnloaded;
-					ctl.SizeChanged -= OnViewerSizeChanged;
                     list.Remove(ctl);
 
                     if (list.Count == 0)

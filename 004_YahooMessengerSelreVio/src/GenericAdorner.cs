@@ -2,10 +2,11 @@
  * Shows an arbitrary element over another element through WPF's adorner layer, either by building
  * the adorner directly or by setting the AdornerUI attached property. The attached-property path
  * keeps one adorner per element in a static dictionary and creates it the first time the property
- * is set. It then waits for the element's Loaded event to add the adorner to the layer, because
- * the layer can only be found at that point. After loading, the adorner copies the element's
- * actual size on each resize, collapses when the element hides, and leaves the dictionary when the
- * element unloads. The adorner has one visual child, the hosted element, which is measured and
+ * is set. It then adds the adorner to the layer on the element's Loaded event, or at once when the
+ * element is already loaded, because the layer can only be found on a loaded element. After
+ * loading, the adorner copies the element's actual size on each resize, collapses when the element
+ * hides, and leaves the dictionary when the element unloads; a loaded-again element gets a fresh
+ * one. The adorner has at most one visual child, the hosted element, which is measured and
  * arranged to fill it.
  */
 using System.Collections.Generic;
@@ -143,8 +144,8 @@ namespace Yahoo.Messenger.SelreVio
         {
             get
             {
-                // Reports one child; GetVisualChild returns Child for any index.
-                return 1;
+                // Reports one child when there is one; GetVisualChild returns Child for any index.
+                return Child != null ? 1 : 0;
             }
         }
 
@@ -166,19 +167,24 @@ namespace Yahoo.Messenger.SelreVio
                 _currentAdorners = new Dictionary<DependencyObject, GenericAdorner>();
 
             // Setting AdornerUI again on the same element reuses its adorner, so Loaded is
-            // subscribed only once per element.
+            // not subscribed twice.
             if (_currentAdorners.ContainsKey(obj))
                 return _currentAdorners[obj];
 
             FrameworkElement fe = (FrameworkElement)obj;
             GenericAdorner adorner = new GenericAdorner(fe);
             // we focus on the Loaded event because only then can we actually
-            // retrieve the adorner layer on the element.
+            // retrieve the adorner layer on the element. An unloaded element still has this
+            // handler from its unload, so it is taken off first.
+            fe.Loaded -= new RoutedEventHandler(AdornedElement_Loaded);
             fe.Loaded += new RoutedEventHandler(AdornedElement_Loaded);
 
             // Stored before Loaded fires so the Loaded handler can look the adorner up by its
             // element.
             _currentAdorners[obj] = adorner;
+            // An element that is already loaded gets no Loaded event until it is loaded again.
+            if (fe.IsLoaded)
+                AdornedElement_Loaded(fe, null);
             return adorner;
         }
 
@@ -194,7 +200,10 @@ namespace Yahoo.Messenger.SelreVio
             fe.IsVisibleChanged += new DependencyPropertyChangedEventHandler(AdornedElement_IsVisibleChanged);
             fe.Unloaded += new RoutedEventHandler(AdornedElement_Unloaded);
 
-            GenericAdorner adorner = _currentAdorners[fe];
+            GenericAdorner adorner;
+            // An element loaded again after an unload gets a fresh adorner for its AdornerUI.
+            if (!_currentAdorners.TryGetValue(fe, out adorner))
+                _currentAdorners[fe] = adorner = new GenericAdorner(fe, GetAdornerUI(fe));
             // Finds the nearest adorner layer above the element in the visual tree.
             AdornerLayer layer = AdornerLayer.GetAdornerLayer(fe);
             layer.Add(adorner);
@@ -204,12 +213,15 @@ namespace Yahoo.Messenger.SelreVio
         {
             FrameworkElement fe = sender as FrameworkElement;
             // Once the entry is removed, a later AdornerUI change on this element creates a fresh
-            // adorner and waits for Loaded again.
+            // adorner and waits for Loaded again; so does loading the element again, which is why
+            // the old adorner lets go of the hosted element.
+            _currentAdorners[fe].Child = null;
             _currentAdorners.Remove(fe);
 
             fe.SizeChanged -= new SizeChangedEventHandler(AdornedElement_SizeChanged);
             fe.IsVisibleChanged -= new DependencyPropertyChangedEventHandler(AdornedElement_IsVisibleChanged);
             fe.Unloaded -= new RoutedEventHandler(AdornedElement_Unloaded);
+            fe.Loaded += new RoutedEventHandler(AdornedElement_Loaded);
         }
 
         private static void AdornedElement_SizeChanged(object sender, SizeChangedEventArgs e)

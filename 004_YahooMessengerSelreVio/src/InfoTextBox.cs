@@ -206,7 +206,9 @@ namespace Yahoo.Messenger.SelreVio
             }
         }
 
-        private static EventHandler canExecuteChangedHandler;
+        // Each box keeps its own handler alive: a RoutedCommand holds CanExecuteChanged handlers
+        // only weakly.
+        private EventHandler canExecuteChangedHandler;
 
         /// <summary>
         /// The box's enabled state follows the command: it is disabled whenever CanExecute returns

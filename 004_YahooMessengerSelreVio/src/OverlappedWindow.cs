@@ -59,7 +59,9 @@ namespace Yahoo.Messenger.SelreVio
             if (Owner == null)
             {
                 Owner = Window.GetWindow(this);
-                Owner.ContentRendered += Owner_ContentRendered;
+                // not yet in a window (e.g. in a user control's own XAML): Reset sets it up later
+                if (Owner != null)
+                    Owner.ContentRendered += Owner_ContentRendered;
             }
         }
 
@@ -273,7 +275,7 @@ namespace Yahoo.Messenger.SelreVio
                         OverlappedWindow ow = (OverlappedWindow)obj;
                         if (ow.ContainedWindow != null)
                         {
-                            ow.ContainedWindow.Content = (UIElement)args.NewValue;
+                            ow.ContainedWindow.Content = args.NewValue;
                             if (ow.ContainedWindow.ContentHost != null)
                             {
                                 ow.ContainedWindow.ContentHost.DataContext = ow.DataContext;
@@ -454,8 +456,7 @@ namespace Yahoo.Messenger.SelreVio
         /// <param name="e">event arguments</param>
         private void OnOwnerSizeChanged(object sender, SizeChangedEventArgs e)
         {
-            ResetContainedWindowPosition(e.NewSize.Width - e.PreviousSize.Width > 0.0,
-                e.NewSize.Height - e.PreviousSize.Height > 0.0);
+            ResetContainedWindowPosition(e.WidthChanged, e.HeightChanged);
         }
 
         /// <summary>

@@ -86,6 +86,8 @@ namespace Yahoo.Messenger.SelreVio
                 }
                 _richTextBoxesForMinMax[richTextBox] = data;
 
+                // Loaded stays attached once set, so it is taken off first to be added only once
+                richTextBox.Loaded -= RtbLoadedForMinMaxLines;
                 richTextBox.Loaded += RtbLoadedForMinMaxLines;
                 richTextBox.TextChanged += new System.Windows.Controls.TextChangedEventHandler(RtbTextChangedForMinMaxLines);
                 richTextBox.Unloaded += RtbUnloadedForMinMaxLines;
@@ -95,7 +97,8 @@ namespace Yahoo.Messenger.SelreVio
         private static void RtbLoadedForMinMaxLines(object sender, RoutedEventArgs e)
         {
             RichTextBox richTextBox = sender as RichTextBox;
-            richTextBox.Loaded -= RtbLoadedForMinMaxLines;
+            // An unload drops the hooks and the entry, so a box loaded again sets them up anew.
+            if (!_richTextBoxesForMinMax.ContainsKey(richTextBox)) SetupMinMaxHooks(richTextBox);
             UpdateHeight(richTextBox);
         }
 
