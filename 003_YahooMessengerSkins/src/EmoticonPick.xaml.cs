@@ -1,8 +1,9 @@
 /*
  * Shows the loaded smileys (SmileyManager.Current) as a wrap panel of buttons through the "cvs" CollectionViewSource,
  * leaving out any smiley whose IsHidden is set. OnInitialized hooks the Unloaded event, a single
- * Click handler for every button, and the filter. Unloaded removes all three. Any button click
- * closes the popup, or only its aux open state when UseIsOpenAux is set.
+ * Click handler for every button, and the filter. Unloaded removes all three and the next Loaded
+ * adds them again. Any button click closes the popup, or only its aux open state when UseIsOpenAux
+ * is set.
  */
 using System;
 using System.Windows;
@@ -60,6 +61,14 @@ namespace Yahoo.Messenger.Skins
             this.Unloaded -= new RoutedEventHandler(EmoticonPick_Unloaded);
             this.RemoveHandler(Button.ClickEvent, new RoutedEventHandler(OnButtonClick));
             CVS = null;
+            this.Loaded += new RoutedEventHandler(EmoticonPick_Loaded);
+        }
+        void EmoticonPick_Loaded(object sender, RoutedEventArgs e)
+        {
+            this.Loaded -= new RoutedEventHandler(EmoticonPick_Loaded);
+            this.Unloaded += new RoutedEventHandler(EmoticonPick_Unloaded);
+            this.AddHandler(Button.ClickEvent, new RoutedEventHandler(OnButtonClick));
+            CVS = TryFindResource("cvs") as CollectionViewSource;
         }
         
         public SmileyCollection Smileys { get { return _smileys; } }

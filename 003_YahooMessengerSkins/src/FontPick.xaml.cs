@@ -25,6 +25,7 @@ namespace Yahoo.Messenger.Skins
 
         protected override void OnInitialized(EventArgs e)
         {            
+            base.OnInitialized(e);
             // Copies any TextBox value set while fp was still null, since the change callback
             // skips fp in that case.
             fp.TextBox = TextBox;

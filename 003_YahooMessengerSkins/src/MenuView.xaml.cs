@@ -2,9 +2,10 @@
  * Attaches a pop-up menu to any element and opens it at the cursor when the right mouse button is
  * released. Setting the ContextMenuView attached property hooks the element's events, aims the
  * pop-up at it and counts the attachment in a static registry; Unloaded unhooks them and lowers
- * the count. On right-click, the walk from the clicked visual up to the element gives up if
- * something nearer claims the click. When the menu content loads, each command item is targeted at
- * the placement target and enabled from CanExecute, and any item click closes the pop-up.
+ * the count, and the element's next Loaded wires it again. On right-click, the walk from the
+ * clicked visual up to the element gives up if something nearer claims the click. When the menu
+ * content loads, each command item is targeted at the placement target and enabled from
+ * CanExecute, and any item click closes the pop-up.
  */
 using System;
 using System.Windows.Controls;
@@ -235,8 +236,16 @@ namespace Yahoo.Messenger.Skins
                     if (Menus[mv] <= 0)
                         Menus.Remove(mv);
                 }
-
+                element.Loaded += new RoutedEventHandler(element_Loaded);
             }
+        }
+
+        /// <summary>An element loaded again after an unload is wired and counted again.</summary>
+        private static void element_Loaded(object sender, RoutedEventArgs e)
+        {
+            FrameworkElement element = (FrameworkElement)sender;
+            element.Loaded -= new RoutedEventHandler(element_Loaded);
+            ContextMenuViewPropertyChanged(element, new DependencyPropertyChangedEventArgs(ContextMenuViewProperty, null, GetContextMenuView(element)));
         }
         #endregion
         private static void ui_MouseUp(object sender, MouseButtonEventArgs e)

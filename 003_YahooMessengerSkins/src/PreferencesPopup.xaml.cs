@@ -20,7 +20,7 @@ namespace Yahoo.Messenger.Skins
     public partial class PreferencesPopup : PopupControl
     {
         /// <summary>
-        /// Reset in OnOpened, so at most one warning bubble appears per opening.
+        /// Reset in OnOpened, so at most one warning bubble appears per opening, and none while closed.
         /// </summary>
         private bool bFirstConnPrefPropChange = true;
         private DispatcherTimer _warnTimer = null;
@@ -108,7 +108,7 @@ namespace Yahoo.Messenger.Skins
         void ConnectionPrefs_PropertyChanged(object sender, PropertyChangedEventArgs e)
         {
             Console.WriteLine("Connection Preference Property Changed in PreferencesPopup: {0}", e.PropertyName);
-            if (bFirstConnPrefPropChange)
+            if (bFirstConnPrefPropChange && IsOpen)
             {
                 bFirstConnPrefPropChange = false;
 

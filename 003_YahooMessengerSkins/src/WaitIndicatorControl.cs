@@ -2,7 +2,7 @@
  * A busy indicator that spins a half-shaded circle through the Rotater storyboard while IsRunning
  * is true. The storyboard is looked up only when the control loads, so IsRunning changes made
  * before then are remembered and applied on load. Unloading stops the animation and releases the
- * storyboard.
+ * storyboard, leaving IsRunning as it is, and the next load starts it again if IsRunning is true.
  */
 using System.Windows;
 using System.Windows.Controls;
@@ -32,33 +32,27 @@ namespace Yahoo.Messenger.Skins
         }
         private void WaitIndicatorControl_Unloaded(object sender, RoutedEventArgs e)
         {
-            this.Loaded -= new RoutedEventHandler(WaitIndicatorControl_Loaded);
-            this.Unloaded -= new RoutedEventHandler(WaitIndicatorControl_Unloaded);
-
-            // Clearing IsRunning while _sb is still set stops the running animation through
-            // UpdateAnimation.
-            IsRunning = false;
+            // Releasing the storyboard stops the running animation.
             Storyboard = null;
         }
 
         private Storyboard Storyboard
         {
              get { return _sb; }
-             // Swapping storyboards stops the old one, then restores the prior IsRunning so that
-             // the new one starts if the control was running.
+             // Swapping storyboards stops the old one, then the new one starts if the control is
+             // running; IsRunning itself is not touched, so a binding on it stays.
              set
              {
               if (_sb != value)
               {
-               bool isRunning = IsRunning;
                if (_sb != null)
                {
-                 IsRunning = false;
+                 _sb.Stop(this);
                }
                _sb = value;
                if (_sb != null)
                {
-                 IsRunning = isRunning;
+                 UpdateAnimation();
                }
               }
             }

@@ -24,6 +24,7 @@ namespace Yahoo.Messenger.Skins
             if (key != null)
             {
                 object value = key.GetValue("FeedbackUrl", string.Empty);
+                key.Close();
                 // A non-string value, such as a DWORD, is ignored.
                 if (value is string)
                 {

@@ -190,6 +190,7 @@ namespace Yahoo.Messenger.Skins
             if (key != null)
             {
                 object val = key.GetValue("FeedbackUrl", string.Empty);
+                key.Close();
                 if (val is string)
                 {
                     string feedbackUrl = (string)val;
@@ -228,6 +229,7 @@ namespace Yahoo.Messenger.Skins
             if (key != null)
             {
                 object val = key.GetValue("FeedbackUrl", string.Empty);
+                key.Close();
                 if (val is string)
                 {
                     string feedbackUrl = (string)val;                
