@@ -390,7 +390,7 @@ namespace Yahoo.Messenger.SelreVio
 		protected static void CloseWindow_Execute(object sender, ExecutedRoutedEventArgs e)
 		{
 			BaseWindow w = sender as BaseWindow;
-			if (w != null)
+			if (w != null && w.UserApprovesClose())
 			{
 				w.Close();
 			}

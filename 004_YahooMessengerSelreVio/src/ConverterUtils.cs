@@ -206,7 +206,7 @@ namespace Yahoo.Messenger.SelreVio
             if (parameter is string)
             {
                 string param = (string)parameter;
-                double ret=0;
+                double ret=val;
                 double operand;
                if (Double.TryParse(param.Substring(1), out operand))
                 {

@@ -48,13 +48,13 @@ namespace Yahoo.Messenger.SelreVio {
         public struct BLURBEHIND {
             public uint dwFlags;
             public uint fEnable;
-            public uint hRgnBlur;
+            public IntPtr hRgnBlur;
             public uint fTransitionOnMaximized;
 
             public BLURBEHIND(uint flags) {
                 this.dwFlags = flags;
                 this.fEnable = 1;
-                this.hRgnBlur = 0;
+                this.hRgnBlur = IntPtr.Zero;
                 this.fTransitionOnMaximized = 0;
             }
         };

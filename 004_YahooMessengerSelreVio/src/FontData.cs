@@ -228,7 +228,7 @@ namespace Yahoo.Messenger.SelreVio
         #region data
         FontFamilyDataItem _family;
         private int? _size=10;
-        FontWeight _fontWeight=FontWeights.Bold;
+        FontWeight _fontWeight=FontWeights.Normal;
         FontStyle _fontStyle=FontStyles.Normal;
         private Brush _brush=Brushes.Black;
         bool _isUnderlined;

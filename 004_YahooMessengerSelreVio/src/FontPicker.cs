@@ -351,7 +351,7 @@ namespace Yahoo.Messenger.SelreVio
             // want to keep the picker showing the spring-loaded format because that's what IM strings will be using.
             // We should always update the picker unless the selection matches the spring-loaded format.  Clicking
             // in the middle of a font-change call is a legitimate way to change the edit format.
-            if (rtb is SpringLoadedRichTextBox && !(rtb as SpringLoadedRichTextBox).SpringLoadedSelectionMatchesCurrent())
+            if (!(rtb is SpringLoadedRichTextBox) || !(rtb as SpringLoadedRichTextBox).SpringLoadedSelectionMatchesCurrent())
             {
                 UpdateFont(rtb);
             }

@@ -117,7 +117,8 @@ namespace Yahoo.Messenger.SelreVio
             }
             set
             {
-                State = PhotoSharingMessageState.Invalid;
+                if ( value )
+                    State = PhotoSharingMessageState.Invalid;
             }
         }
 
@@ -130,7 +131,8 @@ namespace Yahoo.Messenger.SelreVio
             }
             set
             {
-                State = PhotoSharingMessageState.Invited;
+                if ( value )
+                    State = PhotoSharingMessageState.Invited;
             }
         }
 
@@ -143,7 +145,8 @@ namespace Yahoo.Messenger.SelreVio
             }
             set
             {
-                State = PhotoSharingMessageState.Accepted;
+                if ( value )
+                    State = PhotoSharingMessageState.Accepted;
             }
         }
 
@@ -156,7 +159,8 @@ namespace Yahoo.Messenger.SelreVio
             }
             set
             {
-                State = PhotoSharingMessageState.Declined;
+                if ( value )
+                    State = PhotoSharingMessageState.Declined;
             }
         }
 
@@ -169,7 +173,8 @@ namespace Yahoo.Messenger.SelreVio
             }
             set
             {
-                State = PhotoSharingMessageState.Canceled;
+                if ( value )
+                    State = PhotoSharingMessageState.Canceled;
             }
         }
 
@@ -182,7 +187,8 @@ namespace Yahoo.Messenger.SelreVio
             }
             set
             {
-                State = PhotoSharingMessageState.Ended;
+                if ( value )
+                    State = PhotoSharingMessageState.Ended;
             }
         }
 

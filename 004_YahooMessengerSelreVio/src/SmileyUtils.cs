@@ -76,7 +76,7 @@ namespace Yahoo.Messenger.SelreVio
                     offset = att.BeginTime.Value;
             }
 
-            offset = offset.Add( span );
+            offset = span.Subtract( offset );
             // within a track, we find the first keyframe after this timespan
             // (this keyframe might get executed right now -- we are setting/restoring the current time in
             //  the storyboard)

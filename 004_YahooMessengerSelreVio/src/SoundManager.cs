@@ -143,6 +143,15 @@ namespace Yahoo.Messenger.SelreVio
 
                     // register for state invalidation
                     mc.CurrentStateInvalidated += new EventHandler( mt_CurrentStateInvalidated );
+                    // once the sound has ended or been stopped, release the player's media
+                    mc.CurrentStateInvalidated += delegate
+                    {
+                        if( mc.CurrentState == ClockState.Stopped )
+                        {
+                            player.Clock = null;
+                            player.Close();
+                        }
+                    };
 
                     // and off we go
                     mc.Controller.Begin();
