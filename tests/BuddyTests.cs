@@ -99,6 +99,13 @@ namespace Yahoo.Messenger.Tests
             Assert.Same(annWork, list.FindByUUID("ann"));
             list.Remove(annWork);
             Assert.False(list.ContainsUUID("ann"));
+            var carl = new TestUser("carl", "Work");
+            list[0] = carl;
+            carl.IsPlaceholder = true;
+            list.Add(new TestUser("dan", "Work"));
+            list[1] = new TestUser("carl", "Work");
+            Assert.Equal(new[] { "Work:IsPlaceholder", "Work:IsPlaceholder" }, seen);
+            Assert.True(list.ContainsUUID("dan"));
             list.Clear();
             Assert.False(list.ContainsUUID("bob"));
         }

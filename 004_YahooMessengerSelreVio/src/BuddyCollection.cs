@@ -36,17 +36,33 @@ namespace Yahoo.Messenger.SelreVio
 
         protected override void ClearItems()
         {
+            foreach (DiabloUser du in this)
+            {
+                if (du != null)
+                {
+                    du.PropertyChanged -= new System.ComponentModel.PropertyChangedEventHandler(OnBuddyPropertyChanged);
+                }
+            }
             base.ClearItems();
             m_uuidMap.Clear();
         }
 
         protected override void SetItem(int index, DiabloUser item)
         {
+            if (item != null && !item.Equals(this[index]) && ContainsUUIDAndGroup(item.UniqueUserId, item.GroupName))
+            {
+                return;
+            }
+            if (this[index] != null)
+            {
+                this[index].PropertyChanged -= new System.ComponentModel.PropertyChangedEventHandler(OnBuddyPropertyChanged);
+            }
             RemoveItemFromMap(this[index]);
             base.SetItem(index, item);
             if (item != null)
             {
                 AddItemToMap(item);
+                item.PropertyChanged += new System.ComponentModel.PropertyChangedEventHandler(OnBuddyPropertyChanged);
             }
         }
 

@@ -228,10 +228,10 @@ namespace Yahoo.Messenger.SelreVio
 		}
 
 		/// <summary>
-		/// Looks the contact up again by UniqueUserId, drops all three channels so the lookups
-		/// below cannot reuse them, then asks for fresh ones. Unlike GetChannelsAndHookEvents, this
-		/// requests file-transfer and media channels for any kind of user. Returns false only when
-		/// there is no contact.
+		/// Looks the contact up again by UniqueUserId and listens to its changes again (Close stopped
+		/// that), drops all three channels so the lookups below cannot reuse them, then asks for
+		/// fresh ones. Unlike GetChannelsAndHookEvents, this requests file-transfer and media
+		/// channels for any kind of user. Returns false only when there is no contact.
 		/// </summary>
 		public bool Reopen()
 		{
@@ -241,6 +241,10 @@ namespace Yahoo.Messenger.SelreVio
 			}
 
 			string id = OtherParty.UniqueUserId;
+			// Close unhooked the handler and the setter moves it only to another object, so a lookup
+			// that returns the same object still needs it hooked here.
+			OtherParty.PropertyChanged -= OtherParty_PropertyChanged;
+			OtherParty.PropertyChanged += OtherParty_PropertyChanged;
 			OtherParty = SessionManager.Current.FindBuddy(id, true);
 
 			IMChannel = null;
@@ -1205,7 +1209,8 @@ namespace Yahoo.Messenger.SelreVio
 				_isTypingMessage.StoppedTyping = false;
 				_isTypingMessage.IsHistorical = false;
 				_isTypingMessage.TimeStamp = System.DateTime.Now;
-				Messages.Add(_isTypingMessage);
+				if (!Messages.Contains(_isTypingMessage))
+					Messages.Add(_isTypingMessage);
 				_otherPartyIsTypingTimer.Start();
 			}
 			else if (msg is YMAOManaged.IFileTransferMessage)

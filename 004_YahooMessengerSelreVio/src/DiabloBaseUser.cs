@@ -490,10 +490,11 @@ namespace Yahoo.Messenger.SelreVio
                             if (error.Succeeded() == false) {}
                             break;
                         case DisplayType.DISPLAY_IMAGE:
-                            // the following boolean gets toggled off in UpdateDisplayImage
+                            // the following boolean gets toggled off in UpdateDisplayImage, or here
+                            // when the call fails
                             this.DisplayImageChanging = true;
                             error = YahooMyself.setDisplayImageToImage();
-                            if (error.Succeeded() == false) {}
+                            if (error.Succeeded() == false) { this.DisplayImageChanging = false; }
                             break;
                         default:
                             error = YahooMyself.setDisplayImageToNone();
@@ -534,7 +535,8 @@ namespace Yahoo.Messenger.SelreVio
 
         /// <summary>
         /// True from the moment a new image is requested until UpdateDisplayImage runs after the
-        /// native side reports a display change, so views can show progress in between.
+        /// native side reports a display change (or until the request fails), so views can show
+        /// progress in between.
         /// </summary>
         private bool _displayImageChanging;
         public bool DisplayImageChanging

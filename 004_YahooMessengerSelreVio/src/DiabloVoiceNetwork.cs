@@ -463,6 +463,11 @@ namespace Yahoo.Messenger.SelreVio
 		
 		public void HangUpCall(Call call)
 		{
+			// HangUp stops the duration timer; dropping the session closes its channel and, like
+			// the line before it, detaches a handler.
+			call.HangUp();
+			call.PropertyChanged -= new PropertyChangedEventHandler(this.OnCallPropertyChanged);
+			call.MediaSession = null;
 			Calls.Remove(call);
 			if ((CurrentCall != null) && (CurrentCall == call))
 			{
@@ -609,6 +614,7 @@ namespace Yahoo.Messenger.SelreVio
 						throw new System.Exception("Form1.call_Click.m_mediaChannel.beginVoiceSession() failed with error code " + error.errorString + "'");
 					}
 					Calls.Add(call);
+					CurrentCall = call;
                     m_isCalling = true;
 				}
 				catch (System.Exception)
@@ -618,6 +624,8 @@ namespace Yahoo.Messenger.SelreVio
 			}
 			else
 			{
+				if (CurrentCall != null)
+					HangUpCall(CurrentCall);
 				m_mediaChannel.close();
 				m_mediaChannel = null;
                 m_isCalling = false;

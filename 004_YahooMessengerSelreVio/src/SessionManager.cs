@@ -33,7 +33,7 @@ namespace Yahoo.Messenger.SelreVio
 
         private ConversationCollection _conversations = new ConversationCollection();
         private string _cookieResetUrl = String.Empty;
-        private const string RESET_COOKIE_URL_FORMAT = "http://login.example/config/reset_cookies_token?.token={0}&.done=";
+        private const string RESET_COOKIE_URL_FORMAT = "https://login.example/config/reset_cookies_token?.token={0}&.done=";
         public static Dictionary<String, DiabloUser> _emptyGroups = null;
         private Pinger _pinger;
 
@@ -890,7 +890,7 @@ namespace Yahoo.Messenger.SelreVio
         {
             if (CurrentUser == null) return false;
 
-            if (VoiceEnabled) VoiceNetwork.Shutdown();
+            if (VoiceEnabled && VoiceNetwork != null) VoiceNetwork.Shutdown();
 
             if (logoff().Succeeded())
             {
@@ -1170,6 +1170,7 @@ namespace Yahoo.Messenger.SelreVio
             SessionManager.Current.LoginTokenGenerator.Cookies = string.Empty;
 
             DiabloMyself dm = CurrentUser;
+            Mode = LoginMode.LoggedOff;
 
             if (_loggingOffBecausePingFailed)
             {
@@ -1552,7 +1553,7 @@ namespace Yahoo.Messenger.SelreVio
             }
             else
             {
-                Trace.WriteLineIf(TraceSwitch.TraceError, String.Format("Tried to remove buddy {0} from group {1} but it failed", user.UniqueUserId, bg.GroupName));
+                Trace.WriteLineIf(TraceSwitch.TraceError, String.Format("Tried to remove buddy {0} from group {1} but it failed", user.UniqueUserId, user.GroupName));
             }
         }
 

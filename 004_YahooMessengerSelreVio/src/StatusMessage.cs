@@ -199,7 +199,7 @@ namespace Yahoo.Messenger.SelreVio
                 return;
 
 
-            this.setAwayStatus(stat.status);
+            this.AwayStatus = stat.status;
 
             if (stat.status == YMAOManaged.UserAwayStatus.CUSTOM)
             {
@@ -259,12 +259,19 @@ namespace Yahoo.Messenger.SelreVio
                 IsBusy = false;
                 break;
             }
-            this.AwayStatus = YMAOManaged.UserAwayStatus.CUSTOM;
             StatusText = message;
+            this.AwayStatus = YMAOManaged.UserAwayStatus.CUSTOM;
+            if (linkType == YMAOManaged.CustomStatusLinkType.URLTYPE)
+            {
+                ExtractUrlIfLink(this);
+                if (IsLinkUrl)
+                    this.setCustomAwayStatusWithLink(this.customAwayStatus, message, linkType, LinkUrl.OriginalString);
+            }
         }
 
         public StatusMessage(string textval, Indicator indval) : base()
         {
+            StatusIndicator = indval;
             if(indval == Indicator.Busy)
                 this.IsBusy = true;
             StatusText = textval;
