@@ -107,7 +107,7 @@ namespace Yahoo.Messenger.Tests
             Assert.Equal(new[] { "Work:IsPlaceholder", "Work:IsPlaceholder" }, seen);
             Assert.True(list.ContainsUUID("dan"));
             list.Clear();
-            Assert.False(list.ContainsUUID("bob"));
+            Assert.False(list.ContainsUUID("dan"));
         }
 
         [Fact]

@@ -52,6 +52,7 @@ namespace Yahoo.Messenger.Tests
         [Fact]
         public void AReadOnlyOperationsFileIsRun()
         {
+            // Shows the fault only for a user without root's override of file permissions.
             string path = Path.GetTempFileName();
             File.WriteAllText(path, "<settings/>");
             File.SetAttributes(path, FileAttributes.ReadOnly);
