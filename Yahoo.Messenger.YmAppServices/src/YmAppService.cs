@@ -124,21 +124,21 @@ namespace Yahoo.Messenger.YmAppServices
                 _ymAppServiceCommandsType = typeof(YmAppServiceCommands);
             }
 
-            var cmdType = _ymAppServiceCommandsType.GetField(commandName, System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.Static);
-            if (cmdType == null)
+            var commandField = _ymAppServiceCommandsType.GetField(commandName, System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.Static);
+            if (commandField == null)
             {
                 if (_ymAppCommandsType == null)
                     _ymAppCommandsType = typeof(YmAppCommands);
 
-                cmdType = _ymAppCommandsType.GetField(commandName, System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.Static);
-                if (cmdType == null)
+                commandField = _ymAppCommandsType.GetField(commandName, System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.Static);
+                if (commandField == null)
                 {
                     Trace.WriteLine(string.Format("CommandName type not found: {0}", commandName));
                     return;
                 }
             }
 
-            var command = cmdType.GetValue(null) as RoutedCommand;
+            var command = commandField.GetValue(null) as RoutedCommand;
             if (command == null)
             {
                 Trace.WriteLine(string.Format("Unable to create instance of command YmAppServiceCommands.{0}", commandName));
