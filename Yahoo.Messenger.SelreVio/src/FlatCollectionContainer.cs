@@ -13,14 +13,14 @@ namespace Yahoo.Messenger.SelreVio
     /// </summary>
     public class FlatCollectionContainer : CollectionContainer
     {
-        public event NotifyCollectionChangedEventHandler CollectionChanged2;
+        public event NotifyCollectionChangedEventHandler ContainedCollectionChanged;
         protected override void OnContainedCollectionChanged(NotifyCollectionChangedEventArgs args)
         {
            
             base.OnContainedCollectionChanged(args);
-            if (CollectionChanged2 != null)
+            if (ContainedCollectionChanged != null)
             {
-                CollectionChanged2(this, args);
+                ContainedCollectionChanged(this, args);
             }
         }
     }

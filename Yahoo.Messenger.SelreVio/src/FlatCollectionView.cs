@@ -64,7 +64,7 @@ namespace Yahoo.Messenger.SelreVio
                 foreach (CollectionContainer container in _rawCollection)
                 {
                     if (bAddHandlers && container is FlatCollectionContainer)
-                        (container as FlatCollectionContainer).CollectionChanged2 += new NotifyCollectionChangedEventHandler(FlatCollectionView_CollectionChanged2);
+                        (container as FlatCollectionContainer).ContainedCollectionChanged += new NotifyCollectionChangedEventHandler(Container_ContainedCollectionChanged);
 
                     if (container.Collection is IList<T>)
                     {
@@ -77,7 +77,7 @@ namespace Yahoo.Messenger.SelreVio
             this.SourceData = newMaster;
         }
 
-        private void FlatCollectionView_CollectionChanged2(object sender, NotifyCollectionChangedEventArgs e)
+        private void Container_ContainedCollectionChanged(object sender, NotifyCollectionChangedEventArgs e)
         {
             this.ResetMasterCollection(false);
         }
