@@ -688,24 +688,24 @@ namespace Yahoo.Messenger.SelreVio
         {
             if (sender is FlatCollectionViewGroup)
             {
-                FlatCollectionViewGroup group1 = sender as FlatCollectionViewGroup;
+                FlatCollectionViewGroup group = sender as FlatCollectionViewGroup;
 
                 switch (e.PropertyName)
                 {
                     case "IsExpanded":
-                        List<FlatCollectionViewItem> list3 = new List<FlatCollectionViewItem>();
+                        List<FlatCollectionViewItem> descendants = new List<FlatCollectionViewItem>();
                         // on expanding, the rows of a still collapsed inner group stay out
-                        EnumerateTreeForGroup(group1, list3, false, !group1.IsExpanded);
+                        EnumerateTreeForGroup(group, descendants, false, !group.IsExpanded);
 
-                        if (group1.IsExpanded)
+                        if (group.IsExpanded)
                         {
 
-                            int i1 = this._groupsThatShouldBeCollapsedDuringRefresh.IndexOf(group1.Name);
-                            if (i1 >= 0)
-                                _groupsThatShouldBeCollapsedDuringRefresh.RemoveAt(i1);
+                            int collapsedIndex = this._groupsThatShouldBeCollapsedDuringRefresh.IndexOf(group.Name);
+                            if (collapsedIndex >= 0)
+                                _groupsThatShouldBeCollapsedDuringRefresh.RemoveAt(collapsedIndex);
 
-                            int i = CurrentList.IndexOf(group1) + 1;
-                            foreach (FlatCollectionViewItem item in list3)
+                            int i = CurrentList.IndexOf(group) + 1;
+                            foreach (FlatCollectionViewItem item in descendants)
                             {
                                 CurrentList.Insert(i++, item);
                             }
@@ -713,11 +713,11 @@ namespace Yahoo.Messenger.SelreVio
                         }
                         else
                         {
-                            if (!_groupsThatShouldBeCollapsedDuringRefresh.Contains(group1.Name))
-                                _groupsThatShouldBeCollapsedDuringRefresh.Add(group1.Name);
+                            if (!_groupsThatShouldBeCollapsedDuringRefresh.Contains(group.Name))
+                                _groupsThatShouldBeCollapsedDuringRefresh.Add(group.Name);
 
 
-                            foreach (FlatCollectionViewItem item in list3)
+                            foreach (FlatCollectionViewItem item in descendants)
                             {
                                 CurrentList.Remove(item);
                             }
