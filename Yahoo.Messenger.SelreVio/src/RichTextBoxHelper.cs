@@ -174,7 +174,7 @@ namespace Yahoo.Messenger.SelreVio
                 }
                 // If we didn't reach the minimum line count, extrapolate the missing rows.
                 if (lines > 0 && lines < minLines)
-                    height *= minLines / (double)lines;
+                    height *= minLines / lines;
             }
 
             // If height is still zero, we couldn't calculate text.
@@ -211,7 +211,7 @@ namespace Yahoo.Messenger.SelreVio
                             animation.From = FVE.ActualHeight;
                         }
                     }
-                    storyboard.Completed += delegate(Object sender2, EventArgs e2)
+                    storyboard.Completed += delegate(Object sender, EventArgs e)
                     {
                             FinishAnimating(rtb, data, height, FVE);
                         };
