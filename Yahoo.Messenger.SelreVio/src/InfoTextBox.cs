@@ -68,7 +68,7 @@ namespace Yahoo.Messenger.SelreVio
 
             EventHandler eh = null;
             eh = new EventHandler(
-            delegate(object s1, EventArgs e1)
+            delegate(object sender, EventArgs args)
             {
                 // Unsubscribes and stops on the first tick so the timer fires only once; each
                 // mouse leave creates its own timer.
@@ -190,16 +190,14 @@ namespace Yahoo.Messenger.SelreVio
 
         private void RemoveCommand(ICommand oldCommand, ICommand newCommand)
         {
-            EventHandler handler = new EventHandler(CanExecuteChanged);
             // Removal works with a freshly created delegate because delegates to the same instance
             // method on the same object compare equal.
-            oldCommand.CanExecuteChanged -= handler;
+            oldCommand.CanExecuteChanged -= new EventHandler(CanExecuteChanged);
         }
 
         private void AddCommand(ICommand oldCommand, ICommand newCommand)
         {
-            EventHandler handler = new EventHandler(CanExecuteChanged);
-            canExecuteChangedHandler = handler;
+            canExecuteChangedHandler = new EventHandler(CanExecuteChanged);
             if (newCommand != null)
             {
                 newCommand.CanExecuteChanged += canExecuteChangedHandler;
@@ -276,7 +274,7 @@ namespace Yahoo.Messenger.SelreVio
         /// <summary>
         /// Identifies the Command dependency property.
         /// </summary>
-        public static readonly DependencyProperty CommandProperty = DependencyProperty.Register("Command", typeof(ICommand), typeof(InfoTextBox), new PropertyMetadata((ICommand)null, new PropertyChangedCallback(CommandChanged)));
+        public static readonly DependencyProperty CommandProperty = DependencyProperty.Register("Command", typeof(ICommand), typeof(InfoTextBox), new PropertyMetadata(null, new PropertyChangedCallback(CommandChanged)));
 
         /// <summary>
         /// Identifies the CommandTarget dependency property.
