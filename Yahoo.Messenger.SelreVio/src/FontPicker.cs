@@ -76,19 +76,19 @@ namespace Yahoo.Messenger.SelreVio
                 {
                     if (obj is ComboBox)
                     {
-                        ComboBox row = obj as ComboBox;
+                        ComboBox comboBox = obj as ComboBox;
                         if ((bool)args.NewValue)
                         {
-                            if (row.IsVisible)
+                            if (comboBox.IsVisible)
                             {
-                                FocusTextBoxAfterSelectionChanged_AddHandlers(row);
+                                FocusTextBoxAfterSelectionChanged_AddHandlers(comboBox);
                             }
-                            row.IsVisibleChanged += new DependencyPropertyChangedEventHandler(ComboBox_IsVisibleChanged);
+                            comboBox.IsVisibleChanged += new DependencyPropertyChangedEventHandler(ComboBox_IsVisibleChanged);
                         }
                         else
                         {
-                            FocusTextBoxAfterSelectionChanged_RemoveHandlers(row);
-                            row.IsVisibleChanged -= new DependencyPropertyChangedEventHandler(ComboBox_IsVisibleChanged);
+                            FocusTextBoxAfterSelectionChanged_RemoveHandlers(comboBox);
+                            comboBox.IsVisibleChanged -= new DependencyPropertyChangedEventHandler(ComboBox_IsVisibleChanged);
                         }
                     }
                 })
@@ -121,7 +121,7 @@ namespace Yahoo.Messenger.SelreVio
             if (cb != null)
             {
                 cb.SelectionChanged += new SelectionChangedEventHandler(ComboBox_SelectionChanged);
-                cb.DropDownClosed += new EventHandler(cb_DropDownClosed);
+                cb.DropDownClosed += new EventHandler(ComboBox_DropDownClosed);
             }
 
         }
@@ -131,7 +131,7 @@ namespace Yahoo.Messenger.SelreVio
             if (cb != null)
             {
                 cb.SelectionChanged -= new SelectionChangedEventHandler(ComboBox_SelectionChanged);
-                cb.DropDownClosed -= new EventHandler(cb_DropDownClosed);
+                cb.DropDownClosed -= new EventHandler(ComboBox_DropDownClosed);
             }
 
         }
@@ -153,7 +153,7 @@ namespace Yahoo.Messenger.SelreVio
         /// Double-clicking the combo-box popup will fire a double DropDownClosed event.
         /// Can't figure out a better way to do this.
         /// </summary>
-        static void cb_DropDownClosed(object sender, EventArgs e)
+        static void ComboBox_DropDownClosed(object sender, EventArgs e)
         {
             ComboBox cb = sender as ComboBox;
             // Define the Dispatcher Timer, and the Tick handler
@@ -162,14 +162,14 @@ namespace Yahoo.Messenger.SelreVio
             DispatcherTimer timer = new DispatcherTimer(DispatcherPriority.Normal);
             timer.Interval = TimeSpan.FromMilliseconds(250);
 
-            timer.Tick += (EventHandler)delegate(object s1, EventArgs e1)
+            timer.Tick += delegate(object tickSender, EventArgs tickArgs)
             {
                 timer.Stop();
                 timer = null;
                 cb.SelectionChanged -= eh;
             };
 
-            eh = (SelectionChangedEventHandler)delegate(object s2, SelectionChangedEventArgs e2)
+            eh = delegate(object selectionSender, SelectionChangedEventArgs selectionArgs)
             {
                 timer.Stop();
                 timer = null;
@@ -303,8 +303,8 @@ namespace Yahoo.Messenger.SelreVio
                 typeof(RichTextBox), typeof(FontPicker),
                 new UIPropertyMetadata(null, (DependencyObject obj, DependencyPropertyChangedEventArgs args) =>
                 {
-                    FontPicker cb = obj as FontPicker;
-                    cb.AssignHandlers(args.OldValue as RichTextBox, args.NewValue as RichTextBox);
+                    FontPicker picker = obj as FontPicker;
+                    picker.AssignHandlers(args.OldValue as RichTextBox, args.NewValue as RichTextBox);
                 })
             );
 
