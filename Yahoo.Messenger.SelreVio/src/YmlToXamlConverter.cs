@@ -22,9 +22,9 @@ namespace Yahoo.Messenger.SelreVio
         protected const string PATTERN_SHORTHAND_START = "\x1B[";
         protected static string _pattern = string.Empty;
         private static FontFamily _defaultFontFamily = new FontFamily("Arial");
-        private static double _defaultFontSize = (10.0 / 0.75);
-        private static double _minFontSize = (6.0 / 0.75);
-        private static double _maxFontSize = (32.0 / 0.75);
+        private static double _defaultFontSize = (10.0 / SIZE_TO_POINTS);
+        private static double _minFontSize = (6.0 / SIZE_TO_POINTS);
+        private static double _maxFontSize = (32.0 / SIZE_TO_POINTS);
         private static Dictionary<string, Brush> _idToColorMap = null;
         private static Dictionary<Brush, string> _colorToIdMap = null;
         private const double SIZE_TO_POINTS = 0.75;
@@ -190,8 +190,8 @@ namespace Yahoo.Messenger.SelreVio
                     //Adjust paragraphs to simulate a list appearance.
                     if (li.Blocks.FirstBlock is Paragraph)
                     {
-                        Paragraph p1 = li.Blocks.FirstBlock as Paragraph;
-                        p1.Inlines.InsertBefore(p1.Inlines.FirstInline, new Run("- "));
+                        Paragraph firstParagraph = li.Blocks.FirstBlock as Paragraph;
+                        firstParagraph.Inlines.InsertBefore(firstParagraph.Inlines.FirstInline, new Run("- "));
                     }
 
                     MoveBlocks(li.Blocks, newSection.Blocks);
@@ -227,8 +227,8 @@ namespace Yahoo.Messenger.SelreVio
                 return;
             }
 
-            TextRange tr2 = new TextRange(b.ContentStart, b.ContentEnd);
-            if (tr2.Text == string.Empty &&
+            TextRange range = new TextRange(b.ContentStart, b.ContentEnd);
+            if (range.Text == string.Empty &&
                 b.SiblingBlocks != null) b.SiblingBlocks.Remove(b);
         }
 
@@ -519,7 +519,7 @@ namespace Yahoo.Messenger.SelreVio
                                     break;
                                 #endregion
 
-                                #region special case #~if we see a sting of the form #hhhhhh~
+                                #region special case #~if we see a string of the form #hhhhhh~
                                 case HEXCOLOR_TAG:
                                     if (isClosingTag) brush = DefaultForeground;
                                     else brush = _getBrushFromString(rawToken);
