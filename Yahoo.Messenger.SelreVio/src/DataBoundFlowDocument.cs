@@ -107,7 +107,7 @@ namespace Yahoo.Messenger.SelreVio
                    "DataSource",
                    typeof(object),
                    typeof(DataBoundFlowDocument),
-                   new UIPropertyMetadata((object)null, (obj, args) =>
+                   new UIPropertyMetadata(null, (obj, args) =>
                 {
                     DataBoundFlowDocument doc = obj as DataBoundFlowDocument;
                     if (args.OldValue is INotifyCollectionChanged)
@@ -136,7 +136,7 @@ namespace Yahoo.Messenger.SelreVio
                 "ItemConverter", 
                 typeof(IValueConverter), 
                 typeof(DataBoundFlowDocument), 
-                new UIPropertyMetadata((object)null, (obj, args) =>
+                new UIPropertyMetadata(null, (obj, args) =>
                 {
                     ((DataBoundFlowDocument)obj).Reset();                   
                 }));
@@ -151,7 +151,7 @@ namespace Yahoo.Messenger.SelreVio
                 "ItemConverterParameter",
                 typeof(object),
                 typeof(DataBoundFlowDocument),
-                new UIPropertyMetadata((object)null, (obj, args) =>
+                new UIPropertyMetadata(null, (obj, args) =>
                     {
                         ((DataBoundFlowDocument)obj).Reset();
                     }));

@@ -23,7 +23,7 @@ namespace Yahoo.Messenger.SelreVio
             {
                 if( tl is IKeyFrameAnimation && tl is AnimationTimeline )
                 {
-                    string targetName = Storyboard.GetTargetName( (DependencyObject)tl );
+                    string targetName = Storyboard.GetTargetName( tl );
                     FrameworkElement target = WpfUtils.GetVisualChildByName( obj, targetName ) as FrameworkElement;
 
                     // we only update those targets that are in the visual tree
