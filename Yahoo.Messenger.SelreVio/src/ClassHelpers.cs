@@ -287,8 +287,7 @@ namespace Yahoo.Messenger.SelreVio
                     {
                         // CreateInstanceAndUnwrap loads the assembly by its display name into the
                         // current app domain and runs the type's public parameterless constructor.
-                        object oh = AppDomain.CurrentDomain.CreateInstanceAndUnwrap(AssemblyName, TypeName);
-                        _iymskin = oh as IYmSkin;
+                        _iymskin = AppDomain.CurrentDomain.CreateInstanceAndUnwrap(AssemblyName, TypeName) as IYmSkin;
                         // n.b. -- resource may well be null....
                         if (_iymskin.Resources != null)
                             Application.Current.Resources.MergedDictionaries.Add(_iymskin.Resources);

@@ -55,8 +55,7 @@ namespace Yahoo.Messenger.SelreVio
             {
                 if (Size != null)
                 {
-                    double deviceIndependentSize = (double)(new FontSizeConverter().ConvertFromString(string.Format(NumberFormatInfo.InvariantInfo, "{0}pt", Size.Value)));
-                    return deviceIndependentSize;
+                    return (double)(new FontSizeConverter().ConvertFromString(string.Format(NumberFormatInfo.InvariantInfo, "{0}pt", Size.Value)));
                 }
                 return null;
             }
