@@ -2025,7 +2025,7 @@ namespace Yahoo.Messenger.Skins
 			}
 		}
 
-		#region Report_Sccues...
+		#region report abuse/spam handlers
 
         /// <summary>
         /// The parameter text (a user id) is escaped with Uri.EscapeDataString and placed at {0} of
@@ -2109,7 +2109,7 @@ namespace Yahoo.Messenger.Skins
 			}
 		}
 
-		#endregion Report_Passues...
+		#endregion report abuse/spam handlers
 		
 		#region window command handlers
 

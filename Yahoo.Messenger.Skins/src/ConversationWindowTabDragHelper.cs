@@ -95,7 +95,7 @@ namespace Yahoo.Messenger.Skins
         }
 
 
-        #region IsDraggableTabControl DependencyPropery
+        #region IsDraggableTabControl DependencyProperty
         // IsDraggableTabControl Property
         public static readonly DependencyProperty IsDraggableTabControlProperty = DependencyProperty.RegisterAttached(
             "IsDraggableTabControl", typeof(bool), typeof(ConversationWindowTabDragHelper), 

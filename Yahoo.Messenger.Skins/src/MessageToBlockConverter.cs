@@ -19,7 +19,7 @@ namespace Yahoo.Messenger.Skins
 {
     public class MessageToBlockConverter : System.Windows.Data.IValueConverter
     {
-        #region Constraction
+        #region Properties
 
         /// <summary>
         /// Each brush defaults to black and can be replaced where the converter is declared.
