@@ -281,7 +281,7 @@ namespace Yahoo.Messenger.Skins
 			// add in bindings for instance commands (as opposed to the class bindings defined statically above)
 			AddInstanceBindings();
 
-			((YMAOManaged.YahooBuddyNetwork)SessionManager.Current).AddedToIgnoreList += new EventHandler<YMAOManaged.AddedToIgnoreListArgs>(Current_AddedToIgnoreList);
+			SessionManager.Current.AddedToIgnoreList += new EventHandler<YMAOManaged.AddedToIgnoreListArgs>(Current_AddedToIgnoreList);
 		}
 
 		/// <summary>
@@ -653,7 +653,7 @@ namespace Yahoo.Messenger.Skins
 					_startingPoint.Y = last.Top + 20;
 				}
 			}
-			((YMAOManaged.YahooBuddyNetwork)SessionManager.Current).AddedToIgnoreList -= new EventHandler<YMAOManaged.AddedToIgnoreListArgs>(Current_AddedToIgnoreList);
+			SessionManager.Current.AddedToIgnoreList -= new EventHandler<YMAOManaged.AddedToIgnoreListArgs>(Current_AddedToIgnoreList);
 
 		    //autoclear openpopup flag
 			object objectOverlappedWindow = FindName("displayPopup");
@@ -1257,12 +1257,12 @@ namespace Yahoo.Messenger.Skins
 					if (_isFullScreenMode)
 					{
 						WindowState = WindowState.Maximized;
-						fullScreenView = (DependencyObject)SharedWPF.WpfUtils.GetVisualChildByName(this, "fullScreenView");
+						fullScreenView = SharedWPF.WpfUtils.GetVisualChildByName(this, "fullScreenView");
 					}
 					else
 					{
 						WindowState = WindowState.Normal;
-						fullScreenView = (DependencyObject)SharedWPF.WpfUtils.GetVisualChildByName(this, "normalView");
+						fullScreenView = SharedWPF.WpfUtils.GetVisualChildByName(this, "normalView");
 					}
 
 					if (fullScreenView != null)
@@ -2021,7 +2021,7 @@ namespace Yahoo.Messenger.Skins
 			DiabloUser user = e.Parameter as DiabloUser;
 			if (user != null)
 			{
-				((YMAOManaged.YahooBuddyNetwork)SessionManager.Current).addToIgnoreList(user.BaseUser as YMAOManaged.YahooUser);
+				SessionManager.Current.addToIgnoreList(user.BaseUser as YMAOManaged.YahooUser);
 			}
 		}
 

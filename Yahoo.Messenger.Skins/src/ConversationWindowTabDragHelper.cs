@@ -105,9 +105,9 @@ namespace Yahoo.Messenger.Skins
                 // control, the new one is ignored and gets no Loaded hook. If the control isn't
                 // inside a ConversationWindow yet, Window.GetWindow gives null and nothing is
                 // registered. Setting false tears down through UnhookTabControl.
-                if ((obj as DependencyObject) is TabControl)
+                if (obj is TabControl)
                 {
-                    TabControl tabControl = (obj as DependencyObject) as TabControl;
+                    TabControl tabControl = obj as TabControl;
                     if ((bool)args.NewValue)
                     {
                         ConversationWindow convoWind = Window.GetWindow(tabControl) as ConversationWindow;

@@ -145,7 +145,7 @@ namespace Yahoo.Messenger.Skins
             // The cursor position is read in screen coordinates and converted into canvas
             // coordinates to test whether the drop landed inside the canvas.
             Win32.GetCursorPos(out pt);
-            Point ptPanel = canvas.PointFromScreen(new Point((double)pt.X, (double)pt.Y));
+            Point ptPanel = canvas.PointFromScreen(new Point(pt.X, pt.Y));
             Rect rcPanel = new Rect(0.0, 0.0, canvas.ActualWidth, canvas.ActualHeight);
             if (rcPanel.Contains(ptPanel))
             {
