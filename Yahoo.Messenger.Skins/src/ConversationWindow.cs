@@ -1532,14 +1532,14 @@ namespace Yahoo.Messenger.Skins
 									// itself and starts a one-second timer. The timer stops and
 									// unhooks itself on its first tick and plays the "out"
 									// storyboard, so each message animates once.
-									handler = delegate(System.Object s2, System.EventArgs e2)
+									handler = delegate(System.Object completedSender, System.EventArgs completedArgs)
 									{
 										sbIn.Completed -= handler;
 
 										DispatcherTimer t = new DispatcherTimer(DispatcherPriority.Normal);
 										t.Interval = TimeSpan.FromSeconds(1);
 										EventHandler tick = null;
-										tick = delegate(System.Object s3, System.EventArgs e3)
+										tick = delegate(System.Object tickSender, System.EventArgs tickArgs)
 										{
 											t.Stop();
 											t.Tick -= tick;
@@ -1557,7 +1557,7 @@ namespace Yahoo.Messenger.Skins
 									if (lastEmoticonElement.IsLoaded == false)
 									{
 										RoutedEventHandler loadedHandler = null;
-										loadedHandler = delegate(object sl, RoutedEventArgs el)
+										loadedHandler = delegate(object loadedSender, RoutedEventArgs loadedArgs)
 										{
 											lastEmoticonElement.Loaded -= loadedHandler;
 											lastEmoticonElement.BeginStoryboard(sbIn);
@@ -2596,10 +2596,10 @@ namespace Yahoo.Messenger.Skins
 		/// </summary>
 		private void AppCommands_ShowMenu_Execute(object sender, ExecutedRoutedEventArgs e)
 		{
-			Button button1 = e.OriginalSource as Button;
-			if (button1 != null)
+			Button sourceButton = e.OriginalSource as Button;
+			if (sourceButton != null)
 			{
-				this.theMenuView.PlacementTarget = button1;
+				this.theMenuView.PlacementTarget = sourceButton;
 				this.theMenuView.Placement = PlacementMode.Bottom;
 				this.theMenuView.AutoClose = Yahoo.Messenger.SelreVio.PopupControl.AutoCloseMode.OnDeactivation;
 				if (this.theMenuView.IsOpen == true)

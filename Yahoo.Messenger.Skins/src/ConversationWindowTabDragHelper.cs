@@ -622,9 +622,9 @@ namespace Yahoo.Messenger.Skins
 
                     // Converts the screen cursor position into the tab's own coordinates so X can
                     // be compared with half the tab's width.
-                    Point pt2 = tabItem.PointFromScreen(pt);
+                    Point ptInTab = tabItem.PointFromScreen(pt);
 
-                    double offsetFromCenterX = pt2.X - tabItem.ActualWidth / 2;
+                    double offsetFromCenterX = ptInTab.X - tabItem.ActualWidth / 2;
 
                     // if offsetFromCenterX < -ITEM_THRESHOLD_OFFSET then we're dragging from right to left
                     // and if offsetFromCenterX > ITEM_THRESHOLD_OFFSET then we're dragging from left to right

@@ -174,10 +174,10 @@ namespace Yahoo.Messenger.Skins
             w.SizeToContent = SizeToContent.WidthAndHeight;
             w.ShowInTaskbar = false;
             // Keeps the floating window's visibility tied to this control's visibility.
-            DependencyPropertyChangedEventHandler isvis = delegate(object s, DependencyPropertyChangedEventArgs e1)
+            DependencyPropertyChangedEventHandler isvis = delegate(object s, DependencyPropertyChangedEventArgs visibilityArgs)
             {
                 if (null != w)
-                    if ((bool)e1.NewValue)
+                    if ((bool)visibilityArgs.NewValue)
                         w.Show();
                     else
                         w.Hide();
@@ -185,11 +185,11 @@ namespace Yahoo.Messenger.Skins
             IsVisibleChanged += isvis;
             // When the window goes away, the visibility link is dropped and the inset can be
             // dragged again.
-            w.Unloaded += delegate(object s, RoutedEventArgs e1) {
+            w.Unloaded += delegate(object s, RoutedEventArgs unloadedArgs) {
                 IsVisibleChanged -= isvis;
                 child.PreviewMouseLeftButtonDown += new MouseButtonEventHandler(Inset_PreviewMouseLeftButtonDown);
             };
-            w.MouseLeftButtonDown += delegate(object s, MouseButtonEventArgs e1)
+            w.MouseLeftButtonDown += delegate(object s, MouseButtonEventArgs mouseArgs)
             {
                 elem.Pause();
                 // DragMove returns only when the button is released, so the video is paused for
@@ -213,7 +213,7 @@ namespace Yahoo.Messenger.Skins
                     // The storyboard that TryFindResource returns can be the same object on every
                     // drop, so the handler detaches itself after one run.
                     EventHandler eh = null;
-                    eh = delegate(object s8, EventArgs e8)
+                    eh = delegate(object completedSender, EventArgs completedArgs)
                     {
                         sbs.Completed -= eh;
 
@@ -243,7 +243,7 @@ namespace Yahoo.Messenger.Skins
                         // snapshot stays on screen until the canvas has drawn the real inset.
                         DispatcherTimer timer = new DispatcherTimer(DispatcherPriority.Render);
                         timer.Interval = TimeSpan.FromMilliseconds(50);
-                        timer.Tick += delegate(object s9, EventArgs e9)
+                        timer.Tick += delegate(object tickSender, EventArgs tickArgs)
                         {
                             timer.Stop();
                             timer = null;
@@ -266,7 +266,7 @@ namespace Yahoo.Messenger.Skins
             w.Left = pt.X - dh.Offset.X;
             w.Top = pt.Y - dh.Offset.Y;
 
-            w.ContentRendered += delegate(object s10, EventArgs e10)
+            w.ContentRendered += delegate(object renderedSender, EventArgs renderedArgs)
             {
                 // Once the window has drawn, the optional EnlargeInset storyboard grows the inset.
                 Storyboard sbe = TryFindResource("EnlargeInset") as Storyboard;
