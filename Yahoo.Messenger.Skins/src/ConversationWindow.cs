@@ -954,7 +954,7 @@ namespace Yahoo.Messenger.Skins
 
 		/// <summary>
 		/// Returns the window for a conversation, or null when the conversation is null or no
-		/// window is found; both cases are traced as errors. With bMakeActive false, a visible
+		/// window is found; both cases are traced as errors. With bMakeActive false, a new
 		/// window is shown without taking focus: SkipActivation and app.IgnoreActivate make the
 		/// resulting activation be ignored. An inactive window gets its title updated and its
 		/// taskbar button flashed. With bMakeActive true, the window is restored, the
@@ -967,9 +967,9 @@ namespace Yahoo.Messenger.Skins
 
 			if (c != null)
 			{
-				bool bIsWindowVisible;
+				bool bIsNewWindow;
 
-				cw = AllWindows.GetConversationWindow(c, out bIsWindowVisible);
+				cw = AllWindows.GetConversationWindow(c, out bIsNewWindow);
 
 				if (cw != null)
 				{
@@ -978,7 +978,7 @@ namespace Yahoo.Messenger.Skins
 					ConversationInfo info = null;
 					if (bMakeActive == false)
 					{
-						if (bIsWindowVisible)
+						if (bIsNewWindow)
 						{
 							cw.SkipActivation = true;
 							app.IgnoreActivate = true;
@@ -1447,9 +1447,9 @@ namespace Yahoo.Messenger.Skins
 
 			if (c != null)
 			{
-				bool bIsWindowVisible;
+				bool bIsNewWindow;
 
-				cw = AllWindows.GetConversationWindow(c, out bIsWindowVisible);
+				cw = AllWindows.GetConversationWindow(c, out bIsNewWindow);
 
 				if (cw != null)
 				{
@@ -2035,12 +2035,12 @@ namespace Yahoo.Messenger.Skins
         private void ReportAbuse_Execute(object sender, ExecutedRoutedEventArgs e)
         {
             Console.WriteLine("got ReportAbuse_Execute from {0}", sender.ToString());
-            string userIdSpamMessage = "";
+            string userId = "";
             if (e.Parameter != null){
-                userIdSpamMessage = e.Parameter.ToString();  // member supplied in Yahoo User
-                userIdSpamMessage = System.Uri.EscapeDataString(userIdSpamMessage);
+                userId = e.Parameter.ToString();  // member supplied in Yahoo User
+                userId = System.Uri.EscapeDataString(userId);
             }
-            string oURL = string.Format(Yahoo.Messenger.SelreVio.Preferences.YUrlConfig.Instance.ReportAbuse, userIdSpamMessage);
+            string oURL = string.Format(Yahoo.Messenger.SelreVio.Preferences.YUrlConfig.Instance.ReportAbuse, userId);
             YmAppCommands.OpenUrl.Execute(oURL, this);
         }
 

@@ -45,9 +45,9 @@ namespace Yahoo.Messenger.Skins
                 {
                     // Static callback: it casts the owner and forwards the new RichTextBox to its
                     // fp, doing nothing if fp is not yet created.
-                    FontPick fp = (FontPick)obj;
-                    if(fp.fp != null)
-                        fp.fp.TextBox= (RichTextBox)args.NewValue;                    
+                    FontPick fontPick = (FontPick)obj;
+                    if(fontPick.fp != null)
+                        fontPick.fp.TextBox= (RichTextBox)args.NewValue;                    
                 })
 
         );
