@@ -521,7 +521,6 @@ namespace Yahoo.Messenger.Skins
 		{
 			UpdateWindowSizeBasedOnModes(false);
 
-			System.Windows.Interop.WindowInteropHelper helper = new System.Windows.Interop.WindowInteropHelper(this);
 			Topmost = false;
 		}
 
@@ -532,8 +531,7 @@ namespace Yahoo.Messenger.Skins
 		/// bound through a property path, the popup follows later tab changes on its own.
 		/// </summary>
 		public void Reset() {
-			object objectOverlappedWindow = FindName("displayPopup");
-			OverlappedWindow owController = objectOverlappedWindow as OverlappedWindow;
+			OverlappedWindow owController = FindName("displayPopup") as OverlappedWindow;
 			if (owController == null){
 				Console.WriteLine("OW is null");
 				return;
@@ -656,9 +654,8 @@ namespace Yahoo.Messenger.Skins
 			SessionManager.Current.AddedToIgnoreList -= new EventHandler<YMAOManaged.AddedToIgnoreListArgs>(Current_AddedToIgnoreList);
 
 		    //autoclear openpopup flag
-			object objectOverlappedWindow = FindName("displayPopup");
 			// Drops the popup's owner reference so the popup no longer points at this window.
-			OverlappedWindow owController = objectOverlappedWindow as OverlappedWindow;
+			OverlappedWindow owController = FindName("displayPopup") as OverlappedWindow;
 			if (owController == null){
 				Console.WriteLine("OW is null");
 			}else if (owController.Owner != null){
@@ -1682,8 +1679,7 @@ namespace Yahoo.Messenger.Skins
 			ConversationAreaControl cac = sender as ConversationAreaControl;
 			if (cac == null)
 				return null;
-			ConversationInfo info = (cac.DataContext as ConversationWindow).CurrentConversationInfo;
-			return info;
+			return (cac.DataContext as ConversationWindow).CurrentConversationInfo;
 		}
 
 		/// <summary>
@@ -1694,8 +1690,7 @@ namespace Yahoo.Messenger.Skins
 			ConversationAreaControl cac = sender as ConversationAreaControl;
 			if (cac == null)
 				return null;
-			Conversation c = (cac.DataContext as ConversationWindow).CurrentConversationInfo.SourceConversation;
-			return c;
+			return (cac.DataContext as ConversationWindow).CurrentConversationInfo.SourceConversation;
 		}
 
 		/// <summary>

@@ -113,8 +113,7 @@ namespace Yahoo.Messenger.Skins
                             container.Content = m;
                             // The InlineUIContainer inside a Paragraph lets the typing notice flow
                             // like text, while unrecognized messages get a whole BlockUIContainer.
-                            Inline inline = new InlineUIContainer(container);
-                            p.Inlines.Add(inline);
+                            p.Inlines.Add(new InlineUIContainer(container));
                         }
                         else // Unrecognized message.
                             result = new BlockUIContainer(new ContentPresenter() { HorizontalAlignment = HorizontalAlignment.Stretch, VerticalAlignment = VerticalAlignment.Top, Content = m });
