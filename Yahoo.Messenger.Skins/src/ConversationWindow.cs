@@ -2393,7 +2393,7 @@ namespace Yahoo.Messenger.Skins
 		{
 			CallCountdownTimeRemaining -= _callCountdownTimer.Interval;
 
-			if (CallCountdownTimeRemaining <= TimeSpan.FromSeconds(0))
+			if (CallCountdownTimeRemaining <= TimeSpan.Zero)
 			{
 				CallPC(_callCountdownConversationInfo);
 				StopCallCountdownTimer();
