@@ -495,7 +495,7 @@ namespace Yahoo.Messenger.Skins
 
 			// The WPF spell checker is configured to always be on, so since we're
 			// using different spell check configuration settings, we need to override
-			// the default always on setting and then we're back in bostn->etermined
+			// the default always on setting and then we're back in
 			// control of when the thing can be on and when it gets turned off.
 
 			// because the yml langauge we use allows for control
