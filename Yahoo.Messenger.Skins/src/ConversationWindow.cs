@@ -97,11 +97,11 @@ namespace Yahoo.Messenger.Skins
 		/// </summary>
 		private struct ConversationWindowModeIdentity
 		{
-			public ConversationWindowModeIdentity(ConversationWindowModes i, ConversationWindowModes e, Size s)
+			public ConversationWindowModeIdentity(ConversationWindowModes include, ConversationWindowModes exclude, Size size)
 			{
-				IncludeModes = i;
-				ExcludeModes = e;
-				Size = s;
+				IncludeModes = include;
+				ExcludeModes = exclude;
+				Size = size;
 			}
 
 			public ConversationWindowModes IncludeModes;
@@ -1750,10 +1750,10 @@ namespace Yahoo.Messenger.Skins
 			if (info == null)
 				return;
 
-			bool b = !string.IsNullOrEmpty((string)e.Parameter);
+			bool bSearchMode = !string.IsNullOrEmpty((string)e.Parameter);
 			if (!info.IsShareSearchMode)
 			{
-				if (b && Application.Current.Properties.Contains("SearchManager"))
+				if (bSearchMode && Application.Current.Properties.Contains("SearchManager"))
 				{
 					SearchManager sm = Application.Current.Properties["SearchManager"] as SearchManager;
 					if (sm.HasResults == false)
@@ -1763,7 +1763,7 @@ namespace Yahoo.Messenger.Skins
 					}
 				}
 			}
-			info.IsShareSearchMode = b;
+			info.IsShareSearchMode = bSearchMode;
 		}
 
 		/// <summary>
