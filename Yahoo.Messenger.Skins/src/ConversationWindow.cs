@@ -97,11 +97,11 @@ namespace Yahoo.Messenger.Skins
 		/// </summary>
 		private struct ConversationWindowModeIdentity
 		{
-			public ConversationWindowModeIdentity(ConversationWindowModes i, ConversationWindowModes e, Size s)
+			public ConversationWindowModeIdentity(ConversationWindowModes include, ConversationWindowModes exclude, Size size)
 			{
-				IncludeModes = i;
-				ExcludeModes = e;
-				Size = s;
+				IncludeModes = include;
+				ExcludeModes = exclude;
+				Size = size;
 			}
 
 			public ConversationWindowModes IncludeModes;
@@ -281,7 +281,7 @@ namespace Yahoo.Messenger.Skins
 			// add in bindings for instance commands (as opposed to the class bindings defined statically above)
 			AddInstanceBindings();
 
-			((YMAOManaged.YahooBuddyNetwork)SessionManager.Current).AddedToIgnoreList += new EventHandler<YMAOManaged.AddedToIgnoreListArgs>(Current_AddedToIgnoreList);
+			SessionManager.Current.AddedToIgnoreList += new EventHandler<YMAOManaged.AddedToIgnoreListArgs>(Current_AddedToIgnoreList);
 		}
 
 		/// <summary>
@@ -495,7 +495,7 @@ namespace Yahoo.Messenger.Skins
 
 			// The WPF spell checker is configured to always be on, so since we're
 			// using different spell check configuration settings, we need to override
-			// the default always on setting and then we're back in bostn->etermined
+			// the default always on setting and then we're back in
 			// control of when the thing can be on and when it gets turned off.
 
 			// because the yml langauge we use allows for control
@@ -521,7 +521,6 @@ namespace Yahoo.Messenger.Skins
 		{
 			UpdateWindowSizeBasedOnModes(false);
 
-			System.Windows.Interop.WindowInteropHelper helper = new System.Windows.Interop.WindowInteropHelper(this);
 			Topmost = false;
 		}
 
@@ -532,8 +531,7 @@ namespace Yahoo.Messenger.Skins
 		/// bound through a property path, the popup follows later tab changes on its own.
 		/// </summary>
 		public void Reset() {
-			object objectOverlappedWindow = FindName("displayPopup");
-			OverlappedWindow owController = objectOverlappedWindow as OverlappedWindow;
+			OverlappedWindow owController = FindName("displayPopup") as OverlappedWindow;
 			if (owController == null){
 				Console.WriteLine("OW is null");
 				return;
@@ -653,12 +651,11 @@ namespace Yahoo.Messenger.Skins
 					_startingPoint.Y = last.Top + 20;
 				}
 			}
-			((YMAOManaged.YahooBuddyNetwork)SessionManager.Current).AddedToIgnoreList -= new EventHandler<YMAOManaged.AddedToIgnoreListArgs>(Current_AddedToIgnoreList);
+			SessionManager.Current.AddedToIgnoreList -= new EventHandler<YMAOManaged.AddedToIgnoreListArgs>(Current_AddedToIgnoreList);
 
 		    //autoclear openpopup flag
-			object objectOverlappedWindow = FindName("displayPopup");
 			// Drops the popup's owner reference so the popup no longer points at this window.
-			OverlappedWindow owController = objectOverlappedWindow as OverlappedWindow;
+			OverlappedWindow owController = FindName("displayPopup") as OverlappedWindow;
 			if (owController == null){
 				Console.WriteLine("OW is null");
 			}else if (owController.Owner != null){
@@ -954,7 +951,7 @@ namespace Yahoo.Messenger.Skins
 
 		/// <summary>
 		/// Returns the window for a conversation, or null when the conversation is null or no
-		/// window is found; both cases are traced as errors. With bMakeActive false, a visible
+		/// window is found; both cases are traced as errors. With bMakeActive false, a new
 		/// window is shown without taking focus: SkipActivation and app.IgnoreActivate make the
 		/// resulting activation be ignored. An inactive window gets its title updated and its
 		/// taskbar button flashed. With bMakeActive true, the window is restored, the
@@ -967,9 +964,9 @@ namespace Yahoo.Messenger.Skins
 
 			if (c != null)
 			{
-				bool bIsWindowVisible;
+				bool bIsNewWindow;
 
-				cw = AllWindows.GetConversationWindow(c, out bIsWindowVisible);
+				cw = AllWindows.GetConversationWindow(c, out bIsNewWindow);
 
 				if (cw != null)
 				{
@@ -978,7 +975,7 @@ namespace Yahoo.Messenger.Skins
 					ConversationInfo info = null;
 					if (bMakeActive == false)
 					{
-						if (bIsWindowVisible)
+						if (bIsNewWindow)
 						{
 							cw.SkipActivation = true;
 							app.IgnoreActivate = true;
@@ -1257,12 +1254,12 @@ namespace Yahoo.Messenger.Skins
 					if (_isFullScreenMode)
 					{
 						WindowState = WindowState.Maximized;
-						fullScreenView = (DependencyObject)SharedWPF.WpfUtils.GetVisualChildByName(this, "fullScreenView");
+						fullScreenView = SharedWPF.WpfUtils.GetVisualChildByName(this, "fullScreenView");
 					}
 					else
 					{
 						WindowState = WindowState.Normal;
-						fullScreenView = (DependencyObject)SharedWPF.WpfUtils.GetVisualChildByName(this, "normalView");
+						fullScreenView = SharedWPF.WpfUtils.GetVisualChildByName(this, "normalView");
 					}
 
 					if (fullScreenView != null)
@@ -1447,9 +1444,9 @@ namespace Yahoo.Messenger.Skins
 
 			if (c != null)
 			{
-				bool bIsWindowVisible;
+				bool bIsNewWindow;
 
-				cw = AllWindows.GetConversationWindow(c, out bIsWindowVisible);
+				cw = AllWindows.GetConversationWindow(c, out bIsNewWindow);
 
 				if (cw != null)
 				{
@@ -1532,14 +1529,14 @@ namespace Yahoo.Messenger.Skins
 									// itself and starts a one-second timer. The timer stops and
 									// unhooks itself on its first tick and plays the "out"
 									// storyboard, so each message animates once.
-									handler = delegate(System.Object s2, System.EventArgs e2)
+									handler = delegate(System.Object completedSender, System.EventArgs completedArgs)
 									{
 										sbIn.Completed -= handler;
 
 										DispatcherTimer t = new DispatcherTimer(DispatcherPriority.Normal);
 										t.Interval = TimeSpan.FromSeconds(1);
 										EventHandler tick = null;
-										tick = delegate(System.Object s3, System.EventArgs e3)
+										tick = delegate(System.Object tickSender, System.EventArgs tickArgs)
 										{
 											t.Stop();
 											t.Tick -= tick;
@@ -1557,7 +1554,7 @@ namespace Yahoo.Messenger.Skins
 									if (lastEmoticonElement.IsLoaded == false)
 									{
 										RoutedEventHandler loadedHandler = null;
-										loadedHandler = delegate(object sl, RoutedEventArgs el)
+										loadedHandler = delegate(object loadedSender, RoutedEventArgs loadedArgs)
 										{
 											lastEmoticonElement.Loaded -= loadedHandler;
 											lastEmoticonElement.BeginStoryboard(sbIn);
@@ -1682,8 +1679,7 @@ namespace Yahoo.Messenger.Skins
 			ConversationAreaControl cac = sender as ConversationAreaControl;
 			if (cac == null)
 				return null;
-			ConversationInfo info = (cac.DataContext as ConversationWindow).CurrentConversationInfo;
-			return info;
+			return (cac.DataContext as ConversationWindow).CurrentConversationInfo;
 		}
 
 		/// <summary>
@@ -1694,8 +1690,7 @@ namespace Yahoo.Messenger.Skins
 			ConversationAreaControl cac = sender as ConversationAreaControl;
 			if (cac == null)
 				return null;
-			Conversation c = (cac.DataContext as ConversationWindow).CurrentConversationInfo.SourceConversation;
-			return c;
+			return (cac.DataContext as ConversationWindow).CurrentConversationInfo.SourceConversation;
 		}
 
 		/// <summary>
@@ -1755,10 +1750,10 @@ namespace Yahoo.Messenger.Skins
 			if (info == null)
 				return;
 
-			bool b = !string.IsNullOrEmpty((string)e.Parameter);
+			bool bSearchMode = !string.IsNullOrEmpty((string)e.Parameter);
 			if (!info.IsShareSearchMode)
 			{
-				if (b && Application.Current.Properties.Contains("SearchManager"))
+				if (bSearchMode && Application.Current.Properties.Contains("SearchManager"))
 				{
 					SearchManager sm = Application.Current.Properties["SearchManager"] as SearchManager;
 					if (sm.HasResults == false)
@@ -1768,7 +1763,7 @@ namespace Yahoo.Messenger.Skins
 					}
 				}
 			}
-			info.IsShareSearchMode = b;
+			info.IsShareSearchMode = bSearchMode;
 		}
 
 		/// <summary>
@@ -2021,11 +2016,11 @@ namespace Yahoo.Messenger.Skins
 			DiabloUser user = e.Parameter as DiabloUser;
 			if (user != null)
 			{
-				((YMAOManaged.YahooBuddyNetwork)SessionManager.Current).addToIgnoreList(user.BaseUser as YMAOManaged.YahooUser);
+				SessionManager.Current.addToIgnoreList(user.BaseUser as YMAOManaged.YahooUser);
 			}
 		}
 
-		#region Report_Sccues...
+		#region report abuse/spam handlers
 
         /// <summary>
         /// The parameter text (a user id) is escaped with Uri.EscapeDataString and placed at {0} of
@@ -2035,12 +2030,12 @@ namespace Yahoo.Messenger.Skins
         private void ReportAbuse_Execute(object sender, ExecutedRoutedEventArgs e)
         {
             Console.WriteLine("got ReportAbuse_Execute from {0}", sender.ToString());
-            string userIdSpamMessage = "";
+            string userId = "";
             if (e.Parameter != null){
-                userIdSpamMessage = e.Parameter.ToString();  // member supplied in Yahoo User
-                userIdSpamMessage = System.Uri.EscapeDataString(userIdSpamMessage);
+                userId = e.Parameter.ToString();  // member supplied in Yahoo User
+                userId = System.Uri.EscapeDataString(userId);
             }
-            string oURL = string.Format(Yahoo.Messenger.SelreVio.Preferences.YUrlConfig.Instance.ReportAbuse, userIdSpamMessage);
+            string oURL = string.Format(Yahoo.Messenger.SelreVio.Preferences.YUrlConfig.Instance.ReportAbuse, userId);
             YmAppCommands.OpenUrl.Execute(oURL, this);
         }
 
@@ -2109,7 +2104,7 @@ namespace Yahoo.Messenger.Skins
 			}
 		}
 
-		#endregion Report_Passues...
+		#endregion report abuse/spam handlers
 		
 		#region window command handlers
 
@@ -2398,7 +2393,7 @@ namespace Yahoo.Messenger.Skins
 		{
 			CallCountdownTimeRemaining -= _callCountdownTimer.Interval;
 
-			if (CallCountdownTimeRemaining <= TimeSpan.FromSeconds(0))
+			if (CallCountdownTimeRemaining <= TimeSpan.Zero)
 			{
 				CallPC(_callCountdownConversationInfo);
 				StopCallCountdownTimer();
@@ -2596,10 +2591,10 @@ namespace Yahoo.Messenger.Skins
 		/// </summary>
 		private void AppCommands_ShowMenu_Execute(object sender, ExecutedRoutedEventArgs e)
 		{
-			Button button1 = e.OriginalSource as Button;
-			if (button1 != null)
+			Button sourceButton = e.OriginalSource as Button;
+			if (sourceButton != null)
 			{
-				this.theMenuView.PlacementTarget = button1;
+				this.theMenuView.PlacementTarget = sourceButton;
 				this.theMenuView.Placement = PlacementMode.Bottom;
 				this.theMenuView.AutoClose = Yahoo.Messenger.SelreVio.PopupControl.AutoCloseMode.OnDeactivation;
 				if (this.theMenuView.IsOpen == true)

@@ -95,7 +95,7 @@ namespace Yahoo.Messenger.Skins
         }
 
 
-        #region IsDraggableTabControl DependencyPropery
+        #region IsDraggableTabControl DependencyProperty
         // IsDraggableTabControl Property
         public static readonly DependencyProperty IsDraggableTabControlProperty = DependencyProperty.RegisterAttached(
             "IsDraggableTabControl", typeof(bool), typeof(ConversationWindowTabDragHelper), 
@@ -105,9 +105,9 @@ namespace Yahoo.Messenger.Skins
                 // control, the new one is ignored and gets no Loaded hook. If the control isn't
                 // inside a ConversationWindow yet, Window.GetWindow gives null and nothing is
                 // registered. Setting false tears down through UnhookTabControl.
-                if ((obj as DependencyObject) is TabControl)
+                if (obj is TabControl)
                 {
-                    TabControl tabControl = (obj as DependencyObject) as TabControl;
+                    TabControl tabControl = obj as TabControl;
                     if ((bool)args.NewValue)
                     {
                         ConversationWindow convoWind = Window.GetWindow(tabControl) as ConversationWindow;
@@ -622,9 +622,9 @@ namespace Yahoo.Messenger.Skins
 
                     // Converts the screen cursor position into the tab's own coordinates so X can
                     // be compared with half the tab's width.
-                    Point pt2 = tabItem.PointFromScreen(pt);
+                    Point ptInTab = tabItem.PointFromScreen(pt);
 
-                    double offsetFromCenterX = pt2.X - tabItem.ActualWidth / 2;
+                    double offsetFromCenterX = ptInTab.X - tabItem.ActualWidth / 2;
 
                     // if offsetFromCenterX < -ITEM_THRESHOLD_OFFSET then we're dragging from right to left
                     // and if offsetFromCenterX > ITEM_THRESHOLD_OFFSET then we're dragging from left to right
