@@ -42,9 +42,7 @@ namespace Yahoo.Messenger.SelreVio
             LogonInProgress,
             LogoffInProgress,
             LoggedOff,
-            LoggedOn,
-            Standard = LoggedOn,    // signed in, the user's data is loaded (002 status menu)
-            Custom = LoggedOff      // signed out, conversations show the logged-off notice (003)
+            LoggedOn
         }
 
         private SessionManager.LoginMode _loginMode = LoginMode.LoggedOff;

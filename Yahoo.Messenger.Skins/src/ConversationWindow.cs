@@ -1151,7 +1151,7 @@ namespace Yahoo.Messenger.Skins
 								managerLoggedOffMessage.WeakMessageCollection = conv.Messages;
 								conv.Messages.Add(managerLoggedOffMessage);
 							}
-							managerLoggedOffMessage.IsVisible = SessionManager.Current.Mode == SessionManager.LoginMode.Custom;
+							managerLoggedOffMessage.IsVisible = SessionManager.Current.Mode == SessionManager.LoginMode.LoggedOff;
 							managerLoggedOffMessage.IsHistorical = false;
 							managerLoggedOffMessage.TimeStamp = System.DateTime.Now;
 

@@ -286,7 +286,7 @@ namespace Yahoo.Messenger.StatusMenuControl
             _customCVS = TryFindResource("CustomStatusMessagesCVS") as CollectionViewSource;
 
             // in other login modes the messages are loaded once the user has logged on
-            if (SessionManager.Current.Mode == SessionManager.LoginMode.Standard)
+            if (SessionManager.Current.Mode == SessionManager.LoginMode.LoggedOn)
                 LoadCustomStatusMessages();
 
             // listen here since it seems possible for the collections to be cleared
