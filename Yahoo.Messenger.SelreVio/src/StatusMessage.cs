@@ -75,79 +75,79 @@ namespace Yahoo.Messenger.SelreVio
             //Available
             //
             loadedString = WpfUtils.loadStringFromResourceDictionary(skinDictionary, "AvailableMessage", "Available");
-            _statusMessageTextDictionary.Add((YMAOManaged.UserAwayStatus)YMAOManaged.UserAwayStatus.AVAILABLE, loadedString);
+            _statusMessageTextDictionary.Add(YMAOManaged.UserAwayStatus.AVAILABLE, loadedString);
             _textToStatusMessageDictionary.Add(loadedString, YMAOManaged.UserAwayStatus.AVAILABLE);
             //
             //Offline
             //
             loadedString = WpfUtils.loadStringFromResourceDictionary(skinDictionary, "OfflineMessage", "Offline");
-            _statusMessageTextDictionary.Add((YMAOManaged.UserAwayStatus)YMAOManaged.UserAwayStatus.OFFLINE, loadedString);
+            _statusMessageTextDictionary.Add(YMAOManaged.UserAwayStatus.OFFLINE, loadedString);
             _textToStatusMessageDictionary.Add(loadedString, YMAOManaged.UserAwayStatus.OFFLINE);
             //
             //Invisible
             //
             loadedString = WpfUtils.loadStringFromResourceDictionary(skinDictionary, "InvisibleMessage", "Invisible");
-            _statusMessageTextDictionary.Add((YMAOManaged.UserAwayStatus)YMAOManaged.UserAwayStatus.INVISIBLE, loadedString);
+            _statusMessageTextDictionary.Add(YMAOManaged.UserAwayStatus.INVISIBLE, loadedString);
             _textToStatusMessageDictionary.Add(loadedString, YMAOManaged.UserAwayStatus.INVISIBLE);
             //
             //BRB
             //
             loadedString = WpfUtils.loadStringFromResourceDictionary(skinDictionary, "BeRightBackMessage", "Be Right Back");
-            _statusMessageTextDictionary.Add((YMAOManaged.UserAwayStatus)YMAOManaged.UserAwayStatus.BRB, loadedString);
+            _statusMessageTextDictionary.Add(YMAOManaged.UserAwayStatus.BRB, loadedString);
             _textToStatusMessageDictionary.Add(loadedString, YMAOManaged.UserAwayStatus.BRB);
             //
             //Busy
             //
             loadedString = WpfUtils.loadStringFromResourceDictionary(skinDictionary, "BusyMessage", "Busy");
-            _statusMessageTextDictionary.Add((YMAOManaged.UserAwayStatus)YMAOManaged.UserAwayStatus.BUSY, loadedString);
+            _statusMessageTextDictionary.Add(YMAOManaged.UserAwayStatus.BUSY, loadedString);
             _textToStatusMessageDictionary.Add(loadedString, YMAOManaged.UserAwayStatus.BUSY);
             //
             //Not At Home
             //
             loadedString = WpfUtils.loadStringFromResourceDictionary(skinDictionary, "NotAtHomeMessage", "Not At Home");
-            _statusMessageTextDictionary.Add((YMAOManaged.UserAwayStatus)YMAOManaged.UserAwayStatus.NOTATHOME, loadedString);
+            _statusMessageTextDictionary.Add(YMAOManaged.UserAwayStatus.NOTATHOME, loadedString);
             _textToStatusMessageDictionary.Add(loadedString, YMAOManaged.UserAwayStatus.NOTATHOME);
             //
             //Not At My Desk
             //
             loadedString = WpfUtils.loadStringFromResourceDictionary(skinDictionary, "NotAtMyDeskMessage", "Not At My Desk");
-            _statusMessageTextDictionary.Add((YMAOManaged.UserAwayStatus)YMAOManaged.UserAwayStatus.NOTATDESK, loadedString);
+            _statusMessageTextDictionary.Add(YMAOManaged.UserAwayStatus.NOTATDESK, loadedString);
             _textToStatusMessageDictionary.Add(loadedString, YMAOManaged.UserAwayStatus.NOTATDESK);
             //
             //Not in the office
             //
             loadedString = WpfUtils.loadStringFromResourceDictionary(skinDictionary, "NotInTheOfficeMessage", "Not In The Office");
-            _statusMessageTextDictionary.Add((YMAOManaged.UserAwayStatus)YMAOManaged.UserAwayStatus.NOTINOFFICE, loadedString);
+            _statusMessageTextDictionary.Add(YMAOManaged.UserAwayStatus.NOTINOFFICE, loadedString);
             _textToStatusMessageDictionary.Add(loadedString, YMAOManaged.UserAwayStatus.NOTINOFFICE);
             //
             //On the Phone
             //
             loadedString = WpfUtils.loadStringFromResourceDictionary(skinDictionary, "OnThePhoneMessage", "On The Phone");
-            _statusMessageTextDictionary.Add((YMAOManaged.UserAwayStatus)YMAOManaged.UserAwayStatus.ONPHONE, loadedString);
+            _statusMessageTextDictionary.Add(YMAOManaged.UserAwayStatus.ONPHONE, loadedString);
             _textToStatusMessageDictionary.Add(loadedString, YMAOManaged.UserAwayStatus.ONPHONE);
             //
             //On Vacation
             //
             loadedString = WpfUtils.loadStringFromResourceDictionary(skinDictionary, "On VacationMessage", "On Vacation");
-            _statusMessageTextDictionary.Add((YMAOManaged.UserAwayStatus)YMAOManaged.UserAwayStatus.ONVACATION, loadedString);
+            _statusMessageTextDictionary.Add(YMAOManaged.UserAwayStatus.ONVACATION, loadedString);
             _textToStatusMessageDictionary.Add(loadedString, YMAOManaged.UserAwayStatus.ONVACATION);
             //
             //Out To Lunch
             //
             loadedString = WpfUtils.loadStringFromResourceDictionary(skinDictionary, "OutToLunchMessage", "Out To Lunch");
-            _statusMessageTextDictionary.Add((YMAOManaged.UserAwayStatus)YMAOManaged.UserAwayStatus.OUTTOLUNCH, loadedString);
+            _statusMessageTextDictionary.Add(YMAOManaged.UserAwayStatus.OUTTOLUNCH, loadedString);
             _textToStatusMessageDictionary.Add(loadedString, YMAOManaged.UserAwayStatus.OUTTOLUNCH);
             //
             //Step Out
             //
             loadedString = WpfUtils.loadStringFromResourceDictionary(skinDictionary, "SteppedOutMessage", "Stepped Out");
-            _statusMessageTextDictionary.Add((YMAOManaged.UserAwayStatus)YMAOManaged.UserAwayStatus.STEPPEDOUT, loadedString);
+            _statusMessageTextDictionary.Add(YMAOManaged.UserAwayStatus.STEPPEDOUT, loadedString);
             _textToStatusMessageDictionary.Add(loadedString, YMAOManaged.UserAwayStatus.STEPPEDOUT);
             //
             //Idle
             //
             loadedString = WpfUtils.loadStringFromResourceDictionary(skinDictionary, "IdleMessage", "Idle");
-            _statusMessageTextDictionary.Add((YMAOManaged.UserAwayStatus)YMAOManaged.UserAwayStatus.IDLE, loadedString);
+            _statusMessageTextDictionary.Add(YMAOManaged.UserAwayStatus.IDLE, loadedString);
             _textToStatusMessageDictionary.Add(loadedString, YMAOManaged.UserAwayStatus.IDLE);
         }
 
