@@ -600,7 +600,7 @@ namespace Yahoo.Messenger.SelreVio
 				try
 				{
 					IUser dummy = null;
-					m_mediaChannel = this.getYahooMediaChannelProvider().createChannel((IMyself)this.m_buddyNetwork.getYahooMyself(), dummy, ref error) as YMAOManaged.YahooMediaChannel;
+					m_mediaChannel = this.getYahooMediaChannelProvider().createChannel(this.m_buddyNetwork.getYahooMyself(), dummy, ref error) as YMAOManaged.YahooMediaChannel;
 					if ((error.errorCode != YCPErrorCode.YCP_ERROR_NONE) || (m_mediaChannel == null))
 					{
 						throw new System.Exception("Form1.call_Click.m_mediaChannelProvider.createChannel() failed with error code '" + error.errorString + "'");

@@ -122,7 +122,7 @@ namespace Yahoo.Messenger.SelreVio
             Message msg = null;
             while (iter.MoveNext())
             {
-                msg = iter.Current as Message;
+                msg = iter.Current;
                 if (!msg.IsHistorical)
                 {
                     index = IndexOf(msg);
