@@ -418,8 +418,7 @@ namespace Yahoo.Messenger.SelreVio
 				}
 				else
 				{
-					var yahooIM = new TextMessage(e.message as YMAOManaged.IIMMessage, SessionManager.Current.CurrentUser, OtherParty);
-					ReceiveMessage(yahooIM);
+					ReceiveMessage(new TextMessage(e.message as YMAOManaged.IIMMessage, SessionManager.Current.CurrentUser, OtherParty));
 				}
 			}
 		}
