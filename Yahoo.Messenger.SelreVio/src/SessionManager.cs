@@ -1037,7 +1037,6 @@ namespace Yahoo.Messenger.SelreVio
                     if (!CurrentUser.Buddies.Contains(newUser))
                     {
                         CurrentUser.Buddies.Add(newUser);
-                        bool areEqual = newUser.BaseUser.Equals(yahooUser);
 
                         // fix the conversations
                         Conversation conv = Conversations.Find(newUser);
@@ -1397,7 +1396,7 @@ namespace Yahoo.Messenger.SelreVio
                 return YCPErrorCode.YCPERROR_USER_IS_NULL;
             }
 
-            channel = (IChannel)provider.findChannel(getMyself(), user);
+            channel = provider.findChannel(getMyself(), user);
             if (channel != null)
             {
                 return YCPErrorCode.YCPERROR_NO_ERROR;
@@ -1724,7 +1723,7 @@ namespace Yahoo.Messenger.SelreVio
                 return;
 
             // if user is manually set to away, don't do anything
-            if ((SessionManager.Current.CurrentUser.Status.AwayStatus != YMAOManaged.UserAwayStatus.YMAO_USER_AVAILABLE) && (((int)SessionManager.Current.CurrentUser.Status.AwayStatus) != 999))
+            if ((SessionManager.Current.CurrentUser.Status.AwayStatus != YMAOManaged.UserAwayStatus.YMAO_USER_AVAILABLE) && (SessionManager.Current.CurrentUser.Status.AwayStatus != YMAOManaged.UserAwayStatus.IDLE))
                 return;
 
             // check and see if time has passed to indicate user idle
