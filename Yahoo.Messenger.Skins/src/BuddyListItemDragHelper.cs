@@ -240,9 +240,9 @@ namespace Yahoo.Messenger.Skins
 
         /// <summary>
         /// Same steps as ListBoxItem_DragOver, except that GroupName is assigned without
-        /// DeferRefresh on the buddy list view.
+        /// DeferRefresh on the buddy list view and the flagged group is not remembered.
         /// </summary>
-        static void ListBoxItem_DragOver2(object sender, DragEventArgs e)
+        static void ListBoxItem_DragOverWithoutDeferRefresh(object sender, DragEventArgs e)
         {
             System.Console.WriteLine("ListBoxItem_DragOver");
 
@@ -268,23 +268,23 @@ namespace Yahoo.Messenger.Skins
                 if (buddy != null)
                 {
                     BuddyListItemDragHelper.CurrentDraggedBuddy = buddy;
-                    var x = BuddyListItemDragHelper.UnwrapBuddyListItem(item);
-                    if (x != null)
+                    var hoveredBuddy = BuddyListItemDragHelper.UnwrapBuddyListItem(item);
+                    if (hoveredBuddy != null)
                     {
-                        if (x.GroupName != buddy.GroupName)
+                        if (hoveredBuddy.GroupName != buddy.GroupName)
                         {
                             if (BuddyListItemDragHelper._currentGroupTarget != null)
                             {
                                 ((FlatCollectionViewItem)BuddyListItemDragHelper._currentGroupTarget).AddChildPending = false;
                             }
                             var cvg = item.Parent;
-                            System.Console.WriteLine("Move {0} from group {1} to group {2}", buddy.DisplayText, buddy.GroupName, x.GroupName);
+                            System.Console.WriteLine("Move {0} from group {1} to group {2}", buddy.DisplayText, buddy.GroupName, hoveredBuddy.GroupName);
                             ((FlatCollectionViewItem)cvg).AddChildPending = true;
                             if (buddy.PrevGroupName == String.Empty)
                             {
                                 buddy.PrevGroupName = buddy.GroupName;
                             }
-                            buddy.GroupName = x.GroupName;
+                            buddy.GroupName = hoveredBuddy.GroupName;
                         }
                     }
                 }
@@ -328,12 +328,12 @@ namespace Yahoo.Messenger.Skins
                     BuddyListItemDragHelper.CurrentDraggedBuddy = buddy;
                     // UnwrapBuddyListItem returns a buddy only when the hovered entry wraps one; a
                     // group entry whose Data is not a DiabloUser gives null, and nothing moves.
-                    var x = BuddyListItemDragHelper.UnwrapBuddyListItem(item);
-                    if (x != null)
+                    var hoveredBuddy = BuddyListItemDragHelper.UnwrapBuddyListItem(item);
+                    if (hoveredBuddy != null)
                     {
                         // Equal names mean the buddy is already in that group, including after an
                         // earlier DragOver, so repeated events over the same group stop here.
-                        if (x.GroupName != buddy.GroupName)
+                        if (hoveredBuddy.GroupName != buddy.GroupName)
                         {
                             if (BuddyListItemDragHelper._currentGroupTarget != null)
                             {
@@ -342,7 +342,7 @@ namespace Yahoo.Messenger.Skins
                             // The hovered entry's Parent is cast to FlatCollectionViewItem and
                             // marked AddChildPending to show where the buddy will land.
                             var cvg = item.Parent;
-                            System.Console.WriteLine("Move {0} from group {1} to group {2}", buddy.DisplayText, buddy.GroupName, x.GroupName);
+                            System.Console.WriteLine("Move {0} from group {1} to group {2}", buddy.DisplayText, buddy.GroupName, hoveredBuddy.GroupName);
                             ((FlatCollectionViewItem)cvg).AddChildPending = true;
                             BuddyListItemDragHelper._currentGroupTarget = cvg;
                             // The first group is saved only while PrevGroupName is empty, so hops
@@ -355,7 +355,7 @@ namespace Yahoo.Messenger.Skins
                             // the list regroups once after GroupName changes.
                             using (MainWindow.CurrentMainWindow.BuddyListCvs.DeferRefresh())
                             {
-                                buddy.GroupName = x.GroupName;
+                                buddy.GroupName = hoveredBuddy.GroupName;
                             }
                         }
                     }
@@ -444,7 +444,7 @@ namespace Yahoo.Messenger.Skins
         
         #endregion //Drag and Drop
 
-        #region PreviousGroupName DependancyProperty
+        #region PreviousGroupName attached property
         
         /// <summary>
         /// Attached string property with a null default; its change callback only writes the new
