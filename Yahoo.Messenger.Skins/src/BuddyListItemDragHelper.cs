@@ -246,8 +246,7 @@ namespace Yahoo.Messenger.Skins
         {
             System.Console.WriteLine("ListBoxItem_DragOver");
 
-            var data = e.Data;
-            var present = data.GetDataPresent(typeof(DiabloUser));
+            var present = e.Data.GetDataPresent(typeof(DiabloUser));
 
             var obj = e.Data.GetData(typeof(BuddyDataObject)) as BuddyDataObject;
             if(obj != null)
@@ -275,11 +274,11 @@ namespace Yahoo.Messenger.Skins
                         {
                             if (BuddyListItemDragHelper._currentGroupTarget != null)
                             {
-                                ((FlatCollectionViewItem)BuddyListItemDragHelper._currentGroupTarget).AddChildPending = false;
+                                BuddyListItemDragHelper._currentGroupTarget.AddChildPending = false;
                             }
                             var cvg = item.Parent;
                             System.Console.WriteLine("Move {0} from group {1} to group {2}", buddy.DisplayText, buddy.GroupName, hoveredBuddy.GroupName);
-                            ((FlatCollectionViewItem)cvg).AddChildPending = true;
+                            cvg.AddChildPending = true;
                             if (buddy.PrevGroupName == String.Empty)
                             {
                                 buddy.PrevGroupName = buddy.GroupName;
@@ -300,8 +299,7 @@ namespace Yahoo.Messenger.Skins
         static void ListBoxItem_DragOver(object sender, DragEventArgs e)
         {
             System.Console.WriteLine("ListBoxItem_DragOver (new)");
-            var data = e.Data;
-            var present = data.GetDataPresent(typeof(DiabloUser));
+            var present = e.Data.GetDataPresent(typeof(DiabloUser));
 
             // The payload must be a BuddyDataObject; with any other data the handler only logs and
             // changes nothing.
@@ -337,13 +335,13 @@ namespace Yahoo.Messenger.Skins
                         {
                             if (BuddyListItemDragHelper._currentGroupTarget != null)
                             {
-                                ((FlatCollectionViewItem)BuddyListItemDragHelper._currentGroupTarget).AddChildPending = false;
+                                BuddyListItemDragHelper._currentGroupTarget.AddChildPending = false;
                             }
-                            // The hovered entry's Parent is cast to FlatCollectionViewItem and
-                            // marked AddChildPending to show where the buddy will land.
+                            // The hovered entry's Parent is marked AddChildPending to show where
+                            // the buddy will land.
                             var cvg = item.Parent;
                             System.Console.WriteLine("Move {0} from group {1} to group {2}", buddy.DisplayText, buddy.GroupName, hoveredBuddy.GroupName);
-                            ((FlatCollectionViewItem)cvg).AddChildPending = true;
+                            cvg.AddChildPending = true;
                             BuddyListItemDragHelper._currentGroupTarget = cvg;
                             // The first group is saved only while PrevGroupName is empty, so hops
                             // across several groups still remember where the drag began.
