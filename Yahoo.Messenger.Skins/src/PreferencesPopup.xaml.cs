@@ -37,11 +37,11 @@ namespace Yahoo.Messenger.Skins
         protected override void OnInitialized(EventArgs e)
         {
             var connectionsPrefs = ConnectionPrefs.Instance;
-            var generalPrefs = Preferences.AppearancePrefs.Instance;
+            var appearancePrefs = Preferences.AppearancePrefs.Instance;
             var ignoreListPrefs = IgnoreListPrefs.Instance;
             var diagnosticsPrefs = DiagnosticsPrefs.Instance;
-            var historyPrefs = Preferences.GeneralPrefs.Instance;
-            var notificationPrefs = SoundPrefs.Instance;
+            var generalPrefs = Preferences.GeneralPrefs.Instance;
+            var soundPrefs = SoundPrefs.Instance;
 
             base.OnInitialized(e);
             this.closeButton.Click += new RoutedEventHandler(closeButton_Click);
@@ -114,7 +114,7 @@ namespace Yahoo.Messenger.Skins
 
                 // The bubble is placed against the sender when it is a ContentControl; otherwise
                 // against the panel area.
-                ContentControl parent = sender as ContentControl ?? scrollViewer1;
+                ContentControl parent = sender as ContentControl ?? panelScrollViewer;
 
                 bubbleWarn = new ToolTip();
                 bubbleWarn.Content = SkinManager.loadStringFromSkinResourceDictionary("ReSignInWarning", "");
@@ -128,7 +128,7 @@ namespace Yahoo.Messenger.Skins
                 {
                     _warnTimer = new DispatcherTimer();
                     _warnTimer.Interval = TimeSpan.FromSeconds(4);
-                    _warnTimer.Tick += (s2, e2) => { KillWarnTimer(); };
+                    _warnTimer.Tick += (timer, tickArgs) => { KillWarnTimer(); };
                 }
                 _warnTimer.Start();
             }
