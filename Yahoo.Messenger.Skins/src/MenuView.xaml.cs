@@ -32,12 +32,12 @@ namespace Yahoo.Messenger.Skins
         /// element, the menu does not open for that click. The default is false.
         /// </summary>
         public static readonly DependencyProperty BlockContextMenuViewProperty = DependencyProperty.RegisterAttached("BlockContextMenuView", typeof(bool), typeof(MenuView), new FrameworkPropertyMetadata(false));
-        /// <summary>Set contectmenuazation</summary>
-        public static void SetBlockContextMenuView(DependencyObject dependencyObject, bool mv)
+        /// <summary>Sets the BlockContextMenuView flag</summary>
+        public static void SetBlockContextMenuView(DependencyObject dependencyObject, bool value)
         {
-            dependencyObject.SetValue(BlockContextMenuViewProperty, mv);
+            dependencyObject.SetValue(BlockContextMenuViewProperty, value);
         }
-        /// <summary>Get contextmenuazation</summary>
+        /// <summary>Gets the BlockContextMenuView flag</summary>
         public static bool GetBlockContextMenuView(DependencyObject dependencyObject)
         {
             return (bool)dependencyObject.GetValue(BlockContextMenuViewProperty);
@@ -57,12 +57,12 @@ namespace Yahoo.Messenger.Skins
         /// in XAML is enough to enable the menu.
         /// </summary>
         public static readonly DependencyProperty ContextMenuViewProperty = DependencyProperty.RegisterAttached("ContextMenuView", typeof(MenuView), typeof(MenuView), new FrameworkPropertyMetadata(new PropertyChangedCallback(ContextMenuViewPropertyChanged)));
-        /// <summary>Set contextmenuazation</summary>
+        /// <summary>Sets the element's MenuView</summary>
         public static void SetContextMenuView(DependencyObject dependencyObject, MenuView mv)
         {
             dependencyObject.SetValue(ContextMenuViewProperty, mv);
         }
-        /// <summary>Get contextmenuazation</summary>
+        /// <summary>Gets the element's MenuView</summary>
         public static MenuView GetContextMenuView(DependencyObject dependencyObject)
         {
             return dependencyObject.GetValue(ContextMenuViewProperty) as MenuView;
@@ -103,10 +103,10 @@ namespace Yahoo.Messenger.Skins
             set
             {
                 _menu = value;
-                // MenuStyle1 is resolved through this pop-up's resource lookup at assignment; if
-                // it is not found, TryFindResource yields null and the menu keeps the default
+                // VerticalMenuStyle is resolved through this pop-up's resource lookup at assignment;
+                // if it is not found, TryFindResource yields null and the menu keeps the default
                 // style. DataContext is copied at this moment.
-                _menu.Style = TryFindResource("MenuStyle1") as Style;
+                _menu.Style = TryFindResource("VerticalMenuStyle") as Style;
                 _menu.DataContext = DataContext;
                 RaisePropertyChanged("TheMenu");
             }
@@ -139,7 +139,7 @@ namespace Yahoo.Messenger.Skins
             // See if the dependency object is a FrameworkElement; if so, we can process it
             FrameworkElement element = dependencyObject as FrameworkElement;
 
-            // Ignore out, otherwise, register the contextmenuaze event handler.
+            // Ignore anything else; otherwise, register the context menu event handlers.
             if (element == null) return;
             element.Unloaded += new RoutedEventHandler(element_Unloaded);
             element.MouseUp += new MouseButtonEventHandler(ui_MouseUp);
