@@ -68,7 +68,7 @@ namespace Yahoo.Messenger.Skins
             SessionManager.Current.PreviewLoggedOn += new EventHandler<LoginEventArgs>(OnUserLoggedOn);
             SessionManager.Current.PreviewLoggedOut += new EventHandler<LoginEventArgs>(OnUserLoggedOut);
             SessionManager.Current.ForcefullyLoggedOut += new EventHandler<LoginEventArgs>(OnUserForcefullyLoggedOut);
-            ((YahooBuddyNetwork)SessionManager.Current).LoginFailed += new EventHandler<LoginFailedArgs>(Current_LoginFailed);
+            SessionManager.Current.LoginFailed += new EventHandler<LoginFailedArgs>(Current_LoginFailed);
 
             CommandBindings.Add(new CommandBinding(BaseWindowCommands.ShowMenu, AppCommands_ShowMenu_Execute));
             CommandBindings.Add(new CommandBinding(YmAppCommands.Shutdown, AppCommands_Shutdown_Execute));
@@ -91,7 +91,7 @@ namespace Yahoo.Messenger.Skins
             SessionManager.Current.PreviewLoggedOn -= new EventHandler<LoginEventArgs>(OnUserLoggedOn);
             SessionManager.Current.PreviewLoggedOut -= new EventHandler<LoginEventArgs>(OnUserLoggedOut);
             SessionManager.Current.ForcefullyLoggedOut -= new EventHandler<LoginEventArgs>(OnUserForcefullyLoggedOut);
-            ((YahooBuddyNetwork)SessionManager.Current).LoginFailed -= new EventHandler<LoginFailedArgs>(Current_LoginFailed);
+            SessionManager.Current.LoginFailed -= new EventHandler<LoginFailedArgs>(Current_LoginFailed);
         }
 
         #region UI-bound properties
@@ -151,8 +151,7 @@ namespace Yahoo.Messenger.Skins
                 // Going through the UserId setter also empties the password box before the token
                 // check below.
                 UserId = GeneralApplicationPrefs.Instance.LastUserId;
-                YahooBuddyNetwork bn = (YahooBuddyNetwork)SessionManager.Current;
-                string tokenPassword = bn.getTokenCredentials(UserId);
+                string tokenPassword = SessionManager.Current.getTokenCredentials(UserId);
                 if (tokenPassword != null) {
                     // With a token, the box shows the placeholder rather than a real password, and
                     // sign-in then sends null for it.
@@ -469,17 +468,17 @@ namespace Yahoo.Messenger.Skins
         /// Only the Checked event is wired, so this checkbox sets RememberMyPassword to true and
         /// nothing here sets it back.
         /// </summary>
-        public void cbSignInAutomatically_Loaded(object sender, RoutedEventArgs e)
+        public void cbRememberMyPassword_Loaded(object sender, RoutedEventArgs e)
         {
             CheckBox cb = sender as CheckBox;
             if (cb != null)
             {
-                cb.Checked += new RoutedEventHandler(cbSignInAutomatically_Checked);
-                cb.Unloaded += new RoutedEventHandler(cbSignInAutomatically_Unloaded);
+                cb.Checked += new RoutedEventHandler(cbRememberMyPassword_Checked);
+                cb.Unloaded += new RoutedEventHandler(cbRememberMyPassword_Unloaded);
             }
         }
 
-        public void cbSignInAutomatically_Checked(object sender, RoutedEventArgs e)
+        public void cbRememberMyPassword_Checked(object sender, RoutedEventArgs e)
         {
             CheckBox cb = sender as CheckBox;
             if (cb != null)
@@ -488,16 +487,16 @@ namespace Yahoo.Messenger.Skins
             }
         }
 
-        public void cbSignInAutomatically_Unloaded(object sender, RoutedEventArgs e)
+        public void cbRememberMyPassword_Unloaded(object sender, RoutedEventArgs e)
         {
             CheckBox cb = sender as CheckBox;
             if (cb != null)
             {
                 // Removes all three handlers when the checkbox unloads, so a reloaded template
                 // does not stack duplicates.
-                cb.Loaded -= new RoutedEventHandler(cbSignInAutomatically_Loaded);
-                cb.Unloaded -= new RoutedEventHandler(cbSignInAutomatically_Unloaded);
-                cb.Checked -= new RoutedEventHandler(cbSignInAutomatically_Checked);
+                cb.Loaded -= new RoutedEventHandler(cbRememberMyPassword_Loaded);
+                cb.Unloaded -= new RoutedEventHandler(cbRememberMyPassword_Unloaded);
+                cb.Checked -= new RoutedEventHandler(cbRememberMyPassword_Checked);
             }
         }
         #endregion
@@ -562,8 +561,7 @@ namespace Yahoo.Messenger.Skins
         private void CancelLoginAttempt_Execute(Object sender, ExecutedRoutedEventArgs e)
         {
             // Asks the buddy network to cancel the sign-in that is in progress.
-            YahooBuddyNetwork buddyNetwork = SessionManager.Current as YahooBuddyNetwork;
-            buddyNetwork.cancelLogin();
+            SessionManager.Current.cancelLogin();
         }
 
         #endregion
