@@ -256,24 +256,24 @@ namespace Yahoo.Messenger.Skins
             InfoMessage = String.Empty;
             // The password is null when the box is missing or shows the placeholder; the third
             // argument is true unless sign-in-invisibly is set.
-            YCPError ae = SessionManager.Current.AttemptLogin(UserId,
+            YCPError result = SessionManager.Current.AttemptLogin(UserId,
                 (PasswordBox != null && PasswordBox.Password != PASSWORD_HIDE_STRING) ? PasswordBox.Password : null,
                                                          (GeneralApplicationPrefs.Instance.SigninInvisibly == false),
                                                          GeneralApplicationPrefs.Instance.RememberMyPassword);
-            if (!ae.Succeeded())
+            if (!result.Succeeded())
             {
                 // The error string is tried as a resource key for a translated message, then the
                 // generic YMAO.LoginFailed text; if neither is found, InfoMessage stays empty.
-                string resKey = TryFindResource(ae.errorString) as string;
+                string text = TryFindResource(result.errorString) as string;
 
-                if (resKey == null)
+                if (text == null)
                 {
-                    resKey = TryFindResource("YMAO.LoginFailed") as string;
+                    text = TryFindResource("YMAO.LoginFailed") as string;
                 }
 
-                if (resKey != null)
+                if (text != null)
                 {
-                    this.InfoMessage = String.Format("{0}", resKey);
+                    this.InfoMessage = String.Format("{0}", text);
                 }
 				// forcing measure and calculation for the parent panels height
                 this.Measure(new System.Windows.Size(ApplicationWindow.s_LoginWindowWidth, 2000d));
@@ -334,16 +334,16 @@ namespace Yahoo.Messenger.Skins
         private void Current_LoginFailed(object sender, LoginFailedArgs e)
         {
             // Same resource lookup as in _DoSignIn, but the panel is not resized here.
-            string resKey = TryFindResource(e.reason) as string;
+            string text = TryFindResource(e.reason) as string;
 
-            if (resKey == null)
+            if (text == null)
             {
-                resKey = TryFindResource("YMAO.LoginFailed") as string;
+                text = TryFindResource("YMAO.LoginFailed") as string;
             }
 
-            if (resKey != null)
+            if (text != null)
             {
-                this.InfoMessage = String.Format("{0}", resKey);
+                this.InfoMessage = String.Format("{0}", text);
             }
 
             if (PasswordBox != null)
@@ -363,23 +363,23 @@ namespace Yahoo.Messenger.Skins
             {
                 reason = e.FailArgs.reason;
             }
-            string resKey = TryFindResource(reason) as string;
-            if (resKey != null)
+            string text = TryFindResource(reason) as string;
+            if (text != null)
             {
-                InfoMessage =  String.Format("{0}", resKey);
+                InfoMessage =  String.Format("{0}", text);
             }
             else
             {
-                resKey = TryFindResource("LoggedOut") as string;
-                if (resKey == null)
+                text = TryFindResource("LoggedOut") as string;
+                if (text == null)
                 {
-                    resKey = "LoggedOut";
+                    text = "LoggedOut";
                 }
 
                 // An untranslated reason is shown raw after the LoggedOut text, e.g. a reason X
                 // gives "LoggedOut: [X]"; the literal key is used if that resource is also
                 // missing.
-                InfoMessage = string.Format("{0}: [{1}]", resKey, reason);
+                InfoMessage = string.Format("{0}: [{1}]", text, reason);
             }
 
             this.Visibility = Visibility.Visible;
@@ -419,9 +419,9 @@ namespace Yahoo.Messenger.Skins
             if (elapsed.TotalSeconds > 30)
             {
                 _StopPinger();
-                string resKey = TryFindResource("YMSG.ServerClosedConnection") as string;
+                string text = TryFindResource("YMSG.ServerClosedConnection") as string;
                 // If that resource is missing, InfoMessage becomes null.
-                InfoMessage = resKey;
+                InfoMessage = text;
             }
             else
             {
