@@ -42,8 +42,7 @@ namespace Yahoo.Messenger.Skins
 		{
 			NumericUpDown target = (NumericUpDown)obj;
 			target.UpdateTextBlock(); 
-			var ea = new RoutedPropertyChangedEventArgs<decimal>((decimal)args.OldValue, (decimal)args.NewValue, ValueChangedEvent);
-			target.OnValueChanged(ea);
+			target.OnValueChanged(new RoutedPropertyChangedEventArgs<decimal>((decimal)args.OldValue, (decimal)args.NewValue, ValueChangedEvent));
 		}
 
 		public event RoutedPropertyChangedEventHandler<decimal> ValueChanged
