@@ -290,7 +290,7 @@ namespace Yahoo.Messenger.Skins
         {
             base.OnActivated(e);
 
-            // We need to close thepreference window in this case...
+            // We need to close the preference window in this case...
             //
             if (_prefs != null && _prefs.IsOpen)
             {
@@ -395,7 +395,7 @@ namespace Yahoo.Messenger.Skins
 
         #region other stuff
 
-        #region ToggleOfflineContats
+        #region ToggleOfflineContacts
         /// <summary>
         /// Flips the shared appearance preference; it is static because it needs no window state.
         /// </summary>
@@ -549,14 +549,14 @@ namespace Yahoo.Messenger.Skins
             
             if (target.DataContext is FlatCollectionViewGroup)
             {
-                // Requested on a group HEaderd chiclet button
-                // So we should default th group to this group...
+                // Requested on a group header's chiclet button
+                // So we should default the group to this group...
                 groupName = (target.DataContext as FlatCollectionViewGroup).Name;
                 canEditGroup = false;
             }
             else
             {
-                YMAOManaged.BuddyGroupCollection buddyGroups = ((YMAOManaged.YahooBuddyNetwork)SessionManager.Current).getBuddyGroups();
+                YMAOManaged.BuddyGroupCollection buddyGroups = SessionManager.Current.getBuddyGroups();
                 if (buddyGroups != null && buddyGroups.count() > 0)
                 {
                     // Default to first group
@@ -650,7 +650,7 @@ namespace Yahoo.Messenger.Skins
         }
         #endregion
 
-        #region DefaultAddConatctButton
+        #region DefaultAddContactButton
 
         private ToggleButton _cbDefaultAddContact;
         /// <summary>
