@@ -240,14 +240,13 @@ namespace Yahoo.Messenger.Skins
 
         /// <summary>
         /// Same steps as ListBoxItem_DragOver, except that GroupName is assigned without
-        /// DeferRefresh on the buddy list view.
+        /// DeferRefresh on the buddy list view and the flagged group is not remembered.
         /// </summary>
-        static void ListBoxItem_DragOver2(object sender, DragEventArgs e)
+        static void ListBoxItem_DragOverWithoutDeferRefresh(object sender, DragEventArgs e)
         {
             System.Console.WriteLine("ListBoxItem_DragOver");
 
-            var data = e.Data;
-            var present = data.GetDataPresent(typeof(DiabloUser));
+            var present = e.Data.GetDataPresent(typeof(DiabloUser));
 
             var obj = e.Data.GetData(typeof(BuddyDataObject)) as BuddyDataObject;
             if(obj != null)
@@ -268,23 +267,23 @@ namespace Yahoo.Messenger.Skins
                 if (buddy != null)
                 {
                     BuddyListItemDragHelper.CurrentDraggedBuddy = buddy;
-                    var x = BuddyListItemDragHelper.UnwrapBuddyListItem(item);
-                    if (x != null)
+                    var hoveredBuddy = BuddyListItemDragHelper.UnwrapBuddyListItem(item);
+                    if (hoveredBuddy != null)
                     {
-                        if (x.GroupName != buddy.GroupName)
+                        if (hoveredBuddy.GroupName != buddy.GroupName)
                         {
                             if (BuddyListItemDragHelper._currentGroupTarget != null)
                             {
-                                ((FlatCollectionViewItem)BuddyListItemDragHelper._currentGroupTarget).AddChildPending = false;
+                                BuddyListItemDragHelper._currentGroupTarget.AddChildPending = false;
                             }
                             var cvg = item.Parent;
-                            System.Console.WriteLine("Move {0} from group {1} to group {2}", buddy.DisplayText, buddy.GroupName, x.GroupName);
-                            ((FlatCollectionViewItem)cvg).AddChildPending = true;
+                            System.Console.WriteLine("Move {0} from group {1} to group {2}", buddy.DisplayText, buddy.GroupName, hoveredBuddy.GroupName);
+                            cvg.AddChildPending = true;
                             if (buddy.PrevGroupName == String.Empty)
                             {
                                 buddy.PrevGroupName = buddy.GroupName;
                             }
-                            buddy.GroupName = x.GroupName;
+                            buddy.GroupName = hoveredBuddy.GroupName;
                         }
                     }
                 }
@@ -300,8 +299,7 @@ namespace Yahoo.Messenger.Skins
         static void ListBoxItem_DragOver(object sender, DragEventArgs e)
         {
             System.Console.WriteLine("ListBoxItem_DragOver (new)");
-            var data = e.Data;
-            var present = data.GetDataPresent(typeof(DiabloUser));
+            var present = e.Data.GetDataPresent(typeof(DiabloUser));
 
             // The payload must be a BuddyDataObject; with any other data the handler only logs and
             // changes nothing.
@@ -328,22 +326,22 @@ namespace Yahoo.Messenger.Skins
                     BuddyListItemDragHelper.CurrentDraggedBuddy = buddy;
                     // UnwrapBuddyListItem returns a buddy only when the hovered entry wraps one; a
                     // group entry whose Data is not a DiabloUser gives null, and nothing moves.
-                    var x = BuddyListItemDragHelper.UnwrapBuddyListItem(item);
-                    if (x != null)
+                    var hoveredBuddy = BuddyListItemDragHelper.UnwrapBuddyListItem(item);
+                    if (hoveredBuddy != null)
                     {
                         // Equal names mean the buddy is already in that group, including after an
                         // earlier DragOver, so repeated events over the same group stop here.
-                        if (x.GroupName != buddy.GroupName)
+                        if (hoveredBuddy.GroupName != buddy.GroupName)
                         {
                             if (BuddyListItemDragHelper._currentGroupTarget != null)
                             {
-                                ((FlatCollectionViewItem)BuddyListItemDragHelper._currentGroupTarget).AddChildPending = false;
+                                BuddyListItemDragHelper._currentGroupTarget.AddChildPending = false;
                             }
-                            // The hovered entry's Parent is cast to FlatCollectionViewItem and
-                            // marked AddChildPending to show where the buddy will land.
+                            // The hovered entry's Parent is marked AddChildPending to show where
+                            // the buddy will land.
                             var cvg = item.Parent;
-                            System.Console.WriteLine("Move {0} from group {1} to group {2}", buddy.DisplayText, buddy.GroupName, x.GroupName);
-                            ((FlatCollectionViewItem)cvg).AddChildPending = true;
+                            System.Console.WriteLine("Move {0} from group {1} to group {2}", buddy.DisplayText, buddy.GroupName, hoveredBuddy.GroupName);
+                            cvg.AddChildPending = true;
                             BuddyListItemDragHelper._currentGroupTarget = cvg;
                             // The first group is saved only while PrevGroupName is empty, so hops
                             // across several groups still remember where the drag began.
@@ -355,7 +353,7 @@ namespace Yahoo.Messenger.Skins
                             // the list regroups once after GroupName changes.
                             using (MainWindow.CurrentMainWindow.BuddyListCvs.DeferRefresh())
                             {
-                                buddy.GroupName = x.GroupName;
+                                buddy.GroupName = hoveredBuddy.GroupName;
                             }
                         }
                     }
@@ -444,7 +442,7 @@ namespace Yahoo.Messenger.Skins
         
         #endregion //Drag and Drop
 
-        #region PreviousGroupName DependancyProperty
+        #region PreviousGroupName attached property
         
         /// <summary>
         /// Attached string property with a null default; its change callback only writes the new

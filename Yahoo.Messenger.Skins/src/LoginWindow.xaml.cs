@@ -68,7 +68,7 @@ namespace Yahoo.Messenger.Skins
             SessionManager.Current.PreviewLoggedOn += new EventHandler<LoginEventArgs>(OnUserLoggedOn);
             SessionManager.Current.PreviewLoggedOut += new EventHandler<LoginEventArgs>(OnUserLoggedOut);
             SessionManager.Current.ForcefullyLoggedOut += new EventHandler<LoginEventArgs>(OnUserForcefullyLoggedOut);
-            ((YahooBuddyNetwork)SessionManager.Current).LoginFailed += new EventHandler<LoginFailedArgs>(Current_LoginFailed);
+            SessionManager.Current.LoginFailed += new EventHandler<LoginFailedArgs>(Current_LoginFailed);
 
             CommandBindings.Add(new CommandBinding(BaseWindowCommands.ShowMenu, AppCommands_ShowMenu_Execute));
             CommandBindings.Add(new CommandBinding(YmAppCommands.Shutdown, AppCommands_Shutdown_Execute));
@@ -91,7 +91,7 @@ namespace Yahoo.Messenger.Skins
             SessionManager.Current.PreviewLoggedOn -= new EventHandler<LoginEventArgs>(OnUserLoggedOn);
             SessionManager.Current.PreviewLoggedOut -= new EventHandler<LoginEventArgs>(OnUserLoggedOut);
             SessionManager.Current.ForcefullyLoggedOut -= new EventHandler<LoginEventArgs>(OnUserForcefullyLoggedOut);
-            ((YahooBuddyNetwork)SessionManager.Current).LoginFailed -= new EventHandler<LoginFailedArgs>(Current_LoginFailed);
+            SessionManager.Current.LoginFailed -= new EventHandler<LoginFailedArgs>(Current_LoginFailed);
         }
 
         #region UI-bound properties
@@ -151,8 +151,7 @@ namespace Yahoo.Messenger.Skins
                 // Going through the UserId setter also empties the password box before the token
                 // check below.
                 UserId = GeneralApplicationPrefs.Instance.LastUserId;
-                YahooBuddyNetwork bn = (YahooBuddyNetwork)SessionManager.Current;
-                string tokenPassword = bn.getTokenCredentials(UserId);
+                string tokenPassword = SessionManager.Current.getTokenCredentials(UserId);
                 if (tokenPassword != null) {
                     // With a token, the box shows the placeholder rather than a real password, and
                     // sign-in then sends null for it.
@@ -257,24 +256,24 @@ namespace Yahoo.Messenger.Skins
             InfoMessage = String.Empty;
             // The password is null when the box is missing or shows the placeholder; the third
             // argument is true unless sign-in-invisibly is set.
-            YCPError ae = SessionManager.Current.AttemptLogin(UserId,
+            YCPError result = SessionManager.Current.AttemptLogin(UserId,
                 (PasswordBox != null && PasswordBox.Password != PASSWORD_HIDE_STRING) ? PasswordBox.Password : null,
                                                          (GeneralApplicationPrefs.Instance.SigninInvisibly == false),
                                                          GeneralApplicationPrefs.Instance.RememberMyPassword);
-            if (!ae.Succeeded())
+            if (!result.Succeeded())
             {
                 // The error string is tried as a resource key for a translated message, then the
                 // generic YMAO.LoginFailed text; if neither is found, InfoMessage stays empty.
-                string resKey = TryFindResource(ae.errorString) as string;
+                string text = TryFindResource(result.errorString) as string;
 
-                if (resKey == null)
+                if (text == null)
                 {
-                    resKey = TryFindResource("YMAO.LoginFailed") as string;
+                    text = TryFindResource("YMAO.LoginFailed") as string;
                 }
 
-                if (resKey != null)
+                if (text != null)
                 {
-                    this.InfoMessage = String.Format("{0}", resKey);
+                    this.InfoMessage = String.Format("{0}", text);
                 }
 				// forcing measure and calculation for the parent panels height
                 this.Measure(new System.Windows.Size(ApplicationWindow.s_LoginWindowWidth, 2000d));
@@ -335,16 +334,16 @@ namespace Yahoo.Messenger.Skins
         private void Current_LoginFailed(object sender, LoginFailedArgs e)
         {
             // Same resource lookup as in _DoSignIn, but the panel is not resized here.
-            string resKey = TryFindResource(e.reason) as string;
+            string text = TryFindResource(e.reason) as string;
 
-            if (resKey == null)
+            if (text == null)
             {
-                resKey = TryFindResource("YMAO.LoginFailed") as string;
+                text = TryFindResource("YMAO.LoginFailed") as string;
             }
 
-            if (resKey != null)
+            if (text != null)
             {
-                this.InfoMessage = String.Format("{0}", resKey);
+                this.InfoMessage = String.Format("{0}", text);
             }
 
             if (PasswordBox != null)
@@ -364,23 +363,23 @@ namespace Yahoo.Messenger.Skins
             {
                 reason = e.FailArgs.reason;
             }
-            string resKey = TryFindResource(reason) as string;
-            if (resKey != null)
+            string text = TryFindResource(reason) as string;
+            if (text != null)
             {
-                InfoMessage =  String.Format("{0}", resKey);
+                InfoMessage =  String.Format("{0}", text);
             }
             else
             {
-                resKey = TryFindResource("LoggedOut") as string;
-                if (resKey == null)
+                text = TryFindResource("LoggedOut") as string;
+                if (text == null)
                 {
-                    resKey = "LoggedOut";
+                    text = "LoggedOut";
                 }
 
                 // An untranslated reason is shown raw after the LoggedOut text, e.g. a reason X
                 // gives "LoggedOut: [X]"; the literal key is used if that resource is also
                 // missing.
-                InfoMessage = string.Format("{0}: [{1}]", resKey, reason);
+                InfoMessage = string.Format("{0}: [{1}]", text, reason);
             }
 
             this.Visibility = Visibility.Visible;
@@ -420,9 +419,9 @@ namespace Yahoo.Messenger.Skins
             if (elapsed.TotalSeconds > 30)
             {
                 _StopPinger();
-                string resKey = TryFindResource("YMSG.ServerClosedConnection") as string;
+                string text = TryFindResource("YMSG.ServerClosedConnection") as string;
                 // If that resource is missing, InfoMessage becomes null.
-                InfoMessage = resKey;
+                InfoMessage = text;
             }
             else
             {
@@ -469,17 +468,17 @@ namespace Yahoo.Messenger.Skins
         /// Only the Checked event is wired, so this checkbox sets RememberMyPassword to true and
         /// nothing here sets it back.
         /// </summary>
-        public void cbSignInAutomatically_Loaded(object sender, RoutedEventArgs e)
+        public void cbRememberMyPassword_Loaded(object sender, RoutedEventArgs e)
         {
             CheckBox cb = sender as CheckBox;
             if (cb != null)
             {
-                cb.Checked += new RoutedEventHandler(cbSignInAutomatically_Checked);
-                cb.Unloaded += new RoutedEventHandler(cbSignInAutomatically_Unloaded);
+                cb.Checked += new RoutedEventHandler(cbRememberMyPassword_Checked);
+                cb.Unloaded += new RoutedEventHandler(cbRememberMyPassword_Unloaded);
             }
         }
 
-        public void cbSignInAutomatically_Checked(object sender, RoutedEventArgs e)
+        public void cbRememberMyPassword_Checked(object sender, RoutedEventArgs e)
         {
             CheckBox cb = sender as CheckBox;
             if (cb != null)
@@ -488,16 +487,16 @@ namespace Yahoo.Messenger.Skins
             }
         }
 
-        public void cbSignInAutomatically_Unloaded(object sender, RoutedEventArgs e)
+        public void cbRememberMyPassword_Unloaded(object sender, RoutedEventArgs e)
         {
             CheckBox cb = sender as CheckBox;
             if (cb != null)
             {
                 // Removes all three handlers when the checkbox unloads, so a reloaded template
                 // does not stack duplicates.
-                cb.Loaded -= new RoutedEventHandler(cbSignInAutomatically_Loaded);
-                cb.Unloaded -= new RoutedEventHandler(cbSignInAutomatically_Unloaded);
-                cb.Checked -= new RoutedEventHandler(cbSignInAutomatically_Checked);
+                cb.Loaded -= new RoutedEventHandler(cbRememberMyPassword_Loaded);
+                cb.Unloaded -= new RoutedEventHandler(cbRememberMyPassword_Unloaded);
+                cb.Checked -= new RoutedEventHandler(cbRememberMyPassword_Checked);
             }
         }
         #endregion
@@ -562,8 +561,7 @@ namespace Yahoo.Messenger.Skins
         private void CancelLoginAttempt_Execute(Object sender, ExecutedRoutedEventArgs e)
         {
             // Asks the buddy network to cancel the sign-in that is in progress.
-            YahooBuddyNetwork buddyNetwork = SessionManager.Current as YahooBuddyNetwork;
-            buddyNetwork.cancelLogin();
+            SessionManager.Current.cancelLogin();
         }
 
         #endregion
