@@ -292,8 +292,8 @@ namespace Yahoo.Messenger.StatusMenuControl
             // listen here since it seems possible for the collections to be cleared
             // without the statusmenu UI being taken off the screen
             SessionManager.Current.LoggedOn += CurrentUser_LoggedOn;
-            ((YahooBuddyNetwork)SessionManager.Current).LoggedOff += CurrentUser_LoggedOff;
-            ((YahooBuddyNetwork)SessionManager.Current).LogoffFailed += CurrentUser_LogoffFailed;
+            SessionManager.Current.LoggedOff += CurrentUser_LoggedOff;
+            SessionManager.Current.LogoffFailed += CurrentUser_LogoffFailed;
         }
 
         /// <summary>
@@ -303,8 +303,8 @@ namespace Yahoo.Messenger.StatusMenuControl
         private void PanelUnloaded(object sender, RoutedEventArgs e)
         {
             SessionManager.Current.LoggedOn -= CurrentUser_LoggedOn;
-            ((YahooBuddyNetwork)SessionManager.Current).LoggedOff -= CurrentUser_LoggedOff;
-            ((YahooBuddyNetwork)SessionManager.Current).LogoffFailed -= CurrentUser_LogoffFailed;
+            SessionManager.Current.LoggedOff -= CurrentUser_LoggedOff;
+            SessionManager.Current.LogoffFailed -= CurrentUser_LogoffFailed;
             // seems ok to leave these, but let's clear them to be safe
             (_signoutCVS.Source as StatusMessages).Clear();
             (_customCVS.Source as StatusMessages).Clear();
