@@ -15,9 +15,8 @@ namespace Yahoo.Messenger.StatusMenuControl
 
             if (sender != null)
             {
-                object resource = sender.TryFindResource(item is CustomStatusMessage ?
-                    "CustomStatusMessageItemStyle" : "StatusMessageItemStyle");
-                return resource as Style;
+                return sender.TryFindResource(item is CustomStatusMessage ?
+                    "CustomStatusMessageItemStyle" : "StatusMessageItemStyle") as Style;
             }
 
             return null;

@@ -241,8 +241,7 @@ namespace Yahoo.Messenger.StatusMenuControl
                         // When the user is invisible and picks a custom message, the session
                         // status is first set to a new available status before subscribers see the
                         // custom one.
-                        StatusMessage sm = new Yahoo.Messenger.SelreVio.StatusMessage(UserAwayStatus.UAS_AVAILABLE);
-                        SessionManager.Current.CurrentUser.Status = sm;
+                        SessionManager.Current.CurrentUser.Status = new Yahoo.Messenger.SelreVio.StatusMessage(UserAwayStatus.UAS_AVAILABLE);
                     }
                     e = new StatusChangedEventArgs(CurrentValue);
                 }
@@ -1245,7 +1244,6 @@ namespace Yahoo.Messenger.StatusMenuControl
                         idxToBeRemoved = source.IndexOf(toBeRemovedSM);
                         if (idxToBeRemoved < source.Count)
                         {
-                            string s = toBeRemovedSM.StatusText;
                             try
                             {
                                 source.RemoveAt(idxToBeRemoved);
