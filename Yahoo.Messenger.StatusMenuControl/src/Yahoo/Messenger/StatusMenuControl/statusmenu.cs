@@ -749,7 +749,7 @@ namespace Yahoo.Messenger.StatusMenuControl
         {
             // True when the caret is not at the end; no completion is inserted then, so mid-text
             // edits are left alone.
-            bool scroll = _textBox.SelectionStart != _textBox.Text.Length;
+            bool caretNotAtEnd = _textBox.SelectionStart != _textBox.Text.Length;
             _userTypedText = _textBox.Text;
 
 
@@ -802,7 +802,7 @@ namespace Yahoo.Messenger.StatusMenuControl
             }
 
             // do autocomplete (only when the caret is at the end of the text)
-            if (foundAutocompleteMatch && !scroll)
+            if (foundAutocompleteMatch && !caretNotAtEnd)
             {
                 // Example: typed "bu" matching "Busy" gives text "Busy" with SelectionStart 2 and
                 // SelectionLength 2; the match's casing replaces what was typed.
