@@ -11,11 +11,11 @@ namespace Yahoo.Messenger.StatusMenuControl
 
         public override Style SelectStyle(object item, DependencyObject container)
         {
-            ListBox sender = ItemsControl.ItemsControlFromItemContainer(container) as ListBox;
+            ListBox listBox = ItemsControl.ItemsControlFromItemContainer(container) as ListBox;
 
-            if (sender != null)
+            if (listBox != null)
             {
-                return sender.TryFindResource(item is CustomStatusMessage ?
+                return listBox.TryFindResource(item is CustomStatusMessage ?
                     "CustomStatusMessageItemStyle" : "StatusMessageItemStyle") as Style;
             }
 
