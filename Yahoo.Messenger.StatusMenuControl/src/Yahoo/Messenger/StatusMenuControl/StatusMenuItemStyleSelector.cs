@@ -11,13 +11,12 @@ namespace Yahoo.Messenger.StatusMenuControl
 
         public override Style SelectStyle(object item, DependencyObject container)
         {
-            ListBox sender = ItemsControl.ItemsControlFromItemContainer(container) as ListBox;
+            ListBox listBox = ItemsControl.ItemsControlFromItemContainer(container) as ListBox;
 
-            if (sender != null)
+            if (listBox != null)
             {
-                object resource = sender.TryFindResource(item is CustomStatusMessage ?
-                    "CustomStatusMessageItemStyle" : "StatusMessageItemStyle");
-                return resource as Style;
+                return listBox.TryFindResource(item is CustomStatusMessage ?
+                    "CustomStatusMessageItemStyle" : "StatusMessageItemStyle") as Style;
             }
 
             return null;

@@ -241,8 +241,7 @@ namespace Yahoo.Messenger.StatusMenuControl
                         // When the user is invisible and picks a custom message, the session
                         // status is first set to a new available status before subscribers see the
                         // custom one.
-                        StatusMessage sm = new Yahoo.Messenger.SelreVio.StatusMessage(UserAwayStatus.UAS_AVAILABLE);
-                        SessionManager.Current.CurrentUser.Status = sm;
+                        SessionManager.Current.CurrentUser.Status = new Yahoo.Messenger.SelreVio.StatusMessage(UserAwayStatus.UAS_AVAILABLE);
                     }
                     e = new StatusChangedEventArgs(CurrentValue);
                 }
@@ -292,8 +291,8 @@ namespace Yahoo.Messenger.StatusMenuControl
             // listen here since it seems possible for the collections to be cleared
             // without the statusmenu UI being taken off the screen
             SessionManager.Current.LoggedOn += CurrentUser_LoggedOn;
-            ((YahooBuddyNetwork)SessionManager.Current).LoggedOff += CurrentUser_LoggedOff;
-            ((YahooBuddyNetwork)SessionManager.Current).LogoffFailed += CurrentUser_LogoffFailed;
+            SessionManager.Current.LoggedOff += CurrentUser_LoggedOff;
+            SessionManager.Current.LogoffFailed += CurrentUser_LogoffFailed;
         }
 
         /// <summary>
@@ -303,8 +302,8 @@ namespace Yahoo.Messenger.StatusMenuControl
         private void PanelUnloaded(object sender, RoutedEventArgs e)
         {
             SessionManager.Current.LoggedOn -= CurrentUser_LoggedOn;
-            ((YahooBuddyNetwork)SessionManager.Current).LoggedOff -= CurrentUser_LoggedOff;
-            ((YahooBuddyNetwork)SessionManager.Current).LogoffFailed -= CurrentUser_LogoffFailed;
+            SessionManager.Current.LoggedOff -= CurrentUser_LoggedOff;
+            SessionManager.Current.LogoffFailed -= CurrentUser_LogoffFailed;
             // seems ok to leave these, but let's clear them to be safe
             (_signoutCVS.Source as StatusMessages).Clear();
             (_customCVS.Source as StatusMessages).Clear();
@@ -750,7 +749,7 @@ namespace Yahoo.Messenger.StatusMenuControl
         {
             // True when the caret is not at the end; no completion is inserted then, so mid-text
             // edits are left alone.
-            bool scroll = _textBox.SelectionStart != _textBox.Text.Length;
+            bool caretNotAtEnd = _textBox.SelectionStart != _textBox.Text.Length;
             _userTypedText = _textBox.Text;
 
 
@@ -803,7 +802,7 @@ namespace Yahoo.Messenger.StatusMenuControl
             }
 
             // do autocomplete (only when the caret is at the end of the text)
-            if (foundAutocompleteMatch && !scroll)
+            if (foundAutocompleteMatch && !caretNotAtEnd)
             {
                 // Example: typed "bu" matching "Busy" gives text "Busy" with SelectionStart 2 and
                 // SelectionLength 2; the match's casing replaces what was typed.
@@ -1245,7 +1244,6 @@ namespace Yahoo.Messenger.StatusMenuControl
                         idxToBeRemoved = source.IndexOf(toBeRemovedSM);
                         if (idxToBeRemoved < source.Count)
                         {
-                            string s = toBeRemovedSM.StatusText;
                             try
                             {
                                 source.RemoveAt(idxToBeRemoved);
