@@ -30,7 +30,7 @@ namespace Yahoo.Messenger.StatusMenuControl
         /// Used by TypeAheadFilterForCustomMessages: when not editing, only the last this many
         /// items of the custom collection pass the filter.
         /// </summary>
-        private const int _maxShow = 4;// max number of preset messages to show initially with scroller
+        private const int _maxShow = 4;// max number of custom messages to show initially with scroller
         /// <summary>
         /// Used by AddCustomMessage: once an add brings the custom collection to this count or
         /// more, the entry with the earliest LastUsedDate is removed.
