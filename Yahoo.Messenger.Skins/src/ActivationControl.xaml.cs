@@ -202,7 +202,7 @@ namespace Yahoo.Messenger.Skins
         {
             DispatcherTimer timer = new DispatcherTimer(DispatcherPriority.Normal);
             timer.Interval = TimeSpan.FromMilliseconds(delay);
-            timer.Tick += delegate(object s2, EventArgs e2)
+            timer.Tick += delegate(object tickSender, EventArgs tickArgs)
             {
                 timer.Stop();
                 RaiseActivationComplete();
@@ -232,21 +232,21 @@ namespace Yahoo.Messenger.Skins
                     {
                         // Trigger gadget install
                         // setup progress handlers
-                        DownloadFileGroupCompletedEventHandler dgfgce = null;
+                        DownloadFileGroupCompletedEventHandler completedHandler = null;
                         // Progress notifications copy the deployment's percentage straight into
                         // GadgetProgress for binding.
-                        DeploymentProgressChangedEventHandler dpce = delegate(object s3, DeploymentProgressChangedEventArgs e3)
+                        DeploymentProgressChangedEventHandler progressHandler = delegate(object progressSender, DeploymentProgressChangedEventArgs progressArgs)
                         {
-                            ac.GadgetProgress = e3.ProgressPercentage;
+                            ac.GadgetProgress = progressArgs.ProgressPercentage;
                         };
                         // Declared before assignment so the anonymous method can unsubscribe
                         // itself; both handlers come off the shared CurrentDeployment on
                         // completion so a later Finished run does not stack duplicate handlers.
-                        dgfgce = delegate(object s2, DownloadFileGroupCompletedEventArgs e2)
+                        completedHandler = delegate(object completedSender, DownloadFileGroupCompletedEventArgs completedArgs)
                         {
                             ac.GadgetProgress = 100;
-                            ApplicationDeployment.CurrentDeployment.DownloadFileGroupCompleted -= dgfgce;
-                            ApplicationDeployment.CurrentDeployment.DownloadFileGroupProgressChanged -= dpce;
+                            ApplicationDeployment.CurrentDeployment.DownloadFileGroupCompleted -= completedHandler;
+                            ApplicationDeployment.CurrentDeployment.DownloadFileGroupProgressChanged -= progressHandler;
 
                             // Run gadget install (gadget overwrites itself if really installed).
                             try
@@ -277,8 +277,8 @@ namespace Yahoo.Messenger.Skins
                         };
                         // Handlers are attached before DownloadFileGroupAsync starts so no
                         // progress or completion notification can be missed.
-                        ApplicationDeployment.CurrentDeployment.DownloadFileGroupCompleted += dgfgce;
-                        ApplicationDeployment.CurrentDeployment.DownloadFileGroupProgressChanged += dpce;
+                        ApplicationDeployment.CurrentDeployment.DownloadFileGroupCompleted += completedHandler;
+                        ApplicationDeployment.CurrentDeployment.DownloadFileGroupProgressChanged += progressHandler;
                         ApplicationDeployment.CurrentDeployment.DownloadFileGroupAsync("gadget");                        
                     }
                     else
