@@ -163,7 +163,7 @@ namespace Yahoo.Messenger.SelreVio {
                 throw new InvalidOperationException("The Window must be shown before extending glass into client area.");
 
 
-            var blurBehind = new BLURBEHIND((uint)0x00000001 | (uint)0x00000004);
+            var blurBehind = new BLURBEHIND(0x00000001 | 0x00000004);
             DwmEnableBlurBehindWindow(hWnd, ref blurBehind);
             return true;
         }

@@ -297,7 +297,7 @@ namespace Yahoo.Messenger.SelreVio
         {
             get
             {
-                return (object)GetValue(ContentProperty);
+                return GetValue(ContentProperty);
             }
             set
             {
@@ -578,7 +578,7 @@ namespace Yahoo.Messenger.SelreVio
             {
                 if (bShow)
                 {
-                    UIElement host = ContainedWindow.ContentHost as UIElement;
+                    UIElement host = ContainedWindow.ContentHost;
                     if (host != null)
                     {
                         host.Focusable = false;

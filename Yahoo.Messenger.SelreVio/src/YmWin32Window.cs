@@ -173,8 +173,7 @@ namespace Yahoo.Messenger.SelreVio
 			}
 
 			this._theHwndSource = new HwndSource(this._parameters);
-			HwndSourceHook hook = new HwndSourceHook(this.WinProcHook);
-			this._theHwndSource.AddHook(hook);
+			this._theHwndSource.AddHook(new HwndSourceHook(this.WinProcHook));
 			this._theHwndSource.RootVisual = this.ContentHost;
 
 			this.OnSourceInitialized(EventArgs.Empty);
