@@ -83,17 +83,17 @@ namespace Yahoo.Messenger.SelreVio
             }
         }
 
-        private static void mt_CurrentStateInvalidated( object sender, EventArgs e )
+        private static void Clock_CurrentStateInvalidated( object sender, EventArgs e )
         {
-            MediaClock mt = sender as MediaClock;
-            if( mt == null || mt.CurrentState != ClockState.Stopped )
+            MediaClock clock = sender as MediaClock;
+            if( clock == null || clock.CurrentState != ClockState.Stopped )
                 return;
 
-            // the sound has ended. remove the MediaTimeline from the collection
+            // the sound has ended. remove its MediaClock from the collection
 
             foreach( KeyValuePair<string, MediaClock> kvp in CurrentlyPlayingSounds )
             {
-                if( kvp.Value == mt )
+                if( kvp.Value == clock )
                 {
                     CurrentlyPlayingSounds.Remove( kvp.Key );
                     break;
@@ -142,7 +142,7 @@ namespace Yahoo.Messenger.SelreVio
                     player.Clock = mc;
 
                     // register for state invalidation
-                    mc.CurrentStateInvalidated += new EventHandler( mt_CurrentStateInvalidated );
+                    mc.CurrentStateInvalidated += new EventHandler( Clock_CurrentStateInvalidated );
                     // once the sound has ended or been stopped, release the player's media
                     mc.CurrentStateInvalidated += delegate
                     {
