@@ -41,18 +41,18 @@ namespace Yahoo.Messenger.SelreVio
         public static YahooUserConverter Instance = new YahooUserConverter();
         public object Convert(object value, Type targetType, object parameter, System.Globalization.CultureInfo culture)
         {
-            YMAOManaged.YahooUser yux = value as YMAOManaged.YahooUser;
+            YMAOManaged.YahooUser user = value as YMAOManaged.YahooUser;
 
-            if (yux == null) return null;
+            if (user == null) return null;
 
             switch (parameter.ToString())
             {
                 case "CloudInParensName":
                     {
-                        if (yux.cloudId == "yahoo")
-                            return yux.yahooUserId;
+                        if (user.cloudId == "yahoo")
+                            return user.yahooUserId;
                         else
-                            return yux.yahooUserId + " (" + yux.cloudId + " user)";
+                            return user.yahooUserId + " (" + user.cloudId + " user)";
                     }
                 default:
                     break;
@@ -163,7 +163,6 @@ namespace Yahoo.Messenger.SelreVio
             }
             else if(value is TimeSpan)
             {
-                TimeSpan t = (TimeSpan)value;
                 d = DateTime.Today.Add((TimeSpan)value);
             }
             else
