@@ -16,7 +16,7 @@ namespace Yahoo.Messenger.SelreVio
 
         public static readonly DependencyProperty KeyGestureResourceProperty =
            DependencyProperty.RegisterAttached(
-               "KeyGestureResource", typeof(string), typeof(KeyBindingHelper), new UIPropertyMetadata((string)null, (DependencyObject obj, DependencyPropertyChangedEventArgs args) =>
+               "KeyGestureResource", typeof(string), typeof(KeyBindingHelper), new UIPropertyMetadata(null, (DependencyObject obj, DependencyPropertyChangedEventArgs args) =>
                {
                    if (obj is KeyBinding)
                    {
@@ -113,9 +113,7 @@ namespace Yahoo.Messenger.SelreVio
                     modkeys |= mod;
                 }
 
-                object[] result = { key, modkeys };
-
-                return result;
+                return new object[] { key, modkeys };
             }
 
             return null;
