@@ -32,10 +32,10 @@ namespace Yahoo.Messenger.SelreVio.Preferences
                         }
                         else
                         {
-                            System.Configuration.ConfigurationException InnererRror = Error.InnerException as System.Configuration.ConfigurationException;
-                            if (InnererRror != null && !String.IsNullOrEmpty(InnererRror.Filename))
+                            System.Configuration.ConfigurationException InnerError = Error.InnerException as System.Configuration.ConfigurationException;
+                            if (InnerError != null && !String.IsNullOrEmpty(InnerError.Filename))
                             {
-                                FilePath = InnererRror.Filename;
+                                FilePath = InnerError.Filename;
                             }
                         }
                         if (System.IO.File.Exists(FilePath))
