@@ -109,9 +109,9 @@ namespace Yahoo.Messenger.SelreVio.Preferences
 
         public void UpdateConfig()
         {
-            string xmlPath = GenerateConfigXml();
+            string configXml = GenerateConfigXml();
 
-            YahooConfig.readXML(xmlPath);
+            YahooConfig.readXML(configXml);
             SessionManager.Current.setConfiguration(YahooConfig);
         }
 
@@ -226,8 +226,7 @@ namespace Yahoo.Messenger.SelreVio.Preferences
             get
             {
                 XmlLanguageConverter converter = new XmlLanguageConverter();
-                XmlLanguage langObj = (XmlLanguage)converter.ConvertFrom(CultureInfo);
-                return langObj;
+                return (XmlLanguage)converter.ConvertFrom(CultureInfo);
             }
         }
 
