@@ -175,8 +175,7 @@ namespace Yahoo.Messenger.SelreVio.Preferences
             }
             else
             {
-                TraceListener tl = new Yahoo.Shared.TimeStamperTextWriterTraceListener(DiabloLogFile, "TimeStamperTextWriterTraceListener");
-                Trace.Listeners.Add(tl);
+                Trace.Listeners.Add(new Yahoo.Shared.TimeStamperTextWriterTraceListener(DiabloLogFile, "TimeStamperTextWriterTraceListener"));
                 try
                 {
                     Shared.OSUtils.TraceSwitch.Level = (TraceLevel)Enum.Parse(typeof(System.Diagnostics.TraceLevel), DiabloLogLevel);
