@@ -22,10 +22,10 @@ namespace Yahoo.Messenger.SelreVio
         public event PropertyChangedEventHandler PropertyChanged;
         protected void RaisePropertyChanged(string propName)
         {
-            var eventt = PropertyChanged;
-            if (eventt != null)
+            var handler = PropertyChanged;
+            if (handler != null)
             {
-                eventt(this, new PropertyChangedEventArgs(propName));
+                handler(this, new PropertyChangedEventArgs(propName));
             }
         }
 
