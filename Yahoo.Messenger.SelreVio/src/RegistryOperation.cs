@@ -300,16 +300,16 @@ namespace Yahoo.Messenger.SelreVio
     /// </summary>
     public RegistryOperationErrorCode Execute()
     {
-      RegistryOperationErrorCode accessCode = RegistryOperationErrorCode.Success;
+      RegistryOperationErrorCode result = RegistryOperationErrorCode.Success;
       RegistryOperationErrorCode code;
       foreach (RegistryOperation op in this.Operations)
       {
         if ((code = op.Execute()) != RegistryOperationErrorCode.Success)
         {
-          accessCode = code;
+          result = code;
         }
       }
-      return accessCode;
+      return result;
     }
   }
 
