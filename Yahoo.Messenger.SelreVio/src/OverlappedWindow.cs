@@ -22,10 +22,10 @@ namespace Yahoo.Messenger.SelreVio
         public event PropertyChangedEventHandler PropertyChanged;
         protected void RaisePropertyChanged(string propName)
         {
-            var eventt = PropertyChanged;
-            if (eventt != null)
+            var handler = PropertyChanged;
+            if (handler != null)
             {
-                eventt(this, new PropertyChangedEventArgs(propName));
+                handler(this, new PropertyChangedEventArgs(propName));
             }
         }
 
@@ -297,7 +297,7 @@ namespace Yahoo.Messenger.SelreVio
         {
             get
             {
-                return (object)GetValue(ContentProperty);
+                return GetValue(ContentProperty);
             }
             set
             {
@@ -578,7 +578,7 @@ namespace Yahoo.Messenger.SelreVio
             {
                 if (bShow)
                 {
-                    UIElement host = ContainedWindow.ContentHost as UIElement;
+                    UIElement host = ContainedWindow.ContentHost;
                     if (host != null)
                     {
                         host.Focusable = false;
